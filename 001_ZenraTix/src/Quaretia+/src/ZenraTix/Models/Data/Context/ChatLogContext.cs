@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using ZenraTix.Models.Data.Entity;
+
+namespace ZenraTix.Models.Data.Context {
+    internal class ChatLogContext : DbContext {
+        public virtual DbSet<ChatLogEntity> tbl_chatlog { get; set; }
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
+            if (!optionsBuilder.IsConfigured) {
+                string path = QiUtil.getSqlitePath();
+                optionsBuilder.UseSqlite($"Data Source=" + path + @";");
+            }
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using ZenraTix.Models.Data.Entity;
+
+namespace ZenraTix.Models.Data.Context {
+    internal class FastMessageContext : DbContext {
+        public virtual DbSet<FastMessageEntity> tbl_message { get; set; }
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder) {
+            if (!optionsBuilder.IsConfigured) {
+                string path = QiUtil.getSqlitePath();
+                optionsBuilder.UseSqlite($"Data Source=" + path + @";");
+            }
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using SukiUI.Controls;
+
+namespace ZenraTix.TransControls.MassSender
+{
+    public partial class MassSenderWindow : SukiWindow
+    {
+    }
+}

@@ -1,0 +1,15 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Markup.Xaml;
+using TransProject.TransModel;
+
+namespace ZenraTix.TransControls.Chat;
+
+public partial class ChatsetPubWindow : SukiUI.Controls.SukiWindow
+{
+    public ChatsetPubWindow(string chatId, ChatViewModel vm)
+    {
+        this.InitializeComponent();
+        this.DataContext = new ChatsetPubViewModel(this, chatId, vm);
+    }
+}

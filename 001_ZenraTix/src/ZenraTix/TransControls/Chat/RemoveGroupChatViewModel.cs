@@ -1,0 +1,66 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Presenters;
+using Avalonia.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using SukiUI.Dialogs;
+using SukiUI.Toasts;
+using System.IO.Pipes;
+using System.Net.WebSockets;
+using System.Security.Cryptography;
+using Material.Icons;
+using SelraTec.Models;
+using ZenraTix.Models;
+using ZenraTix.Models.Api;
+using ZenraTix.Models.Api.Group;
+using ZenraTix.Models.Chat;
+using ZenraTix.Models.Config;
+using ZenraTix.Models.Data;
+using ZenraTix.Models.Mobile;
+using ZenraTix.Models.ORM.ORMTool;
+using ZenraTix.Models.ORM.SqliteDataSets.Tables;
+using ZenraTix.Models.Session;
+using ZenraTix.Models.SignalR.Signals.ChatEvent;
+using ZenraTix.Models.Sock;
+using ZenraTix.Utils;
+using ZenraTix.ViewModels;
+using ZenraTix.Views;
+using ZenraTix.Views.Login;
+using static ZenraTix.TransControls.Chat.JoinGroupChatViewModel;
+
+namespace ZenraTix.TransControls.Chat
+{
+    //移除应用弹出的窗口模型
+    internal partial class RemoveGroupChatViewModel : ViewModelBase
+    {
+        //弹窗窗口对象
+        private RemoveGroupChatWindow _currWin;
+
+        
+
+        //构造函数
+        public RemoveGroupChatViewModel(RemoveGroupChatWindow currWin)
+        {
+            this._currWin = currWin;
+        }
+
+        //提交事件  
+        [RelayCommand]
+        private void SubmitEvent()
+        {
+
+            
+            this._currWin.Close();
+        }
+
+        //取消事件
+        [RelayCommand]
+        private void CancelEvent()
+        {
+            this._currWin.Close();
+        }
+
+    }
+
+}
