@@ -1,30 +1,6 @@
 namespace Quaretia.Shared.Data;
 
 /// <summary>
-/// 群发任务整体状态。
-/// </summary>
-public enum MassBroadcastTaskStatus
-{
-    Pending = 0,
-    Running = 1,
-    Completed = 2,
-    PartiallyFailed = 3,
-    Failed = 4,
-    Paused = 5,
-}
-
-/// <summary>
-/// 群发任务中单个收件人的执行状态。
-/// </summary>
-public enum MassBroadcastRecipientStatus
-{
-    Pending = 0,
-    Sending = 1,
-    Sent = 2,
-    Failed = 3,
-}
-
-/// <summary>
 /// 群发任务数据库记录。
 /// 记录任务的发布时间、频率、实际执行进度及启用/暂停状态。
 /// </summary>
@@ -50,12 +26,12 @@ public sealed class MassBroadcastTaskInfo
     public DateTime UpdatedAt { get; set; } = DateTime.Now;
 
     public bool IsTerminal => Status is MassBroadcastTaskStatus.Completed
-        or MassBroadcastTaskStatus.PartiallyFailed
+        or MassBroadcastTaskStatus.Cancelled
         or MassBroadcastTaskStatus.Failed;
 
     public bool CanResume => !IsManuallyPaused
         && !ActualCompletedAt.HasValue
-        && Status is MassBroadcastTaskStatus.Pending
+        && Status is MassBroadcastTaskStatus.NotStarted
             or MassBroadcastTaskStatus.Running
             or MassBroadcastTaskStatus.Paused;
 }

@@ -4,6 +4,11 @@ namespace Quaretia.Shared.Leads;
 /// подтверждений, команды и витрин.</summary>
 public static class LeadFanTypes
 {
+    public const string New = "new";
+    public const string Existing = "existing";
+    public const string DefaultNew = "default_new";
+    public const string Pending = "pending";
+
     public static bool IsNew(string? value) => value is "new" or "default_new";
 
     public static bool MatchesFilter(string value, string filter) =>

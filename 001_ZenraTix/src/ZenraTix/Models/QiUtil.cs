@@ -10,7 +10,6 @@ using System;
 using ToolGood.Words.FirstPinyin;
 using ZenraTix.Models.Trans;
 using ZenraTix.Models.ChatViewUtil;
-using LanguageIdentification.SmoothedNaiveBayes;
 using System.Collections.Immutable;
 using Avalonia.Controls;
 using Avalonia;
@@ -904,7 +903,7 @@ namespace ZenraTix.Models
             }
 
 
-            return clientTestWebUrl;
+            return Environment.GetEnvironmentVariable("ZENRATIX_WEB_URL") is { Length: > 0 } setting ? setting : clientTestWebUrl;
         }
 
         public static bool getAppIsProd()
@@ -1087,6 +1086,10 @@ namespace ZenraTix.Models
         /// <returns></returns>
         public static string GetUpdateUrl()
         {
+            if (Environment.GetEnvironmentVariable("ZENRATIX_UPDATE_URL") is { Length: > 0 } setting)
+            {
+                return setting;
+            }
             if (QiGlobal.APP_CPU == "ARM64")
             {
                 return "https://updates.chatapp.example/plus_releases_arm";

@@ -32,7 +32,7 @@ namespace ZenraTix.Models
             {
                 url = "https://api.service.example/";
             }
-            return url;
+            return Environment.GetEnvironmentVariable("ZENRATIX_API_URL") is { Length: > 0 } setting ? setting : url;
         }
     }
 }

@@ -204,7 +204,7 @@ namespace ZenraTix.Models.Comment
             }
 
             var store = new WhatsAppCommentIdentityStore(QiUtil.getSqlitePath);
-            var resolution = store.Resolve(userId, chatsetId, whatsappContext, allowCreate: true);
+            var resolution = store.Resolve(userId, chatsetId, whatsappContext, allowLegacy: true);
             var getInfo = resolution.CommentId.HasValue
                 ? getCommentInfo(userId, resolution.CommentId.Value)
                 : new CommentInfo

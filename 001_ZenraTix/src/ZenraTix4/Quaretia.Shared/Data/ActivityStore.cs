@@ -81,7 +81,7 @@ WHERE activity_id=$id AND activity_owner_uid=$owner;";
         if (string.IsNullOrWhiteSpace(mainUid)) return Array.Empty<ActivityInfo>();
         using var connection = Open();
         using var command = connection.CreateCommand();
-        command.CommandText = @"SELECT activity_id, activity_owner_uid, activity_name, activity_start_at, activity_end_at, activity_status, activity_created_by, activity_created_at, activity_updated_at FROM tbl_activity WHERE activity_owner_uid=$owner" + (includeCancelled ? string.Empty : " AND activity_status <> 3") + " ORDER BY activity_start_at DESC, activity_id DESC;";
+        command.CommandText = @"SELECT activity_id, activity_owner_uid, activity_name, activity_start_at, activity_end_at, activity_status, activity_created_by, activity_created_at, activity_updated_at FROM tbl_activity WHERE activity_owner_uid=$owner" + (includeCancelled ? string.Empty : " AND activity_status <> " + (int)ActivityStatus.Cancelled) + " ORDER BY activity_start_at DESC, activity_id DESC;";
         command.Parameters.AddWithValue("$owner", mainUid);
         using var reader = command.ExecuteReader();
         var result = new List<ActivityInfo>();

@@ -66,7 +66,7 @@ FROM tbl_comment WHERE comment_uid=$owner AND comment_chatset=$window AND " + (n
         {
             var context = new WhatsAppCommentContext { AccountKey = message.PlatformAccountKey, ContactKey = message.ContactId, DisplayName = message.DisplayName, LegacyTitle = message.LegacyTitle };
             if (!WhatsAppCommentIdentity.HasStableIdentity(context)) return null;
-            var resolution = new WhatsAppCommentIdentityStore(_databasePath).Resolve(message.UserId, message.WindowId, context, createIfMissing: true);
+            var resolution = new WhatsAppCommentIdentityStore(_databasePath).Resolve(message.UserId, message.WindowId, context, allowLegacy: true);
             return resolution.HasConflict || resolution.CommentId == null ? null
                 : FindReminderCustomer(message.UserId, message.WindowId, RecordKey(resolution.CommentId.Value));
         }
