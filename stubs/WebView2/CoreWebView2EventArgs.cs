@@ -1,0 +1,209 @@
+// Stand-in for the WebView2 runtime written from ZenraTix's callers: the event arguments, enums,
+// deferral and script result the project reads.
+using System.Text.Json;
+
+namespace Microsoft.Web.WebView2.Core;
+
+public class CoreWebView2NavigationStartingEventArgs : EventArgs
+{
+    internal CoreWebView2NavigationStartingEventArgs(string uri, ulong navigationId)
+    {
+        Uri = uri;
+        NavigationId = navigationId;
+    }
+
+    public string Uri { get; }
+    public ulong NavigationId { get; }
+    public bool Cancel { get; set; }
+}
+
+public class CoreWebView2SourceChangedEventArgs : EventArgs
+{
+    internal CoreWebView2SourceChangedEventArgs() { }
+}
+
+public class CoreWebView2ContentLoadingEventArgs : EventArgs
+{
+    internal CoreWebView2ContentLoadingEventArgs(ulong navigationId) => NavigationId = navigationId;
+    public ulong NavigationId { get; }
+}
+
+public class CoreWebView2NavigationCompletedEventArgs : EventArgs
+{
+    internal CoreWebView2NavigationCompletedEventArgs(ulong navigationId, bool isSuccess)
+    {
+        NavigationId = navigationId;
+        IsSuccess = isSuccess;
+    }
+
+    public ulong NavigationId { get; }
+    public bool IsSuccess { get; }
+}
+
+public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
+{
+    internal CoreWebView2WebMessageReceivedEventArgs(string source, string webMessageAsJson)
+    {
+        Source = source;
+        WebMessageAsJson = webMessageAsJson;
+    }
+
+    /// <summary>The URL of the page that posted the message.</summary>
+    public string Source { get; }
+    public string WebMessageAsJson { get; }
+
+    /// <summary>The message when the page posted a string; throws when it posted anything else.</summary>
+    public string TryGetWebMessageAsString()
+    {
+        using var document = JsonDocument.Parse(WebMessageAsJson);
+        if (document.RootElement.ValueKind != JsonValueKind.String)
+            throw new ArgumentException("The web message is not a string.");
+        return document.RootElement.GetString()!;
+    }
+}
+
+public class CoreWebView2Deferral
+{
+    private readonly Action _complete;
+    private int _done;
+
+    internal CoreWebView2Deferral(Action complete) => _complete = complete;
+
+    public void Complete()
+    {
+        if (Interlocked.Exchange(ref _done, 1) == 0) _complete();
+    }
+}
+
+public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
+{
+    private int _pendingDeferrals;
+    private readonly TaskCompletionSource _settled = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    internal CoreWebView2NewWindowRequestedEventArgs(string uri) => Uri = uri;
+
+    public string Uri { get; }
+    public bool Handled { get; set; }
+    public CoreWebView2? NewWindow { get; set; }
+
+    public CoreWebView2Deferral GetDeferral()
+    {
+        Interlocked.Increment(ref _pendingDeferrals);
+        return new CoreWebView2Deferral(() =>
+        {
+            if (Interlocked.Decrement(ref _pendingDeferrals) == 0) _settled.TrySetResult();
+        });
+    }
+
+    // Completes once every deferral taken by the handlers has been completed.
+    internal Task WhenSettledAsync()
+    {
+        if (Volatile.Read(ref _pendingDeferrals) == 0) _settled.TrySetResult();
+        return _settled.Task;
+    }
+}
+
+public enum CoreWebView2ProcessFailedKind
+{
+    BrowserProcessExited,
+    RenderProcessExited,
+}
+
+public enum CoreWebView2ProcessFailedReason
+{
+    Unexpected,
+    Crashed,
+}
+
+public class CoreWebView2ProcessFailedEventArgs : EventArgs
+{
+    internal CoreWebView2ProcessFailedEventArgs(CoreWebView2ProcessFailedKind kind, CoreWebView2ProcessFailedReason reason,
+        int exitCode, string processDescription)
+    {
+        ProcessFailedKind = kind;
+        Reason = reason;
+        ExitCode = exitCode;
+        ProcessDescription = processDescription;
+    }
+
+    public CoreWebView2ProcessFailedKind ProcessFailedKind { get; }
+    public CoreWebView2ProcessFailedReason Reason { get; }
+    public int ExitCode { get; }
+    public string ProcessDescription { get; }
+}
+
+public class CoreWebView2WebResourceRequest
+{
+    internal CoreWebView2WebResourceRequest(string uri) => Uri = uri;
+    public string Uri { get; }
+}
+
+public class CoreWebView2WebResourceResponseView
+{
+    internal CoreWebView2WebResourceResponseView(int statusCode) => StatusCode = statusCode;
+    public int StatusCode { get; }
+}
+
+public class CoreWebView2WebResourceResponseReceivedEventArgs : EventArgs
+{
+    internal CoreWebView2WebResourceResponseReceivedEventArgs(string uri, int statusCode)
+    {
+        Request = new CoreWebView2WebResourceRequest(uri);
+        Response = new CoreWebView2WebResourceResponseView(statusCode);
+    }
+
+    public CoreWebView2WebResourceRequest Request { get; }
+    public CoreWebView2WebResourceResponseView Response { get; }
+}
+
+public class CoreWebView2ScriptException
+{
+    internal CoreWebView2ScriptException(string name, string message)
+    {
+        Name = name;
+        Message = message;
+    }
+
+    public string Name { get; }
+    public string Message { get; }
+}
+
+public class CoreWebView2ExecuteScriptResult
+{
+    internal CoreWebView2ExecuteScriptResult(string resultAsJson, CoreWebView2ScriptException? exception)
+    {
+        ResultAsJson = resultAsJson;
+        Exception = exception;
+    }
+
+    public bool Succeeded => Exception is null;
+    public string ResultAsJson { get; }
+    public CoreWebView2ScriptException? Exception { get; }
+}
+
+public class CoreWebView2DevToolsProtocolEventReceivedEventArgs : EventArgs
+{
+    internal CoreWebView2DevToolsProtocolEventReceivedEventArgs(string parameterObjectAsJson) =>
+        ParameterObjectAsJson = parameterObjectAsJson;
+
+    public string ParameterObjectAsJson { get; }
+}
+
+public class CoreWebView2DevToolsProtocolEventReceiver
+{
+    internal CoreWebView2DevToolsProtocolEventReceiver(string eventName) => EventName = eventName;
+
+    // Test hook: the DevTools event this receiver listens for.
+    public string EventName { get; }
+
+    public event EventHandler<CoreWebView2DevToolsProtocolEventReceivedEventArgs>? DevToolsProtocolEventReceived;
+
+    internal void Raise(object sender, string parameterObjectAsJson) =>
+        DevToolsProtocolEventReceived?.Invoke(sender, new CoreWebView2DevToolsProtocolEventReceivedEventArgs(parameterObjectAsJson));
+}
+
+public class CoreWebView2Settings
+{
+    internal CoreWebView2Settings() { }
+    public bool AreDevToolsEnabled { get; set; } = true;
+}
