@@ -63,11 +63,14 @@ public sealed class CustomerFollowUpMessageEvent
     public long WindowId { get; set; }
     public string ContactId { get; set; } = string.Empty;
     public string DisplayName { get; set; } = string.Empty;
+    public string SelfDisplayName { get; set; } = string.Empty;
     public string LegacyTitle { get; set; } = string.Empty;
     public string PlatformAccountKey { get; set; } = string.Empty;
     public string MessageId { get; set; } = string.Empty;
     public DateTimeOffset MessageTimeUtc { get; set; }
+    public string Text { get; set; } = string.Empty;
     public string Direction { get; set; } = string.Empty;
     public bool IsGroup { get; set; }
     public bool IsBaseline { get; set; }
+    public bool IsSynthetic { get; set; }
 }
