@@ -1,6 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
-using AvaloniaEdit.Utils;
+using Avalonia.Reactive;
 
 namespace ZenraTix.TransControls.Badge;
 
@@ -38,7 +38,7 @@ public partial class Badge : UserControl
         InitializeComponent();
     
         // 监听 BadgeText 变化
-        this.GetObservable(BadgeTextProperty).Subscribe(OnBadgeTextChanged);
+        this.GetObservable(BadgeTextProperty).Subscribe(new AnonymousObserver<string>(OnBadgeTextChanged));
     
         // 初始化状态
         OnBadgeTextChanged(BadgeText);

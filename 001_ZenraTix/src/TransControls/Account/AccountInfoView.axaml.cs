@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Input;
 using System;
 using ZenraTix.Models.Api.Member;
-using ZenraTix.Models.SukiUI;
 
 namespace ZenraTix.TransControls.Account;
 

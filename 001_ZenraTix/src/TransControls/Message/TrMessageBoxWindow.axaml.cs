@@ -27,9 +27,9 @@ namespace ZenraTix.TransControls.Message
             Close();
         }
 
-        public static async Task<bool> ShowDialog(Window parent, string boxMessage, bool isShowCancel = true, double? dialogWidth = null, double? minimumHeight = null)
+        public static async Task<bool> ShowDialog(Window parent, string boxMessage, bool showCancel = true, double? dialogWidth = null, double? minimumHeight = null)
         {
-            var dialog = new TrMessageBoxWindow(boxMessage, isShowCancel);
+            var dialog = new TrMessageBoxWindow(boxMessage, showCancel);
 
             if (dialogWidth.HasValue)
                 dialog.Width = dialogWidth.Value;

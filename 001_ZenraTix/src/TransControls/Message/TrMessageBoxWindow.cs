@@ -2,7 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.ComponentModel;
 using SukiUI.Controls;
-using ZenraTix.Managers;
 using ZenraTix.ViewModels;
 
 namespace ZenraTix.TransControls.Message;

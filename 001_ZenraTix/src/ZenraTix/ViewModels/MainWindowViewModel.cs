@@ -32,7 +32,6 @@ using ZenraTix.TransControls.Chat;
 using ZenraTix.TransControls.CacheSet;
 using ZenraTix.TransControls.Account;
 using ZenraTix.TransControls.Close;
-using ZenraTix.TransControls.CustomerList;
 using ZenraTix.TransControls.FastSend;
 using ZenraTix.TransControls.MainView;
 using ZenraTix.TransControls.MassSender;
@@ -636,7 +635,8 @@ public partial class MainWindowViewModel : ViewModelBase
         LoginWindow loginWindow = new LoginWindow();
         loginWindow.Show();
         _currWindow?.Hide();
-        _currWindow?.Dispose();
+        (_currWindow as MainWindow)?.ConfirmExit();
+        _currWindow?.Close();
     }
 
     private async Task ReturnToLoginAfterDelayAsync()

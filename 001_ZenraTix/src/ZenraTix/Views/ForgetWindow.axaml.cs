@@ -2,9 +2,6 @@ using Avalonia.Controls;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
 using System;
-using ZenraTix.Codes;
-using ZenraTix.Services;
-using ZenraTix.Services.Interfaces;
 using ZenraTix.ViewModels;
 
 namespace ZenraTix;

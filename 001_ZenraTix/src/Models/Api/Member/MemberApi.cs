@@ -41,6 +41,11 @@ internal class MemberApi
             _authUrl = $"{appApiWeb}OAuth/token";
             _authCheckUrl = $"{appApiWeb}OAuth/check";
             _authRefreshUrl = $"{appApiWeb}OAuth/refresh";
+            _sendValidcodeUrl = $"{appApiWeb}memberclient/sendregvalidcode";
+            _registUserUrl = $"{appApiWeb}memberclient/regnewmember";
+            _sendForgetValidcodeUrl = $"{appApiWeb}memberclient/sendforgetvalidcode";
+            _forgetValidUrl = $"{appApiWeb}memberclient/forgetvalid";
+            _forgetSetNewPasswordUrl = $"{appApiWeb}memberclient/forgetsetnewpassword";
             _setNewPasswordUrl = $"{appApiWeb}memberclient/setnewpassword";
             _getMemberInfoUrl = $"{appApiWeb}memberclient/getuserinfo";
             _getWelcomeInfoUrl = $"{appApiWeb}memberclient/getwelcome";

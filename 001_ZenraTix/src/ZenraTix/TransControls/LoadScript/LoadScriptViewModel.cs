@@ -4,6 +4,7 @@ using CommunityToolkit.Mvvm.Input;
 using SukiUI.Dialogs;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using ZenraTix.Models;
 using ZenraTix.TransControls.FastSend;
 using ZenraTix.ViewModels;
