@@ -9,6 +9,10 @@ namespace ZenraTix.TransControls.Message
     public partial class TrMessageBoxWindow : SukiWindow
     {
         public bool DialogResult { get; private set; }
+        public TrMessageBoxWindow() : this(string.Empty)
+        {
+        }
+
         public TrMessageBoxWindow(string boxMessage, bool isShowCancel = true)
         {
             InitializeComponent();
