@@ -104,10 +104,10 @@ public partial class MainWindowViewModel : ViewModelBase
     private BroadcastTaskQueue CreateBroadcastQueue(MainWindow window)
     {
         var queue = new BroadcastTaskQueue(
-            window: window,
+            owner: window,
             getGroups: CollectBroadcastGroups,
-            activateTabAsync: ActivateQueuedBroadcastTabAsync,
-            isEditorOpen: () => _isOpeningBroadcastTaskEditor);
+            activateTab: ActivateQueuedBroadcastTabAsync,
+            editorOpening: () => _isOpeningBroadcastTaskEditor);
         queue.Changed += RefreshBroadcastTaskList;
         window.PropertyChanged += (_, args) =>
         {
@@ -1013,9 +1013,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 ?? []);
         foreach (var chatView in chatViews)
         {
-            await chatView.RefreshLanguageDataAsync(
-                    replaceExistingNames: false,
-                    restoreCacheOnFailure: false);
+            await chatView.RefreshLanguageDataAsync();
         }
     }
     private Task checkTokenTask2(string token)
