@@ -32,7 +32,6 @@ using ZenraTix.TransControls.Chat;
 using ZenraTix.TransControls.CacheSet;
 using ZenraTix.TransControls.Account;
 using ZenraTix.TransControls.Close;
-using ZenraTix.TransControls.CustomerList;
 using ZenraTix.TransControls.FastSend;
 using ZenraTix.TransControls.MainView;
 using ZenraTix.TransControls.MassSender;
@@ -105,10 +104,10 @@ public partial class MainWindowViewModel : ViewModelBase
     private BroadcastTaskQueue CreateBroadcastQueue(MainWindow window)
     {
         var queue = new BroadcastTaskQueue(
-            window: window,
+            owner: window,
             getGroups: CollectBroadcastGroups,
-            activateTabAsync: ActivateQueuedBroadcastTabAsync,
-            isEditorOpen: () => _isOpeningBroadcastTaskEditor);
+            activateTab: ActivateQueuedBroadcastTabAsync,
+            editorOpening: () => _isOpeningBroadcastTaskEditor);
         queue.Changed += RefreshBroadcastTaskList;
         window.PropertyChanged += (_, args) =>
         {
@@ -636,7 +635,8 @@ public partial class MainWindowViewModel : ViewModelBase
         LoginWindow loginWindow = new LoginWindow();
         loginWindow.Show();
         _currWindow?.Hide();
-        _currWindow?.Dispose();
+        (_currWindow as MainWindow)?.ConfirmExit();
+        _currWindow?.Close();
     }
 
     private async Task ReturnToLoginAfterDelayAsync()
@@ -1013,9 +1013,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 ?? []);
         foreach (var chatView in chatViews)
         {
-            await chatView.RefreshLanguageDataAsync(
-                    replaceExistingNames: false,
-                    restoreCacheOnFailure: false);
+            await chatView.RefreshLanguageDataAsync();
         }
     }
     private Task checkTokenTask2(string token)
