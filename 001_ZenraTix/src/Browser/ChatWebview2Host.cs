@@ -3,7 +3,7 @@ using Microsoft.Web.WebView2.Core;
 using System;
 using System.Threading.Tasks;
 using ZenraTix.Models;
-using static ZenraTix.Models.ChatViewUtil;
+using ZenraTix.Models.ChatViewUtil;
 
 namespace ZenraTix.TransControls.Browser;
 

@@ -13,7 +13,6 @@ using ZenraTix.Models.ChatViewUtil;
 using ZenraTix.Models.Comment;
 using ZenraTix.Models.Data;
 using ZenraTix.Models.Data.Entity;
-using ZenraTix.TransControls.Base.DataSource;
 using ZenraTix.TransControls.Chat;
 
 namespace ZenraTix.TransControls.Browser;
@@ -282,7 +281,7 @@ public partial class ChatWebView : UserControl, IDisposable
         var browser = _webview;
         if (browser.UsesQuickReplyScript)
         {
-            return await browser.SendQuickReplyAsync(messageTxt, waitForConfirmation: true);
+            return await browser.SendQuickReplyAsync(messageTxt);
         }
 
         var requestId = Guid.NewGuid().ToString("N");

@@ -149,8 +149,8 @@ public partial class ChatWebview2Host : NativeControlHost, IDisposable
         }
 
         await _coreWebView2.ExecuteScriptAsync(Quaretia.Shared.Browser.CustomerFollowUpReminderScriptContract.AppendEmbeddedScript(
-            typeof(ChatWebview2Host).Assembly,
-            whatsAppScript));
+            typeof(Quaretia.Shared.Browser.CustomerFollowUpReminderScriptContract).Assembly,
+            whatsAppScript, false));
         await Task.Delay(350);
 
         var success = await ValidateAndRebindWhatsAppScriptAsync();
@@ -213,6 +213,7 @@ public partial class ChatWebview2Host : NativeControlHost, IDisposable
     {
         if (_coreWebView2 != null)
         {
+            _currUrl = _coreWebView2.Source;
             var currSource = _coreWebView2.Source.ToString().ToLower();
 
             this._viewBrowser.setAddressTextboxUrl(currSource);

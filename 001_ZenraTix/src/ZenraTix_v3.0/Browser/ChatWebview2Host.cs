@@ -7,11 +7,10 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using dotMultiBrowser.Avalonia;
 using ZenraTix.Models;
 using System.Web;
-using dotMultiBrowser.Controls;
 using Quaretia.Shared.Leads;
+using ChatViewUtil = ZenraTix.Models.ChatViewUtil;
 
 namespace ZenraTix.TransControls.Browser;
 
@@ -149,7 +148,7 @@ public partial class ChatWebview2Host : NativeControlHost, IDisposable
             var probe=await owner.ExecuteScriptAsync(Quaretia.Shared.Browser.LineCommentsScriptContract.Probe(true))
                 .WaitAsync(TimeSpan.FromSeconds(2));
             if (!Current()||probe=="true") return;
-            var script=Quaretia.Shared.Browser.LineCommentsScriptContract.LoadEmbeddedScript(typeof(ChatWebview2Host).Assembly, false);
+            var script=Quaretia.Shared.Browser.LineCommentsScriptContract.LoadEmbeddedScript(typeof(Quaretia.Shared.Browser.LineCommentsScriptContract).Assembly, false);
             if(Current())await owner.ExecuteScriptAsync(Quaretia.Shared.Browser.LineCommentsScriptContract.Wrap(script,url))
                 .WaitAsync(TimeSpan.FromSeconds(2));
         }
@@ -175,7 +174,7 @@ public partial class ChatWebview2Host : NativeControlHost, IDisposable
             if(await this.EvaluateJavaScriptAsync<bool>(Quaretia.Shared.Browser.TelegramCommentsScriptContract
                 .GetRuntimeProbeExpression(true,true))||!Current())return;
             var script=Quaretia.Shared.Browser.TelegramCommentsScriptContract
-                .LoadEmbeddedScript(typeof(ChatWebview2Host).Assembly, false);
+                .LoadEmbeddedScript(typeof(Quaretia.Shared.Browser.TelegramCommentsScriptContract).Assembly, false);
             var wrapped=$@"(function () {{
     if (window.location.protocol !== 'https:' || window.location.hostname !== 'web.telegram.org' ||
         window.location.pathname.toLowerCase().replace(/\/+$/, '') !== '/{version.ToLowerInvariant()}') return;

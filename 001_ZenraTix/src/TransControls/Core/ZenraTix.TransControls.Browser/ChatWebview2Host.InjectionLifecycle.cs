@@ -8,6 +8,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZenraTix.Models;
 using ZenraTix.TransControls.Chat;
+using ChatViewUtil = ZenraTix.Models.ChatViewUtil;
 
 namespace ZenraTix.TransControls.Browser
 {

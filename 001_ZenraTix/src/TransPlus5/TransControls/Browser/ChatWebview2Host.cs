@@ -17,15 +17,12 @@ using Microsoft.Web.WebView2.Core;
 using ZenraTix.Models;
 using ZenraTix.Models.Api.Script;
 using ZenraTix.Models.ChatViewUtil;
-using ZenraTix.Models.ErrorHanding;
 
 using ZenraTix.ViewModels;
-using ZenraTix.ViewModels.Common;
-using ZenraTix.Views.MainWindowViews.ChatViews;
 using System.Threading.Tasks;
 using ZenraTix.Models.Api;
-using ZenraTix.Models.ViewModels;
 using ZenraTix.TransControls.Chat;
+using SukiUI.Toasts;
 
 using AvaloniaColor = Avalonia.Media.Color;
 using AvaloniaRect = Avalonia.Rect;
@@ -319,7 +316,7 @@ namespace ZenraTix.TransControls.Browser
                 }
                 if (string.IsNullOrWhiteSpace(script) || !script.Contains(marker, StringComparison.Ordinal))
                 {
-                    await R2ScriptCacheService.UpdateCacheAsync();
+                    await R2ScriptCacheService.UpdateCacheAsync(false, default);
                     script = File.Exists(scriptPath) ? ScriptHelper.getScript(scriptType, "") : string.Empty;
                 }
                 if (_disposed || _coreWebView2 != originalCore || navigationEpoch != _quickReplyNavigationEpoch

@@ -370,7 +370,7 @@ namespace ZenraTix.TransControls.Browser
                 }
             }
 
-            if (_hwnd != nint.Zero)
+            if (_hwnd != nint.Zero && OperatingSystem.IsWindows())
             {
                 WebviewWin32.ShowWindow(_hwnd, isVisible ? 5 : 0);
             }
@@ -381,7 +381,8 @@ namespace ZenraTix.TransControls.Browser
         protected override IPlatformHandle CreateNativeControlCore(IPlatformHandle parent)
         {
             Interlocked.Increment(ref _controllerGeneration);
-            _hwnd = WebviewWin32.CreateWindowEx(
+            var handle = OperatingSystem.IsWindows() ? null : base.CreateNativeControlCore(parent);
+            _hwnd = handle?.Handle ?? WebviewWin32.CreateWindowEx(
                 0,
                 "STATIC",  // Simple static control
                 "",
@@ -394,14 +395,14 @@ namespace ZenraTix.TransControls.Browser
                 nint.Zero,
                 nint.Zero);
 
-            if (!_nativeVisibilityRequested)
+            if (!_nativeVisibilityRequested && OperatingSystem.IsWindows())
             {
                 WebviewWin32.ShowWindow(_hwnd, WebviewWin32.SW_HIDE);
             }
 
             if (_disposed)
             {
-                return new PlatformHandle(_hwnd, "HWND");
+                return handle ?? new PlatformHandle(_hwnd, "HWND");
             }
 
             if (_controller is null)
@@ -422,7 +423,7 @@ namespace ZenraTix.TransControls.Browser
                 }
             }
 
-            return new PlatformHandle(_hwnd, "HWND");
+            return handle ?? new PlatformHandle(_hwnd, "HWND");
         }
 
         [DllImport("user32.dll")]
@@ -430,7 +431,7 @@ namespace ZenraTix.TransControls.Browser
 
         private double GetScalingFactor()
         {
-            if (_hwnd != nint.Zero)
+            if (_hwnd != nint.Zero && OperatingSystem.IsWindows())
             {
                 uint dpi = GetDpiForWindow(_hwnd);
                 return dpi / 96.0;
@@ -491,7 +492,7 @@ namespace ZenraTix.TransControls.Browser
                 }
             }
 
-            if (handle != nint.Zero)
+            if (handle != nint.Zero && OperatingSystem.IsWindows())
             {
                 WebviewWin32.DestroyWindow(handle);
             }
@@ -567,7 +568,8 @@ namespace ZenraTix.TransControls.Browser
 
         protected override IPlatformHandle CreateNativeControlCore(IPlatformHandle parent)
         {
-            _hwnd = WebviewWin32.CreateWindowEx(
+            var handle = OperatingSystem.IsWindows() ? null : base.CreateNativeControlCore(parent);
+            _hwnd = handle?.Handle ?? WebviewWin32.CreateWindowEx(
                 0,
                 "STATIC",
                 "",
@@ -581,7 +583,7 @@ namespace ZenraTix.TransControls.Browser
                 nint.Zero);
 
             Dispatcher.UIThread.Post(() => _ = InitializeAsync(), DispatcherPriority.Background);
-            return new PlatformHandle(_hwnd, "HWND");
+            return handle ?? new PlatformHandle(_hwnd, "HWND");
         }
 
         private async Task InitializeAsync()
@@ -612,7 +614,7 @@ namespace ZenraTix.TransControls.Browser
 
         private double GetScalingFactor()
         {
-            if (_hwnd != nint.Zero)
+            if (_hwnd != nint.Zero && OperatingSystem.IsWindows())
             {
                 uint dpi = GetDpiForWindow(_hwnd);
                 return dpi / 96.0;
@@ -657,7 +659,7 @@ namespace ZenraTix.TransControls.Browser
 
             if (_hwnd != nint.Zero)
             {
-                WebviewWin32.DestroyWindow(_hwnd);
+                if (OperatingSystem.IsWindows()) WebviewWin32.DestroyWindow(_hwnd);
                 _hwnd = nint.Zero;
             }
 

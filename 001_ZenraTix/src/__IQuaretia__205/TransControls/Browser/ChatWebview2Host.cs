@@ -18,7 +18,7 @@ using Newtonsoft.Json;
 using SukiUI.Toasts;
 using ZenraTix.Models;
 using ZenraTix.TransControls.Chat;
-using static ZenraTix.Models.ChatViewUtil;
+using ZenraTix.Models.ChatViewUtil;
 using Application = Avalonia.Application;
 
 namespace ZenraTix.TransControls.Browser

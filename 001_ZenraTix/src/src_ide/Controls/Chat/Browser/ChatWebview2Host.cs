@@ -338,7 +338,7 @@ namespace ZenraTix.TransControls.Browser
             await _coreWebView2.ExecuteScriptAsync(
                 variant == "LINE"
                     ? Quaretia.Shared.Browser.LineCommentsScriptContract.AppendEmbeddedScript(
-                        typeof(ChatWebview2Host).Assembly, scriptTxt, false, this.getCurrSourceUrl())
+                        typeof(Quaretia.Shared.Browser.LineCommentsScriptContract).Assembly, scriptTxt, false, this.getCurrSourceUrl())
                     : scriptTxt);
 
             bool validated = false;
