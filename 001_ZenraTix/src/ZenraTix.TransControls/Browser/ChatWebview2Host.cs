@@ -800,7 +800,7 @@ public partial class ChatWebview2Host : NativeControlHost, IDisposable
 
     public bool TryNativeMouseLeftClick(int x, int y)
     {
-        if (_hwnd == IntPtr.Zero || x < 0 || y < 0)
+        if (_hwnd == IntPtr.Zero || x < 0 || y < 0 || !OperatingSystem.IsWindows())
         {
             return false;
         }
