@@ -18,32 +18,14 @@ using CommunityToolkit.Mvvm.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using ZenraTix.Models;
 using System.Threading.Tasks;
-using ZenraTix.Models.Api.User;
 using ZenraTix.Models.Api.ChatSet;
-using ZenraTix.Models.Api.Lang;
-using ZenraTix.Models.Api.Chat;
 using ZenraTix.Models.Api.Platform;
-using ZenraTix.Models.Api.Translate;
 using ZenraTix.Models.ChatViewUtil;
-using ZenraTix.Models.Api.Comment;
 using ZenraTix.Models.Api.Member;
-using ZenraTix.Models.Api.File;
-using ZenraTix.Models.Api.Product;
 using ZenraTix.Models.Comment;
-using ZenraTix.Models.FastMessage;
-using ZenraTix.Models.File;
-using ZenraTix.Models.File.Chunk;
-using ZenraTix.Models.Lang;
-using ZenraTix.Models.Product;
-using ZenraTix.Models.Script;
-using ZenraTix.Models.Sound;
 using ZenraTix.Models.Trans;
-using ZenraTix.Models.ViewModels;
 using Material.Icons;
-using Quaretia.Shared.Chat;
 using Quaretia.Shared.Comments;
-using Quaretia.Shared.Scheduling;
-using ZenraTix.TransControls.Product;
 using System.Collections.Concurrent;
 namespace ZenraTix.TransControls.Chat
 {
@@ -156,7 +138,7 @@ namespace ZenraTix.TransControls.Chat
                 SetReplyDraft(
                     txtText,
                     info.message_language,
-                    preserveTranslations: false);
+                    moveCaretToEnd: false);
                 SetReplyPanelOpen(true);
                 ReplyAssistantStatus = "已填入本地话术草稿 · 确认好友后发送";
             }

@@ -3,7 +3,6 @@ using Avalonia.Interactivity;
 using CommunityToolkit.Mvvm.Input;
 using SukiUI.Toasts;
 using System.Threading.Tasks;
-using ZenraTix.LogTools;
 
 namespace ZenraTix.TransControls.Chat;
 

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using ZenraTix.Models.Api;
 using ZenraTix.Models.Api.ChatSet;
-using ZenraTix.Models.ChatTools;
 using ZenraTix.Models.Comment;
 using ZenraTix.Models.Data;
 using ZenraTix.Models.Data.Context;
@@ -261,7 +260,7 @@ namespace ZenraTix.Models.ChatSet
                     {
                         context.SaveChanges();
                     }
-                    catch (DbUpdateException ex) when (ex.InnerException is System.Data.SQLite.SQLiteException sqliteEx && sqliteEx.ErrorCode == 6)
+                    catch (DbUpdateException ex) when (ex.InnerException is Microsoft.Data.Sqlite.SqliteException sqliteEx && sqliteEx.SqliteErrorCode == 6)
                     {
                         Console.WriteLine("Database is locked. Retrying...");
                         System.Threading.Thread.Sleep(1000);
@@ -354,7 +353,7 @@ namespace ZenraTix.Models.ChatSet
                                 if (oldTitle != saveInfo.chatset_title)
                                 {
                                     var commMg = new CommentHelper();
-                                    commMg.updateChatsetName(saveInfo.chatset_groupid, currId, saveInfo.chatset_title);
+                                    commMg.updateChatsetName(chatsetId, currId, saveInfo.chatset_title);
                                 }
                             }
                         }

@@ -15,10 +15,9 @@ using System.Linq;
 using Quaretia.Shared.Comments;
 using Quaretia.Shared.Data;
 using ZenraTix.Models.ChatSet;
-using ZenraTix.Models.Config;
+using ZenraTix.Models.Data;
 using ZenraTix.Models.Data.Context;
 using ZenraTix.Models.Data.Entity;
-using ZenraTix.Models.Screen;
 
 namespace ZenraTix.Models.Comment
 {
@@ -85,7 +84,7 @@ namespace ZenraTix.Models.Comment
                             saveInfo.uid,
                             saveInfo.chatset,
                             saveInfo.whatsappcontext,
-                            allowCreate: true);
+                            allowLegacy: true);
                         if (resolution.HasConflict || resolution.CommentId.GetValueOrDefault() != saveInfo.id)
                         {
                             return false;
@@ -521,7 +520,7 @@ namespace ZenraTix.Models.Comment
         {
             try
             {
-                using SpreadsheetDocument document = SpreadsheetDocument.Create(excelSavePath, SpreadsheetDocumentType.Workbook);
+                using SpreadsheetDocument document = SpreadsheetDocument.Create(excelSavePath, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook);
                 WorkbookPart workbookPart = document.AddWorkbookPart();
                 workbookPart.Workbook = new Workbook();
                 WorksheetPart worksheetPart = workbookPart.AddNewPart<WorksheetPart>();

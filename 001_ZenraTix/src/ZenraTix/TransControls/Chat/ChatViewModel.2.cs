@@ -1,6 +1,5 @@
 using Avalonia.Threading;
 using CommunityToolkit.Mvvm.Input;
-using LanguageIdentification;
 using Material.Icons;
 using SukiUI.Toasts;
 using System;
@@ -14,15 +13,11 @@ using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Windows.Input;
-using Quaretia.Shared.Models;
 using Quaretia.Shared.QuickReplies;
 using ZenraTix.Models;
-using ZenraTix.Models.Protocol;
-using ZenraTix.Models.StaticStrings;
 using ZenraTix.Models.Trans;
 using ZenraTix.Models.QuickReplies;
 using ZenraTix.ViewModels;
-using ZenraTix.Views;
 
 namespace ZenraTix.TransControls.Chat;
 

@@ -15,13 +15,10 @@ using Avalonia.VisualTree;
 using SukiUI.Toasts;
 using ZenraTix.Models;
 using ZenraTix.ViewModels;
-using ZenraTix.Views;
 using Newtonsoft.Json;
 using ZenraTix.Models.ChatViewUtil;
 using Material.Icons;
 using CommunityToolkit.Mvvm.Input;
-using ZenraTix.Models.Sqlite;
-using ZenraTix.Models.Cntl;
 using Quaretia.Shared.Comments;
 using System.Text.Json.Serialization;
 using Velopack;
@@ -30,8 +27,6 @@ using ZenraTix.Models.Trans;
 using ZenraTix.TransControls.Browser;
 using Quaretia.Shared.Leads;
 using Quaretia.Shared.Browser;
-using Quaretia.Shared.Chats;
-using ZenraTix.Controls;
 
 namespace ZenraTix.TransControls.Chat
 {

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Markup.Xaml;
-using TransProject.TransModel;
 
 namespace ZenraTix.TransControls.Chat;
 

@@ -10,24 +10,10 @@ using System.IO.Pipes;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using Material.Icons;
-using SelraTec.Models;
 using ZenraTix.Models;
 using ZenraTix.Models.Api;
-using ZenraTix.Models.Api.Group;
-using ZenraTix.Models.Chat;
-using ZenraTix.Models.Config;
 using ZenraTix.Models.Data;
-using ZenraTix.Models.Mobile;
-using ZenraTix.Models.ORM.ORMTool;
-using ZenraTix.Models.ORM.SqliteDataSets.Tables;
-using ZenraTix.Models.Session;
-using ZenraTix.Models.SignalR.Signals.ChatEvent;
-using ZenraTix.Models.Sock;
-using ZenraTix.Utils;
 using ZenraTix.ViewModels;
-using ZenraTix.Views;
-using ZenraTix.Views.Login;
-using static ZenraTix.TransControls.Chat.JoinGroupChatViewModel;
 
 namespace ZenraTix.TransControls.Chat
 {

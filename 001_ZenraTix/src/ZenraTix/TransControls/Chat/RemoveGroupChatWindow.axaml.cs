@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using SukiUI.Controls;
-using ZenraTix.Models.Api.Cloud;
 
 namespace ZenraTix.TransControls.Chat
 {

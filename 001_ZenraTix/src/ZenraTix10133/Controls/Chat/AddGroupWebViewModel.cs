@@ -85,14 +85,14 @@ namespace ZenraTix.TransControls.Chat
 
                 if (isSubmit)
                 {
-                    if (getChatSetHelper().addChatWebInfo(_currGroupId, ChatName, ChatUrl))
+                    if (getChatSetHelper().addChatWebInfo(SelectedGroupId, ChatName, ChatUrl))
                     {
                         new SukiDialogBuilder(DialogManager)
                             .WithTitle("提示")
                             .WithContent("添加成功!")
                             .WithActionButton("确定 ", _ =>
                             {
-                                _mainVm.ReBuildGroupPanel(_currGroupId, false);
+                                _mainVm.ReBuildGroupPanel(SelectedGroupId, false);
                                 _currWin.Close();
                             }, true, "Flat")
                             .TryShow();

@@ -16,33 +16,20 @@ using CommunityToolkit.Mvvm.Input;
 using Material.Icons;
 using SukiUI.Controls;
 using SukiUI.Toasts;
-using Quaretia.Shared.Api;
 using Quaretia.Shared.Data;
-using Quaretia.Shared.Config;
-using Quaretia.Shared.Config.Runtime;
 using Quaretia.Shared.Comments;
-using ZenraTix.Api.Member;
 using ZenraTix.Models;
 using ZenraTix.Models.Api.Member;
 using ZenraTix.Models.Activity;
-using ZenraTix.Models.Browser;
-using ZenraTix.Models.ChatDetail.BrowserData;
 using ZenraTix.Models.ChatSet;
 using ZenraTix.Models.ChatViewUtil;
 using ZenraTix.Models.Data;
 using ZenraTix.Models.FastMessage;
-using ZenraTix.Models.Im;
-using ZenraTix.Models.Locale;
-using ZenraTix.Models.Message;
 using ZenraTix.Models.Trans;
-using ZenraTix.Repositories;
 using ZenraTix.TransControls.Browser;
 using ZenraTix.TransControls.Message;
-using ZenraTix.TransControls.Chat.Comments.Dialogs;
 using ZenraTix.ViewModels;
 using Quaretia.Shared.QuickReplies;
-using Quaretia.Shared.SafeOutbox;
-using Quaretia.Shared.ScriptRuntime;
 
 namespace ZenraTix.TransControls.Chat;
 
@@ -372,7 +359,6 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     /// <remarks>用于判断是否为个人聊天，群组翻译功能不可用</remarks>
     private long _groupId;
 
-    private readonly ZenraTix.Models.Notifications.ChatNotificationStore _chatNotificationStore = new();
 
     /// <summary>操作用户信息（来自 hubchat.ChatSims.cs）</summary>
     private Curruser _currUser = null!;
@@ -468,7 +454,7 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     private string _replyDraftLanguageUserId = string.Empty;
     private bool _settingReplyDraft;
     private ReplyTarget _replyDraftLanguageTarget;
-    private readonly List<(string Key, string Language)> _smartIncomingMessages = [];
+    private readonly List<(string Text, string Language)> _smartIncomingMessages = [];
     private readonly HashSet<string> _smartIncomingMessageIds = new(StringComparer.Ordinal);
     private CancellationTokenSource? _slashMatchCts;
     private SukiUI.Toasts.ISukiToast? _slashNoMatchToast;
