@@ -23,6 +23,7 @@ public partial class ChatGroupViewModel : ViewModelBase
         public string ChatId { get; init; } = string.Empty;
         public string ChatType { get; init; } = string.Empty;
         public ChatView View { get; init; } = null!;
+        public Grid Content { get; init; } = null!;
         public Button Header { get; init; } = null!;
         public TextBlock TitleText { get; init; } = null!;
         public string Title => TitleText.Text ?? string.Empty;
@@ -52,8 +53,8 @@ public partial class ChatGroupViewModel : ViewModelBase
     /// <summary>标签头容器</summary>
     public Control ChatTabsContent => _view.ChatTabHeaders;
 
-    /// <summary>聊天窗口容器(Grid，子元素为各标签的 ChatView)</summary>
-    public Control SelectedContent => _view.ChatViewsContainer;
+    /// <summary>当前选中标签的内容(Grid，子元素为该标签的 ChatView)</summary>
+    public Control? SelectedContent => _currTab?.Content;
 
     public string GroupId => _groupInfo.GroupId;
 
@@ -98,7 +99,8 @@ public partial class ChatGroupViewModel : ViewModelBase
 
     private void createChatTab(ChatSetObj info)
     {
-        var view = new ChatView(_groupId, info.chatset_id, _toastManager, this) { IsVisible = false };
+        var view = new ChatView(_groupId, info.chatset_id, _toastManager, this);
+        var content = new Grid { IsVisible = false, Children = { view } };
         var titleText = new TextBlock { Text = info.chatset_title, VerticalAlignment = VerticalAlignment.Center };
         var badgeText = new TextBlock { FontSize = 11, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center };
         var badge = new Border
@@ -125,6 +127,7 @@ public partial class ChatGroupViewModel : ViewModelBase
             ChatId = info.chatset_id,
             ChatType = info.chatset_type ?? string.Empty,
             View = view,
+            Content = content,
             Header = header,
             TitleText = titleText
         };
@@ -137,7 +140,7 @@ public partial class ChatGroupViewModel : ViewModelBase
         };
         _tabs.Add(entry);
         _view.ChatTabHeaders.Items.Add(header);
-        _view.ChatViewsContainer.Children.Add(view);
+        _view.ChatViewsContainer.Children.Add(content);
     }
 
     private ContextMenu buildTabMenu(ChatTabEntry entry)
@@ -188,7 +191,7 @@ public partial class ChatGroupViewModel : ViewModelBase
         foreach (var tab in _tabs)
         {
             var selected = ReferenceEquals(tab, entry);
-            tab.View.IsVisible = selected;
+            tab.Content.IsVisible = selected;
             tab.Header.Classes.Set("selected", selected);
         }
         _currTab = entry;
@@ -226,7 +229,7 @@ public partial class ChatGroupViewModel : ViewModelBase
         entry.View.DeactivateReplyAssistant();
         entry.View.DisposeBrowser();
         _view.ChatTabHeaders.Items.Remove(entry.Header);
-        _view.ChatViewsContainer.Children.Remove(entry.View);
+        _view.ChatViewsContainer.Children.Remove(entry.Content);
         _tabs.Remove(entry);
         if (ReferenceEquals(_currTab, entry))
         {
