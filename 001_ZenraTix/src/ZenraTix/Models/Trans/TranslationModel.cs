@@ -6,16 +6,11 @@ using System.Net.Http;
 using System.Net.Http.Headers;
 using CommunityToolkit.Mvvm.Input;
 
-using ZenraTix.Models.Api.Base;
-using ZenraTix.Models.Api.Quaretia;
 
 using ZenraTix.Models.Data;
 
 using ZenraTix.Models.Data.Entity;
-using ZenraTix.Models.Device;
-using ZenraTix.Models.Platform;
 
-using ZenraTix.Models.Users;
 
 
 public class TransSourceInfo
