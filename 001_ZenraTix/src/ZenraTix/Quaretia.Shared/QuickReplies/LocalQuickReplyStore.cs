@@ -27,31 +27,31 @@ public sealed class LocalQuickReplyStore
     }
 
     /// <summary>
-    /// 子账号首次使用时，复制主账号名下的旧话术和规则（每个来源只复制一次）。
+    /// 把旧版快捷话术（tbl_message，本人及主账号名下）复制为本人的个人话术，每个来源只复制一次。
     /// </summary>
     public void MigrateLegacy(string uid, string ownerUid)
     {
-        if (string.IsNullOrWhiteSpace(uid) || string.IsNullOrWhiteSpace(ownerUid) || uid == ownerUid) return;
+        if (string.IsNullOrWhiteSpace(uid)) return;
         using var connection = Open();
-        using var transaction = connection.BeginTransaction();
-        using var command = connection.CreateCommand();
-        command.Transaction = transaction;
-        command.Parameters.AddWithValue("$uid", uid);
-        command.Parameters.AddWithValue("$owner", ownerUid);
-        command.CommandText = "SELECT COUNT(*) FROM tbl_local_reply_migration WHERE migration_uid=$uid AND migration_source=$owner;";
-        if (Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture) > 0) return;
-        command.CommandText = @"
-INSERT OR IGNORE INTO tbl_local_reply
-(reply_uid, reply_key, reply_title, reply_group, reply_code, reply_shortcut, reply_share_code, reply_scope, reply_language, reply_text, reply_keywords, reply_activity_code, reply_priority, reply_enabled, reply_updated_at)
-SELECT $uid, reply_key, reply_title, reply_group, reply_code, reply_shortcut, reply_share_code, reply_scope, reply_language, reply_text, reply_keywords, reply_activity_code, reply_priority, reply_enabled, reply_updated_at
-FROM tbl_local_reply WHERE reply_uid=$owner ORDER BY reply_id;
-INSERT OR IGNORE INTO tbl_local_reply_rule
-(rule_uid, rule_key, rule_reply_key, rule_platform, rule_trigger_language, rule_match_mode, rule_terms, rule_priority, rule_cooldown_seconds, rule_enabled)
-SELECT $uid, rule_key, rule_reply_key, rule_platform, rule_trigger_language, rule_match_mode, rule_terms, rule_priority, rule_cooldown_seconds, rule_enabled
-FROM tbl_local_reply_rule WHERE rule_uid=$owner ORDER BY rule_id;
-INSERT OR IGNORE INTO tbl_local_reply_migration (migration_uid, migration_source) VALUES ($uid, $owner);";
-        command.ExecuteNonQuery();
-        transaction.Commit();
+        foreach (var sourceUid in new[] { uid, ownerUid }.Where(x => !string.IsNullOrWhiteSpace(x)).Distinct(StringComparer.Ordinal))
+        {
+            using var transaction = connection.BeginTransaction();
+            using var command = connection.CreateCommand();
+            command.Transaction = transaction;
+            command.Parameters.AddWithValue("$uid", uid);
+            command.Parameters.AddWithValue("$owner", sourceUid);
+            command.Parameters.AddWithValue("$source", "tbl_message:" + sourceUid);
+            command.Parameters.AddWithValue("$now", DateTime.UtcNow.ToString("O", CultureInfo.InvariantCulture));
+            command.CommandText = "SELECT COUNT(*) FROM tbl_local_reply_migration WHERE migration_uid=$uid AND migration_source=$source;";
+            if (Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture) > 0) continue;
+            command.CommandText = @"
+INSERT OR IGNORE INTO tbl_local_reply (reply_uid, reply_key, reply_title, reply_code, reply_text, reply_scope, reply_updated_at)
+SELECT $uid, 'message-' || message_id, message_title, message_code, message_text, 'personal', $now
+FROM tbl_message WHERE message_uid=$owner ORDER BY message_id;
+INSERT OR IGNORE INTO tbl_local_reply_migration (migration_uid, migration_source) VALUES ($uid, $source);";
+            command.ExecuteNonQuery();
+            transaction.Commit();
+        }
     }
 
     public IReadOnlyList<LocalQuickReply> List(string uid)
