@@ -72,7 +72,7 @@ public partial class BroadcastTaskListView : UserControl
         if (_changingExecutionState || sender is not ToggleSwitch toggle)
             return;
 
-        var topLevel = GetTopLevel(this);
+        var topLevel = TopLevel.GetTopLevel(this);
         if (topLevel is not Window { DataContext: MainWindowViewModel viewModel })
             return;
 
@@ -121,7 +121,7 @@ public partial class BroadcastTaskListView : UserControl
 
     private async Task OpenEditorAsync(Quaretia.Shared.Data.MassBroadcastTaskInfo? task)
     {
-        var topLevel = GetTopLevel(this);
+        var topLevel = TopLevel.GetTopLevel(this);
         if (topLevel is not Window { DataContext: MainWindowViewModel viewModel })
             return;
 
@@ -143,7 +143,7 @@ public partial class BroadcastTaskListView : UserControl
         if (selected is null || !_viewModel.CanDelete)
             return;
 
-        var owner = GetTopLevel(this) as Window;
+        var owner = TopLevel.GetTopLevel(this) as Window;
         if (owner is null)
             return;
 
@@ -168,7 +168,7 @@ public partial class BroadcastTaskListView : UserControl
 
     private Task ShowMessageAsync(string message)
     {
-        var owner = GetTopLevel(this) as Window;
+        var owner = TopLevel.GetTopLevel(this) as Window;
         return owner is null
             ? Task.CompletedTask
             : TransControls.Message.TrMessageBoxWindow.ShowDialog(owner, message, showCancel: false);

@@ -6,13 +6,7 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Win32;
 using Serilog;
-using ZenraTix.Data;
-using ZenraTix.Helpers;
 using ZenraTix.Models;
-using DbTabOption = ZenraTix.Models.TabOption;
-using EntityContactOption = ZenraTix.Models.ContactOption;
-using ViewTabOption = ZenraTix.TransControls.MassSender.TabOption;
-using ViewContactOption = ZenraTix.TransControls.MassSender.ContactOption;
 
 namespace ZenraTix.TransControls.MassSender
 {

@@ -13,52 +13,11 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZenraTix.ViewModels;
 using ZenraTix.TransControls.Browser;
-using ZenraTix.Services;
-using ZenraTix.TransControls.MassSender.V4;
 
 namespace ZenraTix.TransControls.MassSender;
 
 public partial class MassSenderViewModel : ViewModelBase
 {
-    [ObservableProperty]
-    private ObservableCollection<ContactOption> _contactItems = new();
-
-    [ObservableProperty]
-    private ObservableCollection<ContactOption> _groupItems = new();
-
-    [ObservableProperty] private bool _isRunning;
-
-    [ObservableProperty] private bool _hasLog;
-
-    private volatile bool _isPaused;
-
-    // 放弃控制 (某个任务放弃当前 tab)
-    private volatile bool _abortRequested;
-
-    // 运行时关联的发送记录 (用于实时更新)
-    private MassSendRecord? _currentRecord;
-
-    [ObservableProperty]
-    private string _pauseButtonText = "暂停";
-
-    // 进度与统计
-    [ObservableProperty]
-    private string _overallProgress = "总进度: 0/0";
-
-    [ObservableProperty]
-    private string _overallStats = "成功: 0  失败: 0";
-
-    // Tab 发送状态列表 (每个 tab 的发送状态)
-    [ObservableProperty]
-    private ObservableCollection<TabSendStatus> _tabStatusList = new();
-
-    [ObservableProperty]
-    private string _logText = "";
-
-    private bool _pauseExitRequested;
-    private string _terminationStatus = "已终止";
-    private readonly object _recordSync = new();
-
     private async Task<bool> EnsureAttachmentPreparedOnTabAsync(
         ChatWebView webView,
         string tabTitle,

@@ -14,7 +14,6 @@ using DocumentFormat.OpenXml.Spreadsheet;
 using IOPath = System.IO.Path;
 using Newtonsoft.Json;
 using Quaretia.Shared.Data;
-using ZenraTix.Database;
 using ZenraTix.Models;
 using ZenraTix.TransControls.Browser;
 using ZenraTix.TransControls.Chat;

@@ -8,14 +8,7 @@ using Newtonsoft.Json;
 using SukiUI.Controls;
 using System;
 using System.Text.Json;
-using ZenraTix.Dic;
-using ZenraTix.Managers;
 using ZenraTix.Models;
-using ZenraTix.Pools;
-using ZenraTix.Scripts.Core;
-using ZenraTix.TransControls.ProjectManager;
-using ZenraTix.TransControls.Script.ScriptEditor;
-using ZenraTix.Utils;
 
 namespace ZenraTix.TransControls.MassSender;
 

@@ -3,13 +3,7 @@ using Avalonia.Threading;
 using Material.Icons;
 using Material.Icons.Avalonia;
 using ZenraTix.Converters;
-using ZenraTix.Enum;
-using ZenraTix.Functions;
-using ZenraTix.Lib;
 using ZenraTix.Models;
-using ZenraTix.Resources;
-using ZenraTix.Services;
-using ZenraTix.Shared;
 
 namespace ZenraTix.TransControls.MassSender;
 

@@ -33,13 +33,13 @@ public sealed class BroadcastTaskQueue : IDisposable
     /// <summary>
     /// 初始化 BroadcastTaskQueue。
     /// </summary>
-    /// <param name="owner">界面所属窗口，用于调度前的可见性检查。</param>
+    /// <param name="window">界面所属窗口，用于调度前的可见性检查。</param>
     /// <param name="getGroups">当前账户可发送群发任务的聊天群组获取器。</param>
-    /// <param name="activateTab">激活目标会话窗口的委托。</param>
-    /// <param name="editorOpening">返回是否正在打开编辑器。</param>
-    public BroadcastTaskQueue(MainWindow owner, Func<List<ChatGroupViewModel>> getGroups, Func<ChatGroupViewModel, string, Task>? activateTab = null, Func<bool>? editorOpening = null)
+    /// <param name="activateTabAsync">激活目标会话窗口的委托。</param>
+    /// <param name="isEditorOpen">返回是否正在打开编辑器。</param>
+    public BroadcastTaskQueue(MainWindow window, Func<List<ChatGroupViewModel>> getGroups, Func<ChatGroupViewModel, string, Task>? activateTabAsync = null, Func<bool>? isEditorOpen = null)
     {
-        _owner = owner; _getGroups = getGroups; _activateTab = activateTab; _editorOpening = editorOpening;
+        _owner = window; _getGroups = getGroups; _activateTab = activateTabAsync; _editorOpening = isEditorOpen;
         var curruser = new Curruser().getActiveCurrUser();
         OwnerUid = curruser?.curruser_ischild == true && !string.IsNullOrWhiteSpace(curruser.curruser_parentid)
             ? curruser.curruser_parentid

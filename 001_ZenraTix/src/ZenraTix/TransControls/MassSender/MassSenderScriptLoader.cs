@@ -10,6 +10,7 @@ namespace ZenraTix.TransControls.MassSender
 {
     internal static class MassSenderScriptLoader
     {
+        public const int ExpectedApiVersion = 1;
         private static readonly JsonSerializerOptions ManifestJsonOptions = new(JsonSerializerDefaults.Web);
         private static readonly MassSenderModuleSpec WhatsApp = new(
             "whatsapp",

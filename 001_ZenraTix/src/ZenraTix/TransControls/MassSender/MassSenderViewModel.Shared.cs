@@ -3,7 +3,6 @@ using System.Text.Json;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ZenraTix.Models;
-using ZenraTix.Services;
 using ZenraTix.ViewModels;
 
 namespace ZenraTix.TransControls.MassSender

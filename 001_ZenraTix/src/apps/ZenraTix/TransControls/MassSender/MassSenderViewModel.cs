@@ -4,15 +4,8 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Microsoft.EntityFrameworkCore;
 using System.Data;
-using ZenraTix.Adapter;
 using ZenraTix.Models.Data;
 using ZenraTix.Models.Data.Entity;
-using ZenraTix.SetButtonFeatures.Data.Models;
-using ZenraTix.SetButtonFeatures.Data.Repositories;
-using ZenraTix.SetButtonFeatures.Services;
-using ZenraTix.TransControls.ChatWindow;
-using ZenraTix.TransControls.Shell;
-using ZenraTix.TransControls.SystemTray;
 using ZenraTix.ViewModels;
 using Quaretia.Shared.Data;
 
