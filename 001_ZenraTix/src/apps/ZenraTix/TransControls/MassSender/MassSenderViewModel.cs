@@ -8,6 +8,7 @@ using ZenraTix.Models.Data;
 using ZenraTix.Models.Data.Entity;
 using ZenraTix.ViewModels;
 using Quaretia.Shared.Data;
+using Newtonsoft.Json;
 
 namespace ZenraTix.TransControls.MassSender
 {
@@ -167,13 +168,19 @@ namespace ZenraTix.TransControls.MassSender
                     ContactId = item.Id,
                     ContactName = item.Name,
                     ContactType = item.ContactType,
-                    AvatarPath = item.AvatarPath,
-                    Platform = tab.ChatType,
-                    DepartmentLabel = item.DepartmentLabel,
-                    ContactOrganization = item.ContactOrganization,
-                    ContactPhone = item.ContactPhone,
-                    ContactEmail = item.ContactEmail,
-                    ContactWebsite = item.ContactWebsite,
+                    TabId = item.TabId,
+                    TabTitle = item.TabTitle,
+                    PayloadJson = JsonConvert.SerializeObject(new BroadcastPayload
+                    {
+                        MessageTemplateText = MessageTemplateText,
+                        AttachmentToken = _selectedAttachment?.Token ?? string.Empty,
+                        AttachmentFileName = _selectedAttachment?.FileName ?? string.Empty,
+                        AttachmentMimeType = _selectedAttachment?.MimeType ?? string.Empty,
+                        AttachmentBase64 = _selectedAttachment?.Base64Data ?? string.Empty,
+                        AttachmentType = _selectedAttachment?.AttachmentType ?? string.Empty,
+                        AttachmentSize = _selectedAttachment?.SizeBytes ?? 0,
+                        IsManualInput = item.IsManualInput
+                    }),
                     Status = existing.TryGetValue(RecipientKey(item.ContactType, item.Id, item.Name), out var old)
                         ? old.Status : MassBroadcastRecipientStatus.Pending
                 }).ToList();
@@ -234,10 +241,7 @@ namespace ZenraTix.TransControls.MassSender
         {
             _broadcastTask = _taskStore.GetTask(taskId, GetBroadcastOwnerUid());
             if (_broadcastTask is null) return;
-            _broadcastRecipients = _taskStore.GetRecipients(taskId, _broadcastTask.OwnerUid);
-            TaskName = _broadcastTask.TaskName;
-            IsSendNow = true;
-            IsScheduledSend = false;
+            await RestoreEditingTaskAsync(taskId);
 
             var index = TabItems.ToList().FindIndex(tab => tab.TabId == _broadcastTask.WindowId);
             if (index >= 0) await SelectSingleTab(TabItems[index]);
