@@ -17,6 +17,11 @@ public partial class TrInputBoxWindow : SukiWindow
     public bool DialogResult { get; private set; }
 
 
+    public TrInputBoxWindow()
+    {
+        InitializeComponent();
+    }
+
     public TrInputBoxWindow(long chatId, bool isShowCancel = true)
     {
         InitializeComponent();

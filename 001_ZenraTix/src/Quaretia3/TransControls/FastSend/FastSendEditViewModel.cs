@@ -162,8 +162,8 @@ internal partial class FastSendEditViewModel : ViewModelBase
                             SukiUI.Toasts.FluentSukiToastBuilder.After(
                                 SukiUI.Toasts.FluentSukiToastBuilder.Dismiss(
                                     SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(_suToastManager)),
-                            TimeSpan.FromSeconds(4))),
-                    "公司话术")),
+                            TimeSpan.FromSeconds(4)))),
+                    "公司话术"),
                 "公司话术由主账号维护；如需自定义，请新建个人话术。")
             .Queue();
             return;
@@ -184,8 +184,8 @@ internal partial class FastSendEditViewModel : ViewModelBase
                             SukiUI.Toasts.FluentSukiToastBuilder.After(
                                 SukiUI.Toasts.FluentSukiToastBuilder.Dismiss(
                                     SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(_suToastManager)),
-                            TimeSpan.FromSeconds(4))),
-                    "请检查名称")),
+                            TimeSpan.FromSeconds(4)))),
+                    "请检查名称"),
                 "名称不能超过15个汉字或30个英文字母。")
             .Queue();
             return;
@@ -200,8 +200,8 @@ internal partial class FastSendEditViewModel : ViewModelBase
                             SukiUI.Toasts.FluentSukiToastBuilder.After(
                                 SukiUI.Toasts.FluentSukiToastBuilder.Dismiss(
                                     SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(_suToastManager)),
-                            TimeSpan.FromSeconds(4))),
-                    "请检查快捷码")),
+                            TimeSpan.FromSeconds(4)))),
+                    "请检查快捷码"),
                 "快捷码只能使用英文和数字，且不能超过10个字符。")
             .Queue();
             return;
@@ -218,8 +218,8 @@ internal partial class FastSendEditViewModel : ViewModelBase
                             SukiUI.Toasts.FluentSukiToastBuilder.After(
                                 SukiUI.Toasts.FluentSukiToastBuilder.Dismiss(
                                     SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(_suToastManager)),
-                            TimeSpan.FromSeconds(4))),
-                    "请检查规则")),
+                            TimeSpan.FromSeconds(4)))),
+                    "请检查规则"),
                 "推荐优先级须为 0、1 或 2。")
             .Queue();
             return;
@@ -234,8 +234,8 @@ internal partial class FastSendEditViewModel : ViewModelBase
                             SukiUI.Toasts.FluentSukiToastBuilder.After(
                                 SukiUI.Toasts.FluentSukiToastBuilder.Dismiss(
                                     SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(_suToastManager)),
-                            TimeSpan.FromSeconds(4))),
-                    "请检查共享编码")),
+                            TimeSpan.FromSeconds(4)))),
+                    "请检查共享编码"),
                 "公司话术必须填写共享编码。")
             .Queue();
             return;
@@ -298,8 +298,8 @@ internal partial class FastSendEditViewModel : ViewModelBase
                                             SukiUI.Toasts.FluentSukiToastBuilder.OfType(
                                                 SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(_suToastManager),
                                                 NotificationType.Success)),
-                                    TimeSpan.FromSeconds(3))),
-                            "提示")),
+                                    TimeSpan.FromSeconds(3)))),
+                            "提示"),
                         "保存成功。")
                     .Queue();
 
@@ -317,8 +317,8 @@ internal partial class FastSendEditViewModel : ViewModelBase
                                             SukiUI.Toasts.FluentSukiToastBuilder.OfType(
                                                 SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(_suToastManager),
                                                 NotificationType.Warning)),
-                                    TimeSpan.FromSeconds(3))),
-                            "提示")),
+                                    TimeSpan.FromSeconds(3)))),
+                            "提示"),
                         "保存失败,请检查输入项并重试。")
                     .Queue();
                 }
@@ -335,8 +335,8 @@ internal partial class FastSendEditViewModel : ViewModelBase
                                         SukiUI.Toasts.FluentSukiToastBuilder.OfType(
                                             SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(_suToastManager),
                                             NotificationType.Warning)),
-                                TimeSpan.FromSeconds(3))),
-                        "提示")),
+                                TimeSpan.FromSeconds(3)))),
+                        "提示"),
                     "保存失败,标题或编码已存在,请重新输入。")
                     .Queue();
             }
@@ -351,8 +351,8 @@ internal partial class FastSendEditViewModel : ViewModelBase
                             SukiUI.Toasts.FluentSukiToastBuilder.OfType(
                                 SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(_suToastManager),
                                 NotificationType.Warning)),
-                        TimeSpan.FromSeconds(3))),
-                    "提示")),
+                        TimeSpan.FromSeconds(3)))),
+                    "提示"),
                 reason)
             .Queue();
         }
