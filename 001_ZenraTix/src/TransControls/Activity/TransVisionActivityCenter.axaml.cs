@@ -18,7 +18,7 @@ public partial class ActivityCenterView : UserControl
         DataContext = _viewModel;
         StartDate.SelectedDate = DateTimeOffset.Now;
         EndDate.SelectedDate = DateTimeOffset.Now.AddDays(1);
-        _viewModel.Reload(preserveSelection: true);
+        _viewModel.Reload();
     }
 
     private void SaveActivity(object? sender, RoutedEventArgs e)
@@ -26,7 +26,7 @@ public partial class ActivityCenterView : UserControl
         var start = (StartDate.SelectedDate ?? DateTimeOffset.Now).DateTime;
         var end = (EndDate.SelectedDate ?? DateTimeOffset.Now.AddDays(1)).DateTime;
         _viewModel.SaveActivity(ActivityName.Text ?? string.Empty, start, end);
-        _viewModel.Reload(preserveSelection: true);
+        _viewModel.Reload();
     }
 
     private void CancelActivity(object? sender, RoutedEventArgs e)
@@ -36,7 +36,7 @@ public partial class ActivityCenterView : UserControl
             _viewModel.SelectActivity(activity.activity_id);
         }
         _viewModel.CancelSelectedActivity();
-        _viewModel.Reload(preserveSelection: true);
+        _viewModel.Reload();
     }
 
     private void SelectActivity(object? sender, TappedEventArgs e)

@@ -22,7 +22,7 @@ public sealed class LeadWorkspaceView : UserControl
     private readonly Border _brandHeader;
     private readonly Border _pageHeader;
     private readonly Border _sidebar;
-    private readonly MaterialIcon _brandIcon = new() { Kind = MaterialIconKind.CellSignalOff, Width = 23, Height = 23 };
+    private readonly MaterialIcon _brandIcon = new() { Kind = MaterialIconKind.SignalOff, Width = 23, Height = 23 };
     private readonly TextBlock _brandTitle = new() { Text = "进粉计数", FontSize = 18, FontWeight = FontWeight.Bold };
     private readonly TextBlock _pageTitle = new()
     {
@@ -117,14 +117,14 @@ public sealed class LeadWorkspaceView : UserControl
         _pageTitle.Text = LeadCenterView.GetTitle(CurrentPage);
         if (detailLevel)
         {
-            _detailPage ??= new LeadCenterView(_isChild ? LeadPage.MyDetails : LeadPage.Details, loadData: false);
+            _detailPage ??= new LeadCenterView(_isChild ? LeadPage.MyDetails : LeadPage.Details, showHeading: false);
             _activePage = _detailPage;
             _activePage.SelectDetailViewAsync(page == LeadPage.MyDetails);
             if (!ReferenceEquals(_pageHost.Content, _activePage)) _pageHost.Content = _activePage;
         }
         else
         {
-            _activePage = new LeadCenterView(page, loadData: false);
+            _activePage = new LeadCenterView(page, showHeading: false);
             _pageHost.Content = _activePage;
         }
         ApplyPalette();

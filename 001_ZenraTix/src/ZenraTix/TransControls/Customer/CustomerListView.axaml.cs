@@ -10,11 +10,8 @@ using Material.Icons.Avalonia;
 using SukiUI.Dialogs;
 using SukiUI.Toasts;
 using Quaretia.Shared;
-using Quaretia.Shared.Models.Permission;
 using ZenraTix.Models;
 using ZenraTix.Models.Comment;
-using ZenraTix.Models.ContentLibrary;
-using ZenraTix.Models.Customer;
 
 namespace ZenraTix.TransControls.Customer;
 

@@ -256,6 +256,8 @@ namespace ZenraTix.TransControls.Customer
             var uId= getCurrUser().getActiveCurrUser().curruser_uid;
             exportInfo.uId = uId;
             exportInfo.isAll=true;
+            exportInfo.searchKey = string.Empty;
+            exportInfo.statusItems = [];
 
            var options= new FilePickerSaveOptions
             {
