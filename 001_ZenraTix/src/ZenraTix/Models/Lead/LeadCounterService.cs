@@ -347,7 +347,7 @@ namespace ZenraTix.Models.Lead
             {
                 var scope = GetScope();
                 var normalized = LeadPrivacy.Platform(platform);
-                if (normalized.Length == 0 || string.IsNullOrWhiteSpace(selfKey) || string.IsNullOrWhiteSpace(peerKey))
+                if (normalized.Length == 0 || string.IsNullOrWhiteSpace(selfKey))
                 {
                     return false;
                 }
