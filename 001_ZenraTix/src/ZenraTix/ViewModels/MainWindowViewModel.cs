@@ -104,10 +104,10 @@ public partial class MainWindowViewModel : ViewModelBase
     private BroadcastTaskQueue CreateBroadcastQueue(MainWindow window)
     {
         var queue = new BroadcastTaskQueue(
-            owner: window,
+            window: window,
             getGroups: CollectBroadcastGroups,
-            activateTab: ActivateQueuedBroadcastTabAsync,
-            editorOpening: () => _isOpeningBroadcastTaskEditor);
+            activateTabAsync: ActivateQueuedBroadcastTabAsync,
+            isEditorOpen: () => _isOpeningBroadcastTaskEditor);
         queue.Changed += RefreshBroadcastTaskList;
         window.PropertyChanged += (_, args) =>
         {
@@ -143,7 +143,7 @@ public partial class MainWindowViewModel : ViewModelBase
         var item = menu.Items.OfType<SukiSideMenuItem>().FirstOrDefault(item =>
             item.PageContent is ChatGroupView view
             && ReferenceEquals(view.DataContext, group));
-        if (item is null || !group.GetAllChatTabs().Any(tab => tab.ChatId == chatId))
+        if (item is null || !group.GetAllChatTabs().Any(tab => tab.tabId == chatId))
         {
             throw new InvalidOperationException(
                 "任务对应的聊天窗口已移除，请暂停后编辑任务。");

@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using Quaretia.Shared.Browser;
+using Quaretia.Shared.Comments;
 using Quaretia.Shared.Leads;
 using ZenraTix.Models.Api;
 using ZenraTix.Models.Data;
