@@ -5,6 +5,8 @@ namespace ZenraTix;
 
 public partial class SetPasswordWindow : SukiWindow
 {
+    public SetPasswordWindow() => InitializeComponent();
+
     public SetPasswordWindow(string userId, string timestamp)
     {
         InitializeComponent();

@@ -29,6 +29,8 @@ public partial class ChatWebView : UserControl, IDisposable
     private readonly SemaphoreSlim _reinitLock = new(1, 1);
     private Curruser? _currUser;
 
+    public ChatWebView() => InitializeComponent();
+
     public ChatWebView(long groupId, string chatId, ChatView chatView)
     {
         InitializeComponent();

@@ -9,6 +9,8 @@ namespace ZenraTix.TransControls.Chat;
 
 public partial class AddGroupChatWindow : SukiWindow
 {
+    public AddGroupChatWindow() => InitializeComponent();
+
     public AddGroupChatWindow(string groupId, string groupName, MainWindowViewModel vm)
     {
         InitializeComponent();

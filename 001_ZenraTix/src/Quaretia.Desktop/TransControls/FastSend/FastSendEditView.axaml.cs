@@ -7,6 +7,8 @@ namespace ZenraTix.TransControls.FastSend
 {
     public partial class FastSendEditView : UserControl
     {
+        public FastSendEditView() => InitializeComponent();
+
         public FastSendEditView(ISukiDialog suDialog, ISukiToastManager suToast,
             FastSendListView parentView, long id = 0)
         {

@@ -10,6 +10,8 @@ namespace ZenraTix.TransControls.Account
 {
     public partial class AccountSubEditView : UserControl
     {
+        public AccountSubEditView() => InitializeComponent();
+
         public AccountSubEditView(ISukiDialog suDialog, ISukiToastManager suToast, AccountInfoView parentView, string id = "")
         {
             InitializeComponent();

@@ -6,6 +6,8 @@ namespace ZenraTix.TransControls.Chat;
 
 public partial class ChatsetPubWindow : SukiUI.Controls.SukiWindow
 {
+    public ChatsetPubWindow() => InitializeComponent();
+
     public ChatsetPubWindow(string chatId, ChatViewModel vm)
     {
         this.InitializeComponent();

@@ -11,6 +11,8 @@ namespace ZenraTix.TransControls.Chat
 {
     public partial class SetGroupInfoWindow : SukiWindow
     {
+        public SetGroupInfoWindow() => InitializeComponent();
+
         public SetGroupInfoWindow(string groupId, string groupName, MainWindowViewModel vm)
         {
             InitializeComponent();
