@@ -4,6 +4,8 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -24,11 +26,14 @@ namespace ZenraTix.Models.Lead
 
         private static readonly TimeSpan SyncInterval = TimeSpan.FromMinutes(1);
         private const int UploadBatchSize = 200;
+        private const string LocalKeyName = "ZenraTix.LeadCapture";
 
         private readonly object _sync = new();
         private readonly LeadLocalStore _local = new(QiUtil.getSqlitePath);
         private readonly LeadCaptureStore _captures = new(QiUtil.getSqlitePath);
         private readonly LeadFriendSnapshotStore _friends = new(QiUtil.getSqlitePath);
+        private readonly LeadFriendObservationQueue _deferred = new();
+        private readonly object _keySync = new();
         private readonly Dictionary<(string Platform, string Self), string> _leases = new();
         private readonly string _deviceId = Guid.NewGuid().ToString("N");
         private CancellationTokenSource? _loop;
@@ -37,6 +42,7 @@ namespace ZenraTix.Models.Lead
         private string _configurationJson = string.Empty;
         private LeadKey? _key;
         private string _statusText = string.Empty;
+        private (string User, byte[] Key) _localKey = (string.Empty, []);
 
         private LeadCounterService() { }
 
@@ -413,6 +419,10 @@ namespace ZenraTix.Models.Lead
                 contacts.Select(contact => (LeadWire.Fingerprint(personal, scope.Main, scope.User, platform, "contact", contact.Identity),
                     LeadPrivacy.MaskDisplayName(platform, contact.Name, configuration.Settings))),
                 LeadPrivacy.MaskAccountName(snapshot.SelfDisplayName ?? string.Empty)));
+            if (await Task.Run(() => RecordDeferred(scope, platform, self)))
+            {
+                RecordsChanged?.Invoke(this, EventArgs.Empty);
+            }
             var result = await PostAsync<LeadFriendSnapshotResult>("lead/friend-snapshot", new LeadFriendSnapshotRequest
             {
                 SnapshotId = snapshot.SnapshotId,
@@ -427,6 +437,215 @@ namespace ZenraTix.Models.Lead
             return result.Accepted;
         }
 
+        /// <summary>聊天页面采集计划：业务时间窗、测试轮次、本会话已有的采集覆盖；不可采集时 enabled 为 false 并给出原因。</summary>
+        public async Task<string> GetLeadCapturePlanAsync(long windowId, string platform, string json)
+        {
+            var window = LeadDiagnostics.Tag(windowId.ToString(CultureInfo.InvariantCulture));
+            var normalized = LeadPrivacy.Platform(platform);
+            try
+            {
+                var scope = GetScope();
+                var request = JsonSerializer.Deserialize<LeadCapturePlanRequest>(json, LeadWire.Json) ?? new LeadCapturePlanRequest();
+                var configuration = ConfirmedConfiguration(scope);
+                var now = DateTime.UtcNow;
+                var reason = configuration is null || normalized.Length == 0
+                    || request.Platform.Length > 0 && LeadPrivacy.Platform(request.Platform) != normalized
+                    || !LeadPrivacy.Allows(configuration.Settings, normalized, configuration.Settings.EffectiveFromUtc, now)
+                        ? "business_window_unavailable"
+                        : CaptureFrom(configuration) > now ? "business_window_not_started"
+                        : !LeadPrivacy.IsStableIdentity(normalized, request.PlatformAccountKey) ? "self_account_unavailable"
+                        : string.Empty;
+                var key = reason.Length == 0 ? await EnsureKeyAsync(scope) : null;
+                if (configuration is null || key is null)
+                {
+                    reason = reason.Length > 0 ? reason : "host_capture_bridge_unavailable";
+                    LeadDiagnostics.Write("capture.plan.disabled", new { source = "lead-counter", window, platform = normalized, reason });
+                    return JsonSerializer.Serialize(new { enabled = false, reason }, LeadWire.Json);
+                }
+                var settings = configuration.Settings;
+                var personal = Convert.FromBase64String(key.KeyBase64);
+                var self = LeadWire.Fingerprint(personal, scope.Main, scope.User, normalized, "self",
+                    LeadPrivacy.CanonicalIdentity(normalized, request.PlatformAccountKey));
+                var contact = LeadPrivacy.IsStableIdentity(normalized, request.ContactId)
+                    ? LeadWire.Fingerprint(personal, scope.Main, scope.User, normalized, "contact", LeadPrivacy.CanonicalIdentity(normalized, request.ContactId))
+                    : string.Empty;
+                var (cursor, nextOffsetId, lastMessageId, refreshed) = await Task.Run(() =>
+                {
+                    var count = 0;
+                    if (!string.IsNullOrWhiteSpace(request.SelfDisplayName))
+                    {
+                        _friends.RememberAccountDisplay(scope.Main, scope.User, normalized, self, LeadPrivacy.MaskAccountName(request.SelfDisplayName));
+                        count = _local.RefreshAccountDisplay(scope.Main, scope.User, self, request.SelfDisplayName, settings,
+                            value => Protect(LocalKey(scope, configuration)!, value), value => Unprotect(LocalKey(scope), value), configuration.Epoch);
+                    }
+                    var stored = contact.Length > 0 ? _captures.ReadCursor(scope.Main, scope.User, normalized, self, contact) : null;
+                    if (stored?.Epoch != configuration.Epoch)
+                    {
+                        stored = null;
+                    }
+                    return (stored, Unprotect(LocalKey(scope), stored?.EncryptedResumeData ?? string.Empty) ?? string.Empty,
+                        Unprotect(LocalKey(scope), stored?.EncryptedMessageResumeData ?? string.Empty) ?? string.Empty, count);
+                });
+                if (refreshed > 0)
+                {
+                    RecordsChanged?.Invoke(this, EventArgs.Empty);
+                }
+                var plan = new
+                {
+                    enabled = true,
+                    runtimeVersion = LeadCaptureScriptContract.RuntimeVersion,
+                    platform = normalized,
+                    epoch = configuration.Epoch,
+                    settingsVersion = settings.Version,
+                    chatPolicyVersion = configuration.SupportsChatHistoryPolicy ? LeadChatPolicy.Version : 0,
+                    friendListRequired = !configuration.SupportsChatHistoryPolicy,
+                    fromUtc = CaptureFrom(configuration),
+                    throughUtc = settings.EffectiveToUtc is { } to && to < now ? to : now,
+                    expiresUtc = settings.CacheExpiresUtc,
+                    coverage = cursor is null ? null : new
+                    {
+                        state = cursor.State,
+                        reason = cursor.Reason,
+                        fromUtc = cursor.FromUtc,
+                        throughUtc = cursor.ToUtc,
+                        completedFromUtc = cursor.CompletedFromUtc,
+                        completedThroughUtc = cursor.CompletedToUtc,
+                        lastMessageUtc = cursor.LastMessageUtc,
+                        nextOffsetId,
+                        lastMessageId
+                    }
+                };
+                LeadDiagnostics.Write("capture.plan.enabled", new { source = "lead-counter", window, platform = normalized,
+                    epoch = configuration.Epoch, has_contact = contact.Length > 0, coverage = cursor?.State });
+                return JsonSerializer.Serialize(plan, LeadWire.Json);
+            }
+            catch (Exception ex)
+            {
+                QiLog.warn("进粉采集计划获取失败：" + ex.Message);
+                LeadDiagnostics.Write("capture.plan.failed", new { source = "lead-counter", window, platform = normalized, error = ex.GetType().Name });
+                return JsonSerializer.Serialize(new { enabled = false, reason = "host_capture_bridge_unavailable" }, LeadWire.Json);
+            }
+        }
+
+        /// <summary>聊天页面上报的一条消息：加密原始观察入采集队列，匹配投流后记入本机明细（随同步上传）；返回 false 时页面稍后重报。</summary>
+        public async Task<bool> ReportLeadCaptureAsync(long windowId, string platform, string json)
+        {
+            var window = LeadDiagnostics.Tag(windowId.ToString(CultureInfo.InvariantCulture));
+            var normalized = LeadPrivacy.Platform(platform);
+            try
+            {
+                var scope = GetScope();
+                var configuration = ConfirmedConfiguration(scope);
+                var observation = JsonSerializer.Deserialize<CustomerMessageObservation>(json, LeadWire.Json);
+                if (observation is null || configuration is null || normalized.Length == 0
+                    || observation.Platform.Length > 0 && LeadPrivacy.Platform(observation.Platform) != normalized
+                    || !LeadPrivacy.IsStableIdentity(normalized, observation.PlatformAccountKey)
+                    || !LeadPrivacy.IsStableIdentity(normalized, observation.ContactId))
+                {
+                    LeadDiagnostics.Write("capture.report.rejected", new { source = "lead-counter", window, platform = normalized,
+                        reason = observation is null ? "invalid_observation" : configuration is null ? "configuration_unavailable" : "identity_invalid" });
+                    return false;
+                }
+                observation.Platform = platform;
+                observation.WindowId = windowId;
+                if (observation.CapturedUtc == default)
+                {
+                    observation.CapturedUtc = DateTimeOffset.UtcNow;
+                }
+                var key = await EnsureKeyAsync(scope);
+                if (key is null)
+                {
+                    LeadDiagnostics.Write("capture.report.rejected", new { source = "lead-counter", window, platform = normalized, reason = "key_unavailable" });
+                    return false;
+                }
+                var changed = await Task.Run(() => Capture(scope, configuration, key, observation, null));
+                LeadDiagnostics.Write("capture.report.accepted", new { source = "lead-counter", window, platform = normalized,
+                    message = LeadDiagnostics.Tag(observation.MessageId), changed });
+                if (changed)
+                {
+                    RecordsChanged?.Invoke(this, EventArgs.Empty);
+                }
+                return true;
+            }
+            catch (Exception ex)
+            {
+                QiLog.warn("进粉采集记录失败：" + ex.Message);
+                LeadDiagnostics.Write("capture.report.failed", new { source = "lead-counter", window, platform = normalized, error = ex.GetType().Name });
+                return false;
+            }
+        }
+
+        /// <summary>聊天页面上报的会话扫描覆盖：合并进本会话的采集游标；只有覆盖到业务时间窗起点的完整扫描才记为完整覆盖。</summary>
+        public async Task<bool> ReportLeadCoverageAsync(long windowId, string platform, string json)
+        {
+            var window = LeadDiagnostics.Tag(windowId.ToString(CultureInfo.InvariantCulture));
+            var normalized = LeadPrivacy.Platform(platform);
+            try
+            {
+                var scope = GetScope();
+                var configuration = ConfirmedConfiguration(scope);
+                var coverage = JsonSerializer.Deserialize<LeadCoverageObservation>(json, LeadWire.Json);
+                if (coverage is null || configuration is null || normalized.Length == 0
+                    || coverage.Platform.Length > 0 && LeadPrivacy.Platform(coverage.Platform) != normalized
+                    || coverage.Epoch > 0 && coverage.Epoch != configuration.Epoch
+                    || !LeadPrivacy.IsStableIdentity(normalized, coverage.PlatformAccountKey)
+                    || !LeadPrivacy.IsStableIdentity(normalized, coverage.ContactId))
+                {
+                    LeadDiagnostics.Write("capture.coverage.rejected", new { source = "lead-counter", window, platform = normalized,
+                        reason = coverage is null ? "invalid_coverage" : configuration is null ? "configuration_unavailable"
+                            : coverage.Epoch > 0 && coverage.Epoch != configuration.Epoch ? "epoch_changed" : "identity_invalid" });
+                    return false;
+                }
+                var key = await EnsureKeyAsync(scope);
+                if (key is null)
+                {
+                    return false;
+                }
+                var personal = Convert.FromBase64String(key.KeyBase64);
+                var state = coverage.Status is "partial" or "complete" or "pending" or "failed" or "unsupported" ? coverage.Status : "partial";
+                // 单次扫描只证明其自身区间；未到达业务时间窗起点的完整扫描仍为部分覆盖
+                if (state == "complete" && !coverage.ReachedEnabledFrom && !coverage.IsHistoryEnd
+                    && !(coverage.CoverageFromUtc?.UtcDateTime <= CaptureFrom(configuration)))
+                {
+                    state = "partial";
+                }
+                var cursor = new LeadCaptureCursor
+                {
+                    Epoch = configuration.Epoch,
+                    Platform = normalized,
+                    AccountKey = LeadWire.Fingerprint(personal, scope.Main, scope.User, normalized, "self",
+                        LeadPrivacy.CanonicalIdentity(normalized, coverage.PlatformAccountKey)),
+                    ChatKey = LeadWire.Fingerprint(personal, scope.Main, scope.User, normalized, "contact",
+                        LeadPrivacy.CanonicalIdentity(normalized, coverage.ContactId)),
+                    State = state,
+                    Reason = coverage.Reason,
+                    FromUtc = coverage.CoverageFromUtc?.UtcDateTime,
+                    ToUtc = coverage.CoverageThroughUtc?.UtcDateTime,
+                    RequestedFromUtc = coverage.RequestedFromUtc?.UtcDateTime,
+                    RequestedToUtc = coverage.RequestedThroughUtc?.UtcDateTime,
+                    CoverageObservedUtc = coverage.ObservedUtc == default ? DateTime.UtcNow : coverage.ObservedUtc.UtcDateTime,
+                    UpdatedUtc = DateTime.UtcNow
+                };
+                await Task.Run(() =>
+                {
+                    if (coverage.NextOffsetId.Length > 0)
+                    {
+                        cursor.EncryptedResumeData = Protect(LocalKey(scope, configuration)!, coverage.NextOffsetId);
+                    }
+                    _captures.SaveCoverage(scope.Main, scope.User, cursor);
+                });
+                LeadDiagnostics.Write("capture.coverage.saved", new { source = "lead-counter", window, platform = normalized, state,
+                    reason = coverage.Reason, scanned = coverage.ScannedMessages, reported = coverage.ReportedMessages });
+                return true;
+            }
+            catch (Exception ex)
+            {
+                QiLog.warn("进粉采集覆盖记录失败：" + ex.Message);
+                LeadDiagnostics.Write("capture.coverage.failed", new { source = "lead-counter", window, platform = normalized, error = ex.GetType().Name });
+                return false;
+            }
+        }
+
         private async Task RunAsync((string Main, string User, bool IsChild) scope, CancellationToken cancellation)
         {
             while (!cancellation.IsCancellationRequested)
@@ -434,7 +653,8 @@ namespace ZenraTix.Models.Lead
                 try
                 {
                     await RefreshAsync();
-                    if (ConfirmedConfiguration(scope) is { } configuration && await UploadPendingAsync(scope, configuration))
+                    if (ConfirmedConfiguration(scope) is { } configuration
+                        && (await RetryPendingCapturesAsync(scope, configuration) | await UploadPendingAsync(scope, configuration)))
                     {
                         RecordsChanged?.Invoke(this, EventArgs.Empty);
                     }
@@ -467,6 +687,260 @@ namespace ZenraTix.Models.Lead
             return uploaded;
         }
 
+        /// <summary>
+        /// 一条页面消息观察：入采集队列（首次）或取自队列重试（pendingReceipt），再记入本机明细。
+        /// 需要好友列表证据但联系人尚未出现在好友列表时，暂存到 _deferred，等待下一次好友快照。
+        /// </summary>
+        private bool Capture((string Main, string User, bool IsChild) scope, LeadConfiguration configuration, LeadKey key,
+            CustomerMessageObservation observation, string? pendingReceipt)
+        {
+            var now = DateTime.UtcNow;
+            var settings = configuration.Settings;
+            var platform = LeadPrivacy.Platform(observation.Platform);
+            var occurred = observation.MessageTimeUtc.UtcDateTime;
+            if (!observation.IsReliableIncoming || !LeadPrivacy.Allows(settings, platform, occurred, now) || occurred < CaptureFrom(configuration))
+            {
+                if (pendingReceipt is not null)
+                {
+                    _captures.CompleteCapture(scope.Main, scope.User, pendingReceipt, "skipped", "outside_business_window");
+                }
+                return pendingReceipt is not null;
+            }
+            var personal = Convert.FromBase64String(key.KeyBase64);
+            var account = LeadPrivacy.CanonicalIdentity(platform, observation.PlatformAccountKey);
+            var peer = LeadPrivacy.CanonicalIdentity(platform, observation.ContactId);
+            var self = LeadWire.Fingerprint(personal, scope.Main, scope.User, platform, "self", account);
+            var contact = LeadWire.Fingerprint(personal, scope.Main, scope.User, platform, "contact", peer);
+            var epoch = configuration.Epoch.ToString(CultureInfo.InvariantCulture);
+            var match = LeadPrivacy.Match(configuration.Activities, observation.Text, observation.TranslatedText, platform, self, occurred, scope.User, scope.Main);
+            var rules = match is { } matched
+                ? LeadPrivacy.MatchRules(matched.Activity, observation.Text, observation.TranslatedText, platform, self, occurred)
+                : [];
+            var phone = LeadPrivacy.PhoneFromIdentity(platform, peer);
+            var selfName = LeadPrivacy.PreferAccountDisplay(string.Empty, observation.SelfDisplayName);
+            var sourceKey = LeadPrivacy.StableId(personal, "lead-message-v1", epoch, platform, self, contact, observation.MessageId);
+            var receipt = pendingReceipt ?? sourceKey;
+            var item = new LeadUploadItem
+            {
+                Epoch = configuration.Epoch,
+                TeamKeyVersion = key.TeamKeyVersion,
+                TeamSelfFingerprint = TeamFingerprint(key, platform, "self", account),
+                TeamContactFingerprint = TeamFingerprint(key, platform, "contact", peer),
+                CapturedUtc = observation.CapturedUtc.UtcDateTime,
+                CaptureSource = observation.CaptureSource == "live" ? "realtime" : "history",
+                ActivityVersion = match?.Activity.Version ?? 0,
+                SettingsVersion = settings.Version,
+                MaskSettingsVersion = settings.Version,
+                EventId = LeadPrivacy.StableId(personal, "lead-event-v1", epoch, platform, self, contact, match?.Activity.ActivityId ?? string.Empty),
+                KeyVersion = key.KeyVersion,
+                Platform = platform,
+                SelfFingerprint = self,
+                ContactFingerprint = contact,
+                MaskedPhone = LeadPrivacy.MaskPhone(phone, settings),
+                AccountDisplayName = selfName,
+                MaskedSelfName = selfName.Length > 0 ? LeadPrivacy.MaskAccountName(selfName) : _friends.MaskedSelfName(scope.Main, scope.User, platform, self),
+                ActivityId = match?.Activity.ActivityId ?? string.Empty,
+                RuleId = match?.Rule.RuleId ?? string.Empty,
+                MatchedRuleIds = rules.Select(rule => rule.RuleId).ToList(),
+                OccurredUtc = occurred
+            };
+            item.MaskedName = item.MaskedPhone.Length == 0 ? LeadPrivacy.MaskDisplayName(platform, observation.DisplayName, settings) : string.Empty;
+            if (configuration.SupportsChatHistoryPolicy && observation.ChatPolicyVersion == LeadChatPolicy.Version)
+            {
+                item.ChatPolicyVersion = LeadChatPolicy.Version;
+                item.HistoryBoundaryUtc = _local.GetChatHistoryBoundary(scope.Main, scope.User, platform, self, contact, configuration.Epoch,
+                    observation.HistoryBoundaryUtc == default ? null : observation.HistoryBoundaryUtc.UtcDateTime);
+                item.HistoryMessageCount = observation.HistoryMessageCount;
+                item.HistoryHasOutgoing = observation.HistoryHasOutgoing;
+                item.HistoryReliable = observation.HistoryReliable;
+                item.HistoryEvidenceUtc = observation.HistoryEvidenceUtc.UtcDateTime;
+                if (!LeadChatPolicy.ValidEvidence(item))
+                {
+                    item.ChatPolicyVersion = item.HistoryMessageCount = 0;
+                    item.HistoryBoundaryUtc = item.HistoryEvidenceUtc = default;
+                    item.HistoryHasOutgoing = item.HistoryReliable = false;
+                }
+            }
+            item.FriendListRequired = item.ChatPolicyVersion == 0 && observation.FriendListRequired;
+            var metadata = new LeadCaptureMetadata
+            {
+                ProjectionVersion = 1,
+                Event = item,
+                UserDisplayName = configuration.Members.FirstOrDefault(member => member.UserId == scope.User)?.Name ?? string.Empty,
+                ActivityName = match?.Activity.Name ?? string.Empty,
+                Keyword = string.Join("、", rules.Select(rule => rule.Keyword).Distinct(StringComparer.OrdinalIgnoreCase)),
+                SourceMessageKey = sourceKey
+            };
+            var localKey = LocalKey(scope, configuration)!;
+            if (pendingReceipt is not null)
+            {
+                _captures.UpdateCaptureMetadata(scope.Main, scope.User, pendingReceipt, metadata);
+            }
+            else if (!_captures.EnqueueCapture(scope.Main, scope.User, receipt, Protect(localKey, JsonSerializer.Serialize(observation, LeadWire.Json)), metadata))
+            {
+                return false;
+            }
+            if (LeadPrivacy.ShouldExcludeMainObservation(configuration.Activities, observation.Text, observation.TranslatedText, platform, self, occurred, scope.User, scope.Main))
+            {
+                _captures.CompleteCapture(scope.Main, scope.User, receipt, "excluded", "main_account_excluded");
+                return true;
+            }
+            var source = Protect(localKey, LeadLocalStore.ProtectedIdentity(phone, observation.DisplayName, selfName));
+            if (item.FriendListRequired && pendingReceipt is null && !FriendReady(scope, platform, self, contact))
+            {
+                _deferred.Enqueue(scope.Main, scope.User, platform, self, contact, observation, item, receipt, source, now);
+                return true;
+            }
+            return Record(scope, item, receipt, source, observation);
+        }
+
+        private bool Record((string Main, string User, bool IsChild) scope, LeadUploadItem item, string receipt, string source, CustomerMessageObservation observation)
+        {
+            LeadFriendEvidence? evidence = null;
+            if (item.FriendListRequired && _friends.TryGetPending(scope.Main, scope.User, item.Platform, item.SelfFingerprint, item.ContactFingerprint, out var pending, out _))
+            {
+                item.FriendAdded = true;
+                item.FriendEvidenceId = pending.EvidenceId;
+                evidence = pending;
+            }
+            var cursor = new LeadCaptureCursor
+            {
+                Epoch = item.Epoch,
+                Platform = item.Platform,
+                AccountKey = item.SelfFingerprint,
+                ChatKey = item.ContactFingerprint,
+                Reason = "message_persisted",
+                LastMessageUtc = item.OccurredUtc,
+                MessageToken = receipt,
+                EncryptedMessageResumeData = Protect(LocalKey(scope)!, observation.MessageId),
+                UpdatedUtc = DateTime.UtcNow
+            };
+            var recorded = _local.RecordWithCapture(scope.Main, scope.User, receipt, item, source, receipt, cursor, receipt);
+            if (recorded && evidence is not null)
+            {
+                _friends.Consume(scope.Main, scope.User, item.Platform, item.SelfFingerprint, item.ContactFingerprint, evidence.EvidenceId);
+            }
+            return true;
+        }
+
+        /// <summary>好友快照之后：记录联系人已出现在好友列表中的暂存观察。</summary>
+        private bool RecordDeferred((string Main, string User, bool IsChild) scope, string platform, string self)
+        {
+            var recorded = false;
+            foreach (var entry in _deferred.TakeReady(scope.Main, scope.User, platform, self,
+                contact => FriendReady(scope, platform, self, contact), DateTime.UtcNow))
+            {
+                try
+                {
+                    recorded |= Record(scope, entry.Item, entry.Receipt, entry.ProtectedSource, entry.Observation);
+                }
+                catch (Exception ex)
+                {
+                    QiLog.warn("进粉暂存记录失败：" + ex.Message);
+                    _deferred.Requeue(entry, DateTime.UtcNow);
+                }
+            }
+            return recorded;
+        }
+
+        private bool FriendReady((string Main, string User, bool IsChild) scope, string platform, string self, string contact) =>
+            _friends.TryGetCompletedContact(scope.Main, scope.User, platform, self, contact, out var present, out _, out _) && present;
+
+        /// <summary>重试仍在采集队列中的消息（暂存超时、写入失败）；超过暂存时限的不再等待好友快照。</summary>
+        private async Task<bool> RetryPendingCapturesAsync((string Main, string User, bool IsChild) scope, LeadConfiguration configuration)
+        {
+            var settings = configuration.Settings;
+            if (!settings.Enabled || settings.Version <= 0 || settings.CacheExpiresUtc <= DateTime.UtcNow)
+            {
+                return false;
+            }
+            var pending = (await Task.Run(() => _captures.ListPendingMessageCaptures(scope.Main, scope.User)))
+                .Where(capture => capture.Metadata.Event.Epoch == configuration.Epoch
+                    && capture.Metadata.Event.CapturedUtc <= DateTime.UtcNow - LeadFriendObservationQueue.Lifetime)
+                .ToList();
+            if (pending.Count == 0 || await EnsureKeyAsync(scope) is not { } key)
+            {
+                return false;
+            }
+            return await Task.Run(() =>
+            {
+                var changed = false;
+                foreach (var capture in pending)
+                {
+                    if (Unprotect(LocalKey(scope), capture.EncryptedObservation) is not { } json
+                        || JsonSerializer.Deserialize<CustomerMessageObservation>(json, LeadWire.Json) is not { } observation)
+                    {
+                        _captures.CompleteCapture(scope.Main, scope.User, capture.Receipt, "rejected", "observation_unreadable");
+                        changed = true;
+                        continue;
+                    }
+                    changed |= Capture(scope, configuration, key, observation, capture.Receipt);
+                }
+                return changed;
+            });
+        }
+
+        /// <summary>本机采集数据密钥（leadcache_protected_key）；尚无密钥且未给出团队配置时返回 null。</summary>
+        private byte[]? LocalKey((string Main, string User, bool IsChild) scope, LeadConfiguration? configuration = null)
+        {
+            lock (_keySync)
+            {
+                if (_localKey.User == scope.User && _localKey.Key.Length > 0)
+                {
+                    return _localKey.Key;
+                }
+                var stored = _local.GetState(scope.Main, scope.User).ProtectedKey;
+                if (stored.Length == 0 && configuration is null)
+                {
+                    return null;
+                }
+                var key = stored.Length > 0 ? Convert.FromBase64String(AesUtil.Decrypt(stored, LocalKeyName)) : RandomNumberGenerator.GetBytes(32);
+                if (stored.Length == 0)
+                {
+                    _local.SaveConfiguration(scope.Main, scope.User, configuration!, AesUtil.Encrypt(Convert.ToBase64String(key), LocalKeyName));
+                }
+                _localKey = (scope.User, key);
+                return key;
+            }
+        }
+
+        private static string Protect(byte[] key, string value)
+        {
+            var nonce = RandomNumberGenerator.GetBytes(12);
+            var plain = Encoding.UTF8.GetBytes(value);
+            var cipher = new byte[plain.Length];
+            var tag = new byte[16];
+            using var aes = new AesGcm(key, tag.Length);
+            aes.Encrypt(nonce, plain, cipher, tag);
+            return Convert.ToBase64String([.. nonce, .. tag, .. cipher]);
+        }
+
+        private static string? Unprotect(byte[]? key, string value)
+        {
+            if (value.Length == 0)
+            {
+                return string.Empty;
+            }
+            try
+            {
+                var data = Convert.FromBase64String(value);
+                var plain = new byte[data.Length - 28];
+                using var aes = new AesGcm(key!, 16);
+                aes.Decrypt(data[..12], data[28..], data[12..28], plain);
+                return Encoding.UTF8.GetString(plain);
+            }
+            catch
+            {
+                return null;
+            }
+        }
+
+        /// <summary>业务时间窗起点：设置生效时间与本测试轮次起点中较晚者。</summary>
+        private static DateTime CaptureFrom(LeadConfiguration configuration) =>
+            configuration.EpochFromUtc is { } epochFrom && epochFrom > configuration.Settings.EffectiveFromUtc
+                ? epochFrom
+                : configuration.Settings.EffectiveFromUtc;
+
         private List<LeadDetail> ListLocalDetails((string Main, string User, bool IsChild) scope, LeadConfiguration configuration)
         {
             var details = new List<LeadDetail>();
@@ -488,6 +962,7 @@ namespace ZenraTix.Models.Lead
         {
             var json = JsonSerializer.Serialize(configuration, LeadWire.Json);
             long previousEpoch;
+            long previousSettings;
             bool changed;
             lock (_sync)
             {
@@ -496,6 +971,7 @@ namespace ZenraTix.Models.Lead
                     return;
                 }
                 previousEpoch = _configuration.UserId == scope.User ? _configuration.Epoch : 0;
+                previousSettings = _configuration.UserId == scope.User ? _configuration.Settings.Version : 0;
                 changed = json != _configurationJson;
                 _configuration = configuration;
                 _configurationJson = json;
@@ -513,6 +989,10 @@ namespace ZenraTix.Models.Lead
             if (previousEpoch > 0 && previousEpoch != configuration.Epoch && configuration.Epoch > 0)
             {
                 _local.MarkObsoleteEpoch(scope.Main, scope.User, configuration.Epoch);
+            }
+            if (previousSettings > 0 && previousSettings != configuration.Settings.Version && configuration.Settings.Version > 0)
+            {
+                _local.Remask(scope.Main, scope.User, configuration.Settings, value => Unprotect(LocalKey(scope), value));
             }
             SettingsChanged?.Invoke(this, EventArgs.Empty);
         }
