@@ -142,7 +142,8 @@ public class MainWindowTests
         var main = await ShellUi.OpenMainWindow(name, password);
         try
         {
-            var help = main.GetVisualDescendants().OfType<Button>().Where(b => b.Command != null && b.CommandParameter is string).ToList();
+            var footer = (StackPanel)main.FindControl<SukiSideMenu>("QuaretiaLeftMenu")!.FooterContent!;
+            var help = footer.Children.OfType<Button>().ToList();
             Assert.Equal(["https://www.vendor.example/", "https://www.vendor.example/html/faq/", "https://vendor.example/html/contactus/"],
                 help.Select(b => (string)b.CommandParameter!));
             help[1].Command!.Execute(help[1].CommandParameter);
