@@ -2,7 +2,6 @@ using Avalonia.Headless.XUnit;
 using ZenraTix.Models.Data;
 using ZenraTix.Models.Data.Context;
 using ZenraTix.Models.Data.Entity;
-using ZenraTix.Models.Trans;
 using ZenraTix.TransControls.CacheSet;
 using ZenraTix.TransControls.Update;
 
@@ -45,7 +44,7 @@ public class SettingsAndUpdateTests
     }
 
     [AvaloniaFact]
-    public async Task LoginPrunesRowsOlderThanTheSavedDays()
+    public async Task StartingTheProgramPrunesRowsOlderThanTheSavedDays()
     {
         var (name, password, user) = TestServer.NewMainAccount();
         await TestServer.LoginAsync(name, password);
@@ -56,11 +55,9 @@ public class SettingsAndUpdateTests
         AddRows(user.Id, DateTime.Now.AddDays(-4));
         AddRows(user.Id, DateTime.Now.AddDays(-6));
 
-        var helper = new TransHelper();
-        helper.clearChatLog(false);
-        helper.clearChatCache(false);
+        new LoginWindow();
 
-        Assert.Equal((1, 2), Rows(user.Id));
+        await ShellUi.WaitUntil(() => Rows(user.Id) == (1, 2));
     }
 
     [AvaloniaFact]
