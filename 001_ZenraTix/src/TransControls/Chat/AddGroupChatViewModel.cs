@@ -67,11 +67,20 @@ namespace ZenraTix.TransControls.Chat
         [ObservableProperty]
         private List<ComboOption> _languages = new();
 
-        [ObservableProperty]
+        //语种列表重载时下拉框回写的空值不覆盖已选语言
         private string _selfLanguage = "1011";
+        public string SelfLanguage
+        {
+            get => _selfLanguage;
+            set { if (!string.IsNullOrEmpty(value)) SetProperty(ref _selfLanguage, value); }
+        }
 
-        [ObservableProperty]
         private string _targetLanguage = "1021";
+        public string TargetLanguage
+        {
+            get => _targetLanguage;
+            set { if (!string.IsNullOrEmpty(value)) SetProperty(ref _targetLanguage, value); }
+        }
 
         [ObservableProperty]
         [NotifyPropertyChangedFor(nameof(SelfTextBrush))]
@@ -153,8 +162,6 @@ namespace ZenraTix.TransControls.Chat
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     if (SelectedTranslateApi != accountId) return;
-                    var selfLanguage = SelfLanguage;
-                    var targetLanguage = TargetLanguage;
                     Languages = response.success && response.items != null
                         ? response.items.Where(item => item != null && item.code != "1000"
                                 && !string.IsNullOrWhiteSpace(item.code) && !string.IsNullOrWhiteSpace(item.text))
@@ -162,8 +169,8 @@ namespace ZenraTix.TransControls.Chat
                             .Select(group => new ComboOption { Value = group.Key, Text = group.First().text })
                             .ToList()
                         : new List<ComboOption>();
-                    SelfLanguage = selfLanguage;
-                    TargetLanguage = targetLanguage;
+                    OnPropertyChanged(nameof(SelfLanguage));
+                    OnPropertyChanged(nameof(TargetLanguage));
                 });
             }
             catch (Exception ex)

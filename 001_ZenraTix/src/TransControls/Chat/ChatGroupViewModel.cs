@@ -147,11 +147,8 @@ public partial class ChatGroupViewModel : ViewModelBase
     {
         var renameItem = new MenuItem { Header = "修改名称" };
         renameItem.Click += async (_, _) => await renameChatTab(entry);
-        var removeItem = new MenuItem { Header = "移除应用" };
-        removeItem.Click += async (_, _) => await removeChatTab(entry);
         var menu = new ContextMenu();
         menu.Items.Add(renameItem);
-        menu.Items.Add(removeItem);
         return menu;
     }
 
@@ -261,7 +258,7 @@ public partial class ChatGroupViewModel : ViewModelBase
         {
             return;
         }
-        if (!await TrMessageBoxWindow.ShowDialog(owner, "确定要移除应用【" + entry.Title + "】吗？"))
+        if (!await new RemoveGroupChatWindow().ShowDialog<bool>(owner))
         {
             return;
         }

@@ -375,6 +375,15 @@ public partial class MainWindowViewModel : ViewModelBase
                 };
                 contextMenuItemAddWeb.Click += AddGroupWebEvent;
 
+                MenuItem contextMenuItemRemove = new MenuItem
+                {
+                    Header = "移除应用",
+                    Name = "MENU_ITEM_DEL_" + menuInx.ToString(),
+                    Tag = pm.GroupId,
+                    Icon = new MaterialIcon { Kind = MaterialIconKind.ChatRemove }
+                };
+                contextMenuItemRemove.Click += async (send, args) => await RemoveGroupChatEvent(send, args);
+
 
                 MenuItem contextMenuItemSetGroup = new MenuItem
                 {
@@ -387,6 +396,7 @@ public partial class MainWindowViewModel : ViewModelBase
 
                 contextMenu.Items.Add(contextMenuItemAdd);
                 contextMenu.Items.Add(contextMenuItemAddWeb);
+                contextMenu.Items.Add(contextMenuItemRemove);
                 contextMenu.Items.Add(contextMenuItemSetGroup);
 
 

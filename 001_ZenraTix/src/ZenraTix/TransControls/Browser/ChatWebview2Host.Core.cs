@@ -260,13 +260,9 @@ public partial class ChatWebview2Host : NativeControlHost, IDisposable
             if (!_isCustom && chatInfo.chatset_isproxy)
             {
                 CloseSingBox();
-                if (!await ConfigureSingBoxProxyAsync(viewOptions, chatInfo))
-                {
-                    // 代理不可用时不加载页面，避免账号以本机网络登录
-                    QiLog.error($"[{_chatId}] 代理启动失败，未加载页面。");
-                    _webViewReadyTcs.TrySetResult(false);
-                    return;
-                }
+                // 代理启动失败时记录并按未启用代理加载页面，底部状态显示独立代理未生效
+                var isRealProxy = await ConfigureSingBoxProxyAsync(viewOptions, chatInfo);
+                (_chatView.DataContext as ChatViewModel)?.setRealProxy(isRealProxy);
                 if (!IsInitializationCurrent(generation, hwnd))
                 {
                     return;

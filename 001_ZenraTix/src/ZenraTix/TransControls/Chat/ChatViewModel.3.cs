@@ -344,6 +344,15 @@ public partial class ChatViewModel : ViewModelBase
         }
     }
 
+    /// <summary>
+    /// 浏览器按代理启动结果更新独立代理是否实际生效
+    /// </summary>
+    public void setRealProxy(bool isRealProxy)
+    {
+        _isRealProxy = isRealProxy;
+        buildBottomInfo();
+    }
+
     #endregion
 
     #region 快捷回复面板

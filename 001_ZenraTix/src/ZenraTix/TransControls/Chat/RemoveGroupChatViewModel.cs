@@ -37,7 +37,7 @@ namespace ZenraTix.TransControls.Chat
         {
 
             
-            this._currWin.Close();
+            this._currWin.Close(true);
         }
 
         //取消事件
