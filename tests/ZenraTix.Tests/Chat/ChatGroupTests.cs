@@ -19,6 +19,9 @@ public class ChatGroupTests
         var window = await OwnedWindowAsync<AddGroupChatWindow>(main);
         var vm = (AddGroupChatViewModel)window.DataContext!;
         await Until(() => vm.Languages.Count > 0);
+        // the language boxes show the window's defaults (中文(简体) → 英语)
+        Assert.Equal(["中文(简体)", "英语"], window.GetLogicalDescendants().OfType<ComboBox>()
+            .Select(combo => (combo.SelectedItem as ComboOption)?.Text).Where(text => text is "中文(简体)" or "英语"));
         vm.SelectAppCommand.Execute(chatType);
         vm.Count = count;
         vm.SubmitEventCommand.Execute(null);

@@ -67,18 +67,18 @@ namespace ZenraTix.TransControls.Chat
         [ObservableProperty]
         private List<ComboOption> _languages = new();
 
-        //语种列表重载时下拉框回写的空值不覆盖已选语言
+        //下拉框只显示语种列表中的语言；语种列表重载时下拉框回写的空值不覆盖已选语言
         private string _selfLanguage = "1011";
-        public string SelfLanguage
+        public string? SelfLanguage
         {
-            get => _selfLanguage;
+            get => Languages.Any(item => item.Value == _selfLanguage) ? _selfLanguage : null;
             set { if (!string.IsNullOrEmpty(value)) SetProperty(ref _selfLanguage, value); }
         }
 
         private string _targetLanguage = "1021";
-        public string TargetLanguage
+        public string? TargetLanguage
         {
-            get => _targetLanguage;
+            get => Languages.Any(item => item.Value == _targetLanguage) ? _targetLanguage : null;
             set { if (!string.IsNullOrEmpty(value)) SetProperty(ref _targetLanguage, value); }
         }
 
@@ -153,7 +153,7 @@ namespace ZenraTix.TransControls.Chat
         {
             if (string.IsNullOrWhiteSpace(accountId))
             {
-                Languages = new List<ComboOption>();
+                applyLanguages(new List<ComboOption>());
                 return;
             }
             try
@@ -162,20 +162,29 @@ namespace ZenraTix.TransControls.Chat
                 await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     if (SelectedTranslateApi != accountId) return;
-                    Languages = response.success && response.items != null
+                    applyLanguages(response.success && response.items != null
                         ? response.items.Where(item => item != null && item.code != "1000"
                                 && !string.IsNullOrWhiteSpace(item.code) && !string.IsNullOrWhiteSpace(item.text))
                             .GroupBy(item => item.code)
                             .Select(group => new ComboOption { Value = group.Key, Text = group.First().text })
                             .ToList()
-                        : new List<ComboOption>();
-                    OnPropertyChanged(nameof(SelfLanguage));
-                    OnPropertyChanged(nameof(TargetLanguage));
+                        : new List<ComboOption>());
                 });
             }
             catch (Exception ex)
             {
                 QiLog.error(ex, "Load add chat interface languages failed");
+            }
+        }
+
+        //换上语种列表：下拉框换列表后不会再选中与之前相同的语言，先以空列表清空选中，再换上新列表选中已选语言
+        private void applyLanguages(List<ComboOption> languages)
+        {
+            foreach (var list in new[] { new List<ComboOption>(), languages })
+            {
+                Languages = list;
+                OnPropertyChanged(nameof(SelfLanguage));
+                OnPropertyChanged(nameof(TargetLanguage));
             }
         }
 
@@ -230,9 +239,9 @@ namespace ZenraTix.TransControls.Chat
                 Platform = SelectedTranslateApi,
                 IsOpenTrans = IsTranslateEnabled,
                 IsGroupTrans = IsGroupTranslateEnabled,
-                SelfLang = SelfLanguage,
+                SelfLang = _selfLanguage,
                 SelfColor = SelfTextColor.ToString(),
-                TargetLang = TargetLanguage,
+                TargetLang = _targetLanguage,
                 TargetColor = TargetTextColor.ToString(),
                 IsProxy = isProxy,
                 ProxyType = ProxyType,
