@@ -78,6 +78,7 @@ public class ChatTabSettingsTests
         Assert.Equal("当前翻译接口不支持所选语言，请重新选择。", DialogText(pub.DialogManager));
         ConfirmDialog(pub.DialogManager);
 
+        pub.ChatTitle = "WA-Sales";
         pub.SelectedTargetLang = "1024";
         pub.TargetColorVal = Color.Parse("#FF00AA00");
         pub.SubmitEventCommand.Execute(null);
@@ -85,6 +86,7 @@ public class ChatTabSettingsTests
         ConfirmDialog(pub.DialogManager);
         await Until(() => vm.TransLangInfo == "中文(简体)-日语" && vm.getTargetLang() == "1024");
         Assert.Equal("rgba(0, 170, 0, 1.00)", await browser.CallHostObjectAsync("QuaretiaObject", "getReceiveTransColor"));
+        Assert.Equal("WA-Sales", GroupVm(main, 1).GetAllChatTabs()[0].title);
         Close(main);
     }
 

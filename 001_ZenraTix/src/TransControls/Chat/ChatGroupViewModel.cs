@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Avalonia.Controls;
+using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using SukiUI.Toasts;
@@ -101,7 +102,8 @@ public partial class ChatGroupViewModel : ViewModelBase
     {
         var view = new ChatView(_groupId, info.chatset_id, _toastManager, this);
         var content = new Grid { IsVisible = false, Children = { view } };
-        var titleText = new TextBlock { Text = info.chatset_title, VerticalAlignment = VerticalAlignment.Center };
+        var titleText = new TextBlock { VerticalAlignment = VerticalAlignment.Center };
+        titleText.Bind(TextBlock.TextProperty, new Binding(nameof(ChatViewModel.ChatTitle)) { Source = view.DataContext });
         var badgeText = new TextBlock { FontSize = 11, Foreground = Brushes.White, VerticalAlignment = VerticalAlignment.Center };
         var badge = new Border
         {
@@ -163,7 +165,6 @@ public partial class ChatGroupViewModel : ViewModelBase
         }
         if (await TrInputBoxWindow.ShowDialog(owner, chatId))
         {
-            entry.TitleText.Text = getChatSetHelper().getChatSetTitle(chatId);
             if (entry.View.DataContext is ChatViewModel vm)
             {
                 await vm.resetPubInfo();
