@@ -144,4 +144,25 @@ public class ChatGroupTests
         Assert.Equal("https://web.whatsapp.com/", (await BrowserAsync(group.GetAllChatTabs()[0].viewRef!)).Source);
         Close(main);
     }
+
+    [AvaloniaFact]
+    public async Task UnreadCountFromThePageShowsOnTheTabAndTheGroupIcon()
+    {
+        var main = await NewUserMainAsync();
+        await AddAppAsync(main, "whatsapp");
+        var group = GroupVm(main, 1);
+        var browser = await BrowserAsync(group.GetAllChatTabs()[0].viewRef!);
+        var badge = (Border)((StackPanel)((ItemsControl)group.ChatTabsContent).Items.OfType<Button>().Single().Content!).Children[1];
+        var icon = (Material.Icons.Avalonia.MaterialIcon)Group(main, 1).Icon!;
+
+        await browser.CallHostObjectAsync("QuaretiaObject", "setTabTipsText", "120");
+        await Until(() => badge.IsVisible);
+        Assert.Equal("99+", ((TextBlock)badge.Child!).Text);
+        Assert.Equal(Avalonia.Media.Color.FromRgb(255, 77, 77), ((Avalonia.Media.SolidColorBrush)icon.Foreground!).Color);
+
+        await browser.CallHostObjectAsync("QuaretiaObject", "setTabTipsText", "0");
+        await Until(() => !badge.IsVisible);
+        Assert.Equal(Avalonia.Media.Color.FromRgb(80, 132, 193), ((Avalonia.Media.SolidColorBrush)icon.Foreground!).Color);
+        Close(main);
+    }
 }
