@@ -85,6 +85,14 @@ public class ChatGroupTests
         await Until(() => group.GetAllChatTabs()[0].title == "WA-Main");
         var chat = (ChatViewModel)group.GetAllChatTabs()[0].viewRef!.DataContext!;
         await Until(() => chat.ChatTitle == "WA-Main");
+
+        // an empty name keeps the old one
+        Click(header.ContextMenu!.Items.OfType<MenuItem>().Single(item => (string?)item.Header == "修改名称"));
+        input = await OwnedWindowAsync<TrInputBoxWindow>(main);
+        ((TrInputBoxViewModel)input.DataContext!).ChatTitle = "  ";
+        Click(input.GetLogicalDescendants().OfType<Button>().Single(button => (string?)button.Content == "确定"));
+        await Until(() => !input.IsVisible);
+        Assert.Equal("WA-Main", new ChatSetHelper().getChatSetTitle(long.Parse(chat.ChatId)));
         Close(main);
     }
 
@@ -135,6 +143,11 @@ public class ChatGroupTests
         var main = await LoginAndOpenMainAsync(name, password);
         await AddAppAsync(main, "whatsapp");
         await AddAppAsync(main, "telegram_k");
+        Close(main);
+
+        // another account on this computer has its own groups
+        main = await NewUserMainAsync();
+        Assert.Empty(GroupVm(main, 1).GetAllChatTabs());
         Close(main);
 
         main = await LoginAndOpenMainAsync(name, password);
