@@ -16,6 +16,7 @@ public sealed class ServerData
     public List<ForgetPass> ForgetPasses { get; set; } = [];
     /// <summary>Last clientchatset/count report per user id.</summary>
     public Dictionary<string, ChatsetCountRecord> ChatsetCounts { get; set; } = [];
+    public ScriptServerData Scripts { get; set; } = new();
 }
 
 public sealed class UserRecord

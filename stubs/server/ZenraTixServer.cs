@@ -328,6 +328,8 @@ public static partial class ZenraTixServer
                     ? Results.Text("{\"Assets\":[]}", "application/json")
                     : Results.NotFound());
 
+        MapTranslation(app, store);
+        MapScripts(app, store, dataFile);
         return app;
     }
 

@@ -248,7 +248,7 @@ namespace ZenraTix.TransControls.Chat
             }
             try
             {
-                await browser.RunJavaScriptAsync<object>(CustomerOperationsScriptContract.Load(System.Reflection.Assembly.GetExecutingAssembly()))
+                await browser.RunJavaScriptAsync<object>(CustomerOperationsScriptContract.Load(typeof(CustomerOperationsScriptContract).Assembly))
                     .WaitAsync(TimeSpan.FromSeconds(3));
                 var capability = await browser.RunJavaScriptAsync<NativeMessageCapability>(
                         "(() => {const r=window.__IQUARETIA_CUSTOMER_NATIVE_MESSAGES__;return r?r.diagnose():null;})()")
@@ -281,7 +281,7 @@ namespace ZenraTix.TransControls.Chat
             }
             try
             {
-                await browser.RunJavaScriptAsync<object>(CustomerOperationsScriptContract.Load(System.Reflection.Assembly.GetExecutingAssembly()))
+                await browser.RunJavaScriptAsync<object>(CustomerOperationsScriptContract.Load(typeof(CustomerOperationsScriptContract).Assembly))
                     .WaitAsync(TimeSpan.FromSeconds(3));
                 var value = await browser.RunJavaScriptAsync<string>(
                         "(() => {const r=window.__IQUARETIA_CUSTOMER_OPERATIONS__;return r?r.self():'';})()")

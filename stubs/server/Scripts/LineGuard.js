@@ -1,0 +1,8 @@
+// LINE 发送守卫：翻译脚本未就绪时拦截含中文的发送。
+iQuaretiaSendGuard({
+    prefix: 'LINE',
+    version: 'line-guard-20261115.1',
+    input: function () { return document.querySelector("[class*='chatroomEditor-module__editor_area__'] textarea, [class*='chatroomEditor-module__editor_area__'] textarea-ex"); },
+    isSend: function (button) { return /send|发送|傳送|送出/i.test((button.getAttribute('aria-label') || '') + ' ' + (button.getAttribute('title') || '') + ' ' + (button.getAttribute('data-tid') || '') + ' ' + (button.getAttribute('data-e2e') || '')); },
+    mainReady: function () { var h = window.__IQUARETIA_LINE_HEALTH__; return typeof h === 'function' && h() === true; }
+});

@@ -1,0 +1,7 @@
+// PingMe 快捷回复脚本：客户端的快捷回复写入输入框后点发送按钮。
+iQuaretiaQuickReply({
+    platform: 'pingme',
+    loaded: '__IQUARETIA_QUICK_PINGME_LOADED__',
+    composer: function () { return document.querySelector("textarea, [contenteditable='true']"); },
+    sendButton: function () { return document.querySelector("button[type='submit'], .send-btn"); }
+});
