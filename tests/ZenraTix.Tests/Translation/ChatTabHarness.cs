@@ -16,8 +16,11 @@ namespace ZenraTix.Tests.Translation;
 /// (as AddGroupChatViewModel saves it) and the group view builds the tab, whose browser navigates.</summary>
 internal sealed record ChatTab(Window Window, ChatView View, ChatViewModel ViewModel, CoreWebView2 Browser, string ChatId)
 {
+    private static Window? s_lastWindow;
+
     public static async Task<ChatTab> OpenAsync(string chatType = "whatsapp", Action<CoreWebView2>? page = null)
     {
+        s_lastWindow?.Close();
         var (name, password, _) = TestServer.NewMainAccount();
         await TestServer.LoginAsync(name, password);
         var helper = new ChatSetHelper();
@@ -39,6 +42,8 @@ internal sealed record ChatTab(Window Window, ChatView View, ChatViewModel ViewM
                 new SukiToastManager(), false);
             var window = new Window { Width = 1200, Height = 800, Content = groupView };
             window.Show();
+            window.Activate();
+            s_lastWindow = window;
             // The headless platform has no native windows, so NativeControlHost never asks the browser host
             // for its child window: give the host a window handle and start its own initialization, as
             // CreateNativeControlCore does on a desktop.
@@ -55,6 +60,13 @@ internal sealed record ChatTab(Window Window, ChatView View, ChatViewModel ViewM
         }
         finally { CoreWebView2.Created -= Created; }
     }
+
+    /// <summary>The texts the client handed to the page to send (PreparedReplyScriptContract.Start).</summary>
+    public List<string> SentToPage() => Browser.ExecutedScripts
+        .Select(s => System.Text.RegularExpressions.Regex.Match(s, "const text = (\"[^\n]*\");"))
+        .Where(m => m.Success && m.Value.Length > 0)
+        .Select(m => System.Text.Json.JsonSerializer.Deserialize<string>(m.Groups[1].Value)!)
+        .ToList();
 
     public static string ServerAccountId(string userName) => TestServer.Store.FindUser(userName)!.Account!.AccountId;
 
