@@ -1,9 +1,11 @@
 using System.Text.Json;
 using Avalonia.Headless.XUnit;
+using Avalonia.VisualTree;
 using AldeVik.Core.Models;
 using ZenraTix.Models;
 using ZenraTix.Server;
 using ZenraTix.Tests.Translation;
+using ZenraTix.TransControls.Chat;
 using ZenraTix.TransControls.LoadScript;
 using ZenraTix.TransControls.MassSender;
 
@@ -88,5 +90,22 @@ public class ScriptUpdateTests
         File.AppendAllText(Path.Combine(CacheDirectory, "WhatsAppMassSender.script"), "AAAA");
         var error = await Assert.ThrowsAsync<InvalidDataException>(() => MassSenderScriptLoader.LoadAsync("whatsapp"));
         Assert.Contains("密文校验失败", error.Message);
+    }
+
+    /// <summary>The mass-sender module the page runs must declare the API version the client speaks.</summary>
+    [AvaloniaFact]
+    public async Task MassSenderModuleOfAnotherApiVersionIsRefused()
+    {
+        var tab = await ChatTab.OpenAsync("whatsapp", browser => browser.PageResponder = script =>
+            script.Contains("['__IQUARETIA_WHATSAPP_MASS_SENDER__'].apiVersion", StringComparison.Ordinal) ? "2" : null);
+        var group = (ChatGroupViewModel)tab.Window.GetVisualDescendants().OfType<ChatGroupView>().Single().DataContext!;
+        var sender = new MassSenderViewModel(group);
+        await ChatTab.Until(() => sender.TabItems.Count == 1);
+        sender.TabItems[0].IsSelected = true;
+
+        await sender.FetchContactsCommand.ExecuteAsync(null);
+
+        await ChatTab.Until(() => sender.LogText.Contains("WhatsApp 群发脚本接口版本不兼容，请更新脚本。", StringComparison.Ordinal));
+        Assert.Empty(sender.ContactItems);
     }
 }
