@@ -74,4 +74,29 @@ public class PageTranslationTests
         Assert.Equal("订单已发货", tab.ViewModel.OutSendMessage);
         Assert.Empty(tab.SentToPage());
     }
+
+    /// <summary>An archived chat is translated only when the window's archive translation is on, and only for the
+    /// policy revision the page read: otherwise "--" (single) or "[]" (batch); the old single-message call also
+    /// answers "--" once the page has bound its open chat as archived.</summary>
+    [AvaloniaFact]
+    public async Task ArchivedChatsAreTranslatedOnlyWhenTheWindowAllowsIt()
+    {
+        var tab = await ChatTab.OpenAsync();
+        const string peer = "wa:jid:8613800000001@c.us";
+        async Task<int> Revision() => JsonDocument.Parse((await tab.CallAsync<string>("getArchivePolicy"))!).RootElement.GetProperty("revision").GetInt32();
+
+        var revision = await Revision();
+        Assert.Equal("--", await tab.CallAsync<string>("getArchiveTransMessage", "Hi there", 0, peer, revision));
+        Assert.Equal("[]", await tab.CallAsync<string>("getArchiveBatchTransMessageList", BatchRequest((1, "0", "Hi there")), peer, revision));
+        await tab.CallAsync<object>("setArchivedChatState", peer, "archived");
+        Assert.True(await tab.CallAsync<bool>("setArchivePeerContext", peer, await tab.CallAsync<string>("getArchivePageId")));
+        Assert.Equal("--", await tab.CallAsync<string>("getTransMessage", "Hi there", 0));
+
+        tab.ViewModel.TranslateArchived = true;
+        tab.ViewModel.ArchiveTranslationChangeEventCommand.Execute(null);
+        var current = await Revision();
+        Assert.Equal("[中文(简体)] Hi there", await tab.CallAsync<string>("getArchiveTransMessage", "Hi there", 0, peer, current));
+        Assert.Equal("[中文(简体)] Bye", Batch(await tab.CallAsync<string>("getArchiveBatchTransMessageList", BatchRequest((1, "0", "Bye")), peer, current)).Single().targetText);
+        Assert.Equal("--", await tab.CallAsync<string>("getArchiveTransMessage", "Hi there", 0, peer, revision));
+    }
 }
