@@ -193,6 +193,24 @@ WHERE $overwrite=1;";
     }
 
     /// <summary>
+    /// 删除本人的话术（规则按话术ID引用，话术不在时不再匹配）。返回删除条数。
+    /// </summary>
+    public int Delete(string uid, IEnumerable<long> ids)
+    {
+        int deleted = 0;
+        using var connection = Open();
+        foreach (var id in ids ?? [])
+        {
+            using var command = connection.CreateCommand();
+            command.CommandText = "DELETE FROM tbl_local_reply WHERE reply_uid=$uid AND reply_id=$id;";
+            command.Parameters.AddWithValue("$uid", uid ?? string.Empty);
+            command.Parameters.AddWithValue("$id", id);
+            deleted += command.ExecuteNonQuery();
+        }
+        return deleted;
+    }
+
+    /// <summary>
     /// 为一条好友消息预约自动回复。同一消息只回复一次，同一规则在冷却时间内不重复回复。
     /// </summary>
     public bool TryReserve(string uid, ReplyTarget target, string messageId, LocalReplyRule rule, DateTime utcNow)
