@@ -181,7 +181,7 @@ namespace ZenraTix.TransControls.MassSender
         private async Task PickAttachmentAsync(bool image)
         {
             var lifetime = Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime;
-            var owner = lifetime?.Windows.FirstOrDefault(window => window.IsActive) ?? lifetime?.MainWindow;
+            var owner = lifetime?.Windows.FirstOrDefault(window => window.IsVisible && ReferenceEquals(window.DataContext, this));
             if (owner == null)
                 return;
 
