@@ -90,6 +90,28 @@ public class FastMessageTests
     }
 
     [AvaloniaFact]
+    public async Task PagesHoldThirtyMessages()
+    {
+        var (_, list) = await OpenListAsync();
+        var helper = new FastMessageHelper();
+        for (var i = 1; i <= 31; i++)
+            Assert.True(helper.saveFastInfo(new FastMessageInfo
+            {
+                message_uid = QuickReplyLibrary.UserId, message_title = $"话术{i:00}", message_code = $"HS{i:00}", message_text = "text",
+            }));
+        list.reload();
+        Assert.Equal((30, "第 1 页 / 共 2 页 "), (list.FastSendList!.Count, list.CurrPageInfo));
+
+        list.NextEventCommand.Execute(null);
+        Assert.Equal(["话术31"], Names(list));
+        Assert.Equal("第 2 页 / 共 2 页 ", list.CurrPageInfo);
+        list.NextEventCommand.Execute(null);
+        Assert.Equal("已到最后页", LastToast());
+        list.PrevEventCommand.Execute(null);
+        Assert.Equal("话术01", list.FastSendList![0].message_name);
+    }
+
+    [AvaloniaFact]
     public async Task ExportedWorkbookOpensAndImportsBack()
     {
         var (_, list) = await OpenListAsync();
