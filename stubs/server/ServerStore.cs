@@ -16,6 +16,8 @@ public sealed class ServerData
     public List<ForgetPass> ForgetPasses { get; set; } = [];
     /// <summary>Last clientchatset/count report per user id.</summary>
     public Dictionary<string, ChatsetCountRecord> ChatsetCounts { get; set; } = [];
+    /// <summary>Lead sub-API (进粉计数) data per team, by main account id (LeadEndpoints.cs).</summary>
+    public Dictionary<string, LeadTeam> LeadTeams { get; set; } = [];
 }
 
 public sealed class UserRecord

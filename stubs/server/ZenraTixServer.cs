@@ -328,6 +328,7 @@ public static partial class ZenraTixServer
                     ? Results.Text("{\"Assets\":[]}", "application/json")
                     : Results.NotFound());
 
+        MapLeads(app, store);
         return app;
     }
 

@@ -99,6 +99,8 @@ public static class LeadDetailMerger
                 Items = cloudRows, Page = pageNumber, PageSize = size,
                 TotalCount = total,
                 NewContacts = head.NewContacts, ActivityContacts = head.ActivityContacts,
+                NewFans = head.NewFans, DefaultNewFans = head.DefaultNewFans, DefaultNewContacts = head.DefaultNewContacts,
+                ExistingFans = head.ExistingFans, PendingFans = head.PendingFans,
                 PendingSync = pending, SyncIssues = issues,
                 SnapshotId = head.SnapshotId
             };
@@ -133,6 +135,8 @@ public static class LeadDetailMerger
                 .Skip((pageNumber - 1) * size).Take(size).ToList(),
             Page = pageNumber, PageSize = size, TotalCount = total,
             NewContacts = head.NewContacts, ActivityContacts = head.ActivityContacts,
+            NewFans = head.NewFans, DefaultNewFans = head.DefaultNewFans, DefaultNewContacts = head.DefaultNewContacts,
+            ExistingFans = head.ExistingFans, PendingFans = head.PendingFans,
             PendingSync = pending, SyncIssues = issues,
             SnapshotId = head.SnapshotId
         };
