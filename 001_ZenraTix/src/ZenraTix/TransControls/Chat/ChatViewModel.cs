@@ -401,6 +401,22 @@ namespace ZenraTix.TransControls.Chat
             {
                 return;
             }
+            // 进行中活动按来信推荐回复，显示在回复框上方
+            var replies = _engagementActivityService.ListActivities(false)
+                .Where(activity => activity.activity_status == ActivityStatus.Running)
+                .SelectMany(activity => _engagementActivityService.RecommendQuickReplies(activity.activity_id, incomingText))
+                .ToList();
+            Dispatcher.UIThread.Post(() =>
+            {
+                ActivityReplySuggestions.Clear();
+                _activityReplyById.Clear();
+                foreach (var reply in replies)
+                {
+                    ActivityReplySuggestions.Add(reply);
+                    _activityReplyById[reply.reply_id] = reply;
+                }
+                OnPropertyChanged(nameof(HasActivityReplySuggestions));
+            });
             var detectedLanguage = DetectIncomingLanguage(incomingText);
             if (!string.IsNullOrWhiteSpace(detectedLanguage))
             {

@@ -12,6 +12,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using ZenraTix.Models;
 using ZenraTix.TransControls.Account;
+using ZenraTix.TransControls.Activity;
 using ZenraTix.TransControls.Customer;
 using ZenraTix.TransControls.FastSend;
 using ZenraTix.TransControls.Leads;
@@ -76,6 +77,8 @@ public partial class MainTabView : UserControl
                 AddClosableTab(mainTab, "快捷话术管理", "FASTSENDLIST", new FastSendListView(dialogManger , toastManager), "CloseFastsendTab");
                 break;
             case "ACTIVITYCENTER":
+                AddClosableTab(mainTab, "活动中心", "ACTIVITYCENTER", new ActivityCenterView(), "CloseActivityTab");
+                break;
             case "LEADCOUNTER":
                 AddClosableTab(mainTab, "进粉计数", "LEADCOUNTER", new LeadWorkspaceView(leadPage.GetValueOrDefault()), "CloseLeadTab");
                 break;
@@ -100,7 +103,6 @@ public partial class MainTabView : UserControl
     {
         return tabName switch
         {
-            "ACTIVITYCENTER" => LeadPage.Overview,
             "LEADOVERVIEW" => LeadPage.Overview,
             "LEADDETAILS" => LeadPage.Details,
             "LEADACTIVITIES" => LeadPage.Activities,
