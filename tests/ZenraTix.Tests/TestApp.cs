@@ -3,6 +3,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(ZenraTix.Tests.TestApp))]
+// One App and one dispatcher for the run, as in the program: its process-wide services keep DispatcherTimers.
+[assembly: AvaloniaTestIsolation(AvaloniaTestIsolationLevel.PerAssembly)]
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace ZenraTix.Tests;

@@ -90,6 +90,10 @@ internal static class AppKit
     public static T Find<T>(Control root, string name) where T : Control =>
         root.GetLogicalDescendants().OfType<T>().First(control => control.Name == name);
 
+    /// <summary>The named control once the (asynchronously built) view has it.</summary>
+    public static Task<T> FindAsync<T>(Control root, string name) where T : Control =>
+        Until(() => root.GetLogicalDescendants().OfType<T>().FirstOrDefault(control => control.Name == name));
+
     public static Button Button(Control root, string text) =>
         root.GetLogicalDescendants().OfType<Button>().First(button => button.Content as string == text);
 

@@ -61,7 +61,7 @@ public class LeadCentreTests
 
         await AppKit.ViewModel(window).LeadSettingsCommand.ExecuteAsync(null);
         var workspace = await Workspace(window);
-        var enabled = await AppKit.Until(() => workspace.GetLogicalDescendants().OfType<ToggleSwitch>().FirstOrDefault(x => x.Name == "LeadEnabledSwitch"));
+        var enabled = await AppKit.FindAsync<ToggleSwitch>(workspace, "LeadEnabledSwitch");
         AppKit.Find<NumericUpDown>(workspace, "LeadWaPrefix").Value = 2;
         Assert.Equal("手机号：+6281234564821 → +62*******4821", AppKit.Find<TextBlock>(workspace, "LeadWaPhonePreview").Text);
         enabled.IsChecked = true;
@@ -90,10 +90,10 @@ public class LeadCentreTests
 
         await AppKit.ViewModel(window).LeadOverviewCommand.ExecuteAsync(null);
         var workspace = await Workspace(window);
-        var newFans = AppKit.Find<Border>(workspace, "LeadAnalysisNewCard");
+        var newFans = await AppKit.FindAsync<Border>(workspace, "LeadAnalysisNewCard");
         await AppKit.Until(() => newFans.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "2 人"));
         workspace.SelectPage(LeadPage.Details);
-        var grid = await AppKit.Until(() => workspace.GetLogicalDescendants().OfType<DataGrid>().FirstOrDefault(g => g.Name == "LeadDetailGrid"));
+        var grid = await AppKit.FindAsync<DataGrid>(workspace, "LeadDetailGrid");
         await AppKit.Until(() => grid.ItemsSource?.Cast<object>().Count() == 2);
         AppKit.Close(window);
     }
@@ -109,7 +109,7 @@ public class LeadCentreTests
         var window = await AppKit.OpenMainWindowAsync();
         await AppKit.ViewModel(window).LeadDetailsCommand.ExecuteAsync(null);
         var workspace = await Workspace(window);
-        var grid = await AppKit.Until(() => workspace.GetLogicalDescendants().OfType<DataGrid>().FirstOrDefault(g => g.Name == "LeadDetailGrid"));
+        var grid = await AppKit.FindAsync<DataGrid>(workspace, "LeadDetailGrid");
         await AppKit.Until(() => grid.ItemsSource?.Cast<object>().Count() == 2);
 
         AppKit.Find<TextBox>(workspace, "LeadDetailKeyword").Text = "0011";
@@ -145,7 +145,7 @@ public class LeadCentreTests
         var window = await AppKit.OpenMainWindowAsync();
         await AppKit.ViewModel(window).LeadDetailsCommand.ExecuteAsync(null);
         var workspace = await Workspace(window);
-        var grid = await AppKit.Until(() => workspace.GetLogicalDescendants().OfType<DataGrid>().FirstOrDefault(g => g.Name == "LeadDetailGrid"));
+        var grid = await AppKit.FindAsync<DataGrid>(workspace, "LeadDetailGrid");
         await AppKit.Until(() => grid.ItemsSource?.Cast<object>().Count() == 2);
 
         AppKit.Click(AppKit.Find<Button>(workspace, "LeadDetailMemberPicker"));

@@ -258,6 +258,7 @@ namespace ZenraTix.TransControls.Customer
             exportInfo.isAll=true;
             exportInfo.searchKey = string.Empty;
             exportInfo.statusItems = [];
+            exportInfo.endTime = DateTime.MaxValue;
 
            var options= new FilePickerSaveOptions
             {
