@@ -102,4 +102,16 @@ public class LeadTeamRulesTests
         Assert.Empty((await Service.QueryDetailsAsync(new LeadQuery())).Items);
         Assert.Equal(0, (await Service.QueryAnalysisAsync(new LeadAnalysisRequest())).NewContacts);
     }
+
+    [Fact]
+    public async Task OnlyOneDeviceHoldsTheAutoReplyLeaseOfAnAccount()
+    {
+        var main = await CountingTeamAsync();
+
+        Assert.True(await Service.TryAcquireReplyLeaseAsync("WA", SelfAccount, "wa:jid:6281234560501@c.us"));
+        Assert.True(await Service.TryAcquireReplyLeaseAsync("WA", SelfAccount, "wa:jid:6281234560502@c.us"));
+        TestServer.Store.Write(d => { d.LeadTeams[main.User.Id].Leases.Single().DeviceId = "another-device"; });
+
+        Assert.False(await Service.TryAcquireReplyLeaseAsync("WA", SelfAccount, "wa:jid:6281234560501@c.us"));
+    }
 }
