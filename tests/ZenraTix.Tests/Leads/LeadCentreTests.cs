@@ -166,7 +166,7 @@ public class LeadCentreTests
     }
 
     [AvaloniaFact]
-    public async Task CampaignIsAddedAndEditedInTheEditor()
+    public async Task CampaignIsAddedEditedAndDeleted()
     {
         var account = TestServer.NewMainAccount();
         await TestServer.LoginAsync(account.Name, account.Password);
@@ -193,6 +193,13 @@ public class LeadCentreTests
         var saved = TestServer.Store.Read(d => d.LeadTeams[account.User.Id].Activities.Single());
         Assert.Equal(("Summer", 2L, false), (saved.Name, saved.Version, saved.ExcludeMainAccount ?? true));
         Assert.Equal(["promo", "spring"], saved.Rules.Select(r => r.Keyword));
+
+        list = await AppKit.Until(() => workspace.GetLogicalDescendants().OfType<DataGrid>().FirstOrDefault(g => g.ItemsSource?.Cast<object>().Count() == 1));
+        list.SelectedIndex = 0;
+        AppKit.Click(AppKit.Button(workspace, "删除"));
+        var confirm = await AppKit.Until(() => AppKit.OpenWindows<TrMessageBoxWindow>().FirstOrDefault());
+        AppKit.Click(AppKit.Button(confirm, "确定"));
+        await AppKit.Until(() => TestServer.Store.Read(d => d.LeadTeams[account.User.Id].Activities.Count == 0));
         AppKit.Close(window);
     }
 
