@@ -17,6 +17,8 @@ public sealed class ServerData
     /// <summary>Last clientchatset/count report per user id.</summary>
     public Dictionary<string, ChatsetCountRecord> ChatsetCounts { get; set; } = [];
     public ScriptServerData Scripts { get; set; } = new();
+    /// <summary>Lead sub-API (进粉计数) data per team, by main account id (LeadEndpoints.cs).</summary>
+    public Dictionary<string, LeadTeam> LeadTeams { get; set; } = [];
 }
 
 public sealed class UserRecord

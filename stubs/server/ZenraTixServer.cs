@@ -330,6 +330,7 @@ public static partial class ZenraTixServer
 
         MapTranslation(app, store);
         MapScripts(app, store, dataFile);
+        MapLeads(app, store);
         return app;
     }
 
