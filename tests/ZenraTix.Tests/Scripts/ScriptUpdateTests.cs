@@ -11,8 +11,15 @@ using ZenraTix.TransControls.MassSender;
 
 namespace ZenraTix.Tests.Scripts;
 
-public class ScriptUpdateTests
+public class ScriptUpdateTests : IDisposable
 {
+    /// <summary>Later tests get the scripts the server holds and an empty cache again.</summary>
+    public void Dispose()
+    {
+        ScriptBucket.Publish(ScriptBucket.Held);
+        ClearCache();
+    }
+
     private static string CacheDirectory => R2ScriptCacheService.getCacheDirectory();
 
     private static string? CachedVersion()

@@ -67,7 +67,7 @@ public class PageTranslationTests
 
         Assert.Equal(ZenraTix.Server.ZenraTixServer.ExpiredMessage, await tab.CallAsync<string>("getTransMessage", "Where is my order", 0));
 
-        tab.ViewModel.ToggleReplyPanelCommand.Execute(null);
+        if (!tab.ViewModel.IsReplyPanelOpen) tab.ViewModel.ToggleReplyPanelCommand.Execute(null); // 面板开关按账号外的偏好保存
         tab.ViewModel.OutSendMessage = "订单已发货";
         await tab.ViewModel.FastSendOutEventCommand.ExecuteAsync(null);
         Assert.Equal("翻译失败，未发送原文。", tab.ViewModel.ReplyAssistantStatus);

@@ -12,7 +12,7 @@ public class ReplyBoxTests
     public async Task TypedReplyIsTranslatedAndHandedToThePage()
     {
         var tab = await ChatTab.OpenAsync();
-        tab.ViewModel.ToggleReplyPanelCommand.Execute(null);
+        if (!tab.ViewModel.IsReplyPanelOpen) tab.ViewModel.ToggleReplyPanelCommand.Execute(null); // 面板开关按账号外的偏好保存
         tab.ViewModel.OutSendMessage = "您的包裹明天到";
 
         await tab.ViewModel.FastSendOutEventCommand.ExecuteAsync(null);
@@ -27,7 +27,7 @@ public class ReplyBoxTests
         var tab = await ChatTab.OpenAsync();
         QuickReplyLibrary.Open().Import(QuickReplyLibrary.UserId,
             [new LocalQuickReply { Code = "hi", Title = "问候", Text = "您好，很高兴为您服务" }], [], false);
-        tab.ViewModel.ToggleReplyPanelCommand.Execute(null);
+        if (!tab.ViewModel.IsReplyPanelOpen) tab.ViewModel.ToggleReplyPanelCommand.Execute(null); // 面板开关按账号外的偏好保存
         Dispatcher.UIThread.RunJobs();
         tab.View.OutSendTextBox.Focus();
         Dispatcher.UIThread.RunJobs();
