@@ -1,45 +1,34 @@
 // Stand-in for the WebView2 runtime written from ZenraTix's callers: the browser itself. There is no
 // engine: navigation raises the usual events, scripts are recorded and answered by a page responder a
 // test may set, host objects are kept, and a test can act as the page (post web messages, call host
-// objects, open windows, crash the process).
+// objects).
 using System.Reflection;
-using System.Text.Encodings.Web;
 using System.Text.Json;
 
 namespace Microsoft.Web.WebView2.Core;
 
 public class CoreWebView2
 {
-    private static readonly object s_gate = new();
-    private static readonly List<CoreWebView2> s_instances = new();
-
     private readonly object _gate = new();
     private readonly List<string> _navigations = new();
     private readonly Stack<string> _back = new();
     private readonly List<string> _executedScripts = new();
-    private readonly Dictionary<string, string> _documentCreatedScripts = new();
     private readonly Dictionary<string, object> _hostObjects = new(StringComparer.Ordinal);
-    private readonly List<string> _postedWebMessages = new();
     private readonly List<(string Method, string ParametersAsJson)> _devToolsCalls = new();
-    private readonly Dictionary<string, CoreWebView2DevToolsProtocolEventReceiver> _devToolsReceivers = new(StringComparer.Ordinal);
     private Task _queue = Task.CompletedTask;
     private Task _lastNavigation = Task.CompletedTask;
     private ulong _navigationId;
-    private int _scriptId;
-    private int _reloadCount;
-    private int _devToolsWindowOpenCount;
     private volatile bool _closed;
 
     internal CoreWebView2(CoreWebView2Environment environment)
     {
         Environment = environment;
-        lock (s_gate) s_instances.Add(this);
         Created?.Invoke(this);
     }
 
     // ---- The surface the project uses ----------------------------------------------------------
 
-    public CoreWebView2Environment Environment { get; }
+    internal CoreWebView2Environment Environment { get; }
     public CoreWebView2Settings Settings { get; } = new();
     public CoreWebView2Profile Profile => Environment.Profile;
     public CoreWebView2CookieManager CookieManager => Environment.Profile.CookieManager;
@@ -55,10 +44,12 @@ public class CoreWebView2
     public event EventHandler<CoreWebView2NavigationCompletedEventArgs>? NavigationCompleted;
     public event EventHandler<object>? DocumentTitleChanged;
     public event EventHandler<CoreWebView2WebMessageReceivedEventArgs>? WebMessageReceived;
-    public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested;
-    public event EventHandler<CoreWebView2ProcessFailedEventArgs>? ProcessFailed;
-    public event EventHandler<CoreWebView2WebResourceResponseReceivedEventArgs>? WebResourceResponseReceived;
-    public event EventHandler<object>? WindowCloseRequested;
+
+    // The project listens for these; with no page and no browser process nothing raises them.
+    public event EventHandler<CoreWebView2NewWindowRequestedEventArgs>? NewWindowRequested { add { } remove { } }
+    public event EventHandler<CoreWebView2ProcessFailedEventArgs>? ProcessFailed { add { } remove { } }
+    public event EventHandler<CoreWebView2WebResourceResponseReceivedEventArgs>? WebResourceResponseReceived { add { } remove { } }
+    public event EventHandler<object>? WindowCloseRequested { add { } remove { } }
 
     /// <summary>
     /// Loads <paramref name="uri"/>: after returning, raises NavigationStarting, SourceChanged,
@@ -78,7 +69,6 @@ public class CoreWebView2
     public void Reload()
     {
         ThrowIfClosed();
-        Interlocked.Increment(ref _reloadCount);
         StartNavigation(Source, reload: true, pushHistory: false);
     }
 
@@ -108,42 +98,11 @@ public class CoreWebView2
         return Task.FromResult(RunScript(javaScript));
     }
 
-    public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
-    {
-        ThrowIfClosed();
-        var id = "script-" + Interlocked.Increment(ref _scriptId);
-        lock (_gate) _documentCreatedScripts[id] = javaScript;
-        return Task.FromResult(id);
-    }
-
-    public void RemoveScriptToExecuteOnDocumentCreated(string id)
-    {
-        lock (_gate) _documentCreatedScripts.Remove(id);
-    }
-
     public void AddHostObjectToScript(string name, object rawObject)
     {
         ThrowIfClosed();
         ArgumentNullException.ThrowIfNull(rawObject);
         lock (_gate) _hostObjects[name] = rawObject;
-    }
-
-    public void RemoveHostObjectFromScript(string name)
-    {
-        lock (_gate) _hostObjects.Remove(name);
-    }
-
-    public void PostWebMessageAsJson(string webMessageAsJson)
-    {
-        ThrowIfClosed();
-        using (JsonDocument.Parse(webMessageAsJson)) { }
-        lock (_gate) _postedWebMessages.Add(webMessageAsJson);
-    }
-
-    public void PostWebMessageAsString(string webMessageAsString)
-    {
-        ThrowIfClosed();
-        lock (_gate) _postedWebMessages.Add(ToJsonString(webMessageAsString));
     }
 
     /// <summary>Recorded in <see cref="DevToolsCalls"/>; answers "{}".</summary>
@@ -154,27 +113,10 @@ public class CoreWebView2
         return Task.FromResult("{}");
     }
 
-    public CoreWebView2DevToolsProtocolEventReceiver GetDevToolsProtocolEventReceiver(string eventName)
-    {
-        lock (_gate)
-        {
-            if (!_devToolsReceivers.TryGetValue(eventName, out var receiver))
-                _devToolsReceivers[eventName] = receiver = new CoreWebView2DevToolsProtocolEventReceiver(eventName);
-            return receiver;
-        }
-    }
-
-    /// <summary>Counted in <see cref="DevToolsWindowOpenCount"/> unless Settings.AreDevToolsEnabled is false.</summary>
-    public void OpenDevToolsWindow()
-    {
-        ThrowIfClosed();
-        if (Settings.AreDevToolsEnabled) Interlocked.Increment(ref _devToolsWindowOpenCount);
-    }
+    /// <summary>There is no DevTools window to open.</summary>
+    public void OpenDevToolsWindow() => ThrowIfClosed();
 
     // ---- Test hooks: what the project did -------------------------------------------------------
-
-    /// <summary>Every live browser (removed when its controller closes).</summary>
-    public static IReadOnlyList<CoreWebView2> Instances { get { lock (s_gate) return s_instances.ToList(); } }
 
     /// <summary>Raised for each new browser, before the project sees it (a test may set its responders here).</summary>
     public static event Action<CoreWebView2>? Created;
@@ -182,19 +124,9 @@ public class CoreWebView2
     /// <summary>Plays the page for scripts: given the script, returns its result as JSON, or null for "null".</summary>
     public Func<string, string?>? PageResponder { get; set; }
 
-    /// <summary>Decides whether a navigation to a URL succeeds (default: every one does).</summary>
-    public Func<string, bool>? NavigationResponder { get; set; }
-
-    public bool IsClosed => _closed;
     public IReadOnlyList<string> Navigations { get { lock (_gate) return _navigations.ToList(); } }
-    public int ReloadCount => Volatile.Read(ref _reloadCount);
     public IReadOnlyList<string> ExecutedScripts { get { lock (_gate) return _executedScripts.ToList(); } }
-    public IReadOnlyDictionary<string, string> DocumentCreatedScripts { get { lock (_gate) return new Dictionary<string, string>(_documentCreatedScripts); } }
-    public IReadOnlyDictionary<string, object> HostObjects { get { lock (_gate) return new Dictionary<string, object>(_hostObjects); } }
-    /// <summary>Messages the host posted to the page, as JSON (strings JSON-encoded).</summary>
-    public IReadOnlyList<string> PostedWebMessages { get { lock (_gate) return _postedWebMessages.ToList(); } }
     public IReadOnlyList<(string Method, string ParametersAsJson)> DevToolsCalls { get { lock (_gate) return _devToolsCalls.ToList(); } }
-    public int DevToolsWindowOpenCount => Volatile.Read(ref _devToolsWindowOpenCount);
 
     public bool TryGetHostObject(string name, out object? hostObject)
     {
@@ -217,10 +149,6 @@ public class CoreWebView2
         using (JsonDocument.Parse(webMessageAsJson)) { }
         WebMessageReceived?.Invoke(this, new CoreWebView2WebMessageReceivedEventArgs(source ?? Source, webMessageAsJson));
     }
-
-    /// <summary>The page posts a string (WebMessageAsJson is then the JSON string literal).</summary>
-    public void PostStringFromPage(string message, string? source = null) =>
-        PostWebMessageFromPage(ToJsonString(message), source);
 
     /// <summary>
     /// The page calls a method of a host object (chrome.webview.hostObjects.NAME.method(...)).
@@ -249,51 +177,9 @@ public class CoreWebView2
             : null;
     }
 
-    /// <summary>
-    /// The page opens a window (window.open). Raises NewWindowRequested, waits for the handlers'
-    /// deferrals, then loads the URI into the NewWindow a handler supplied, if any.
-    /// </summary>
-    public async Task<CoreWebView2NewWindowRequestedEventArgs> RequestNewWindowFromPageAsync(string uri)
-    {
-        var args = new CoreWebView2NewWindowRequestedEventArgs(uri);
-        NewWindowRequested?.Invoke(this, args);
-        await args.WhenSettledAsync().ConfigureAwait(false);
-        if (args.NewWindow is { IsClosed: false } window && Uri.TryCreate(uri, UriKind.Absolute, out _))
-            window.Navigate(uri);
-        return args;
-    }
-
-    /// <summary>The page asks to close its window (window.close()).</summary>
-    public void RequestWindowCloseFromPage() => WindowCloseRequested?.Invoke(this, EventArgs.Empty);
-
-    public void SetDocumentTitle(string title)
-    {
-        DocumentTitle = title;
-        DocumentTitleChanged?.Invoke(this, EventArgs.Empty);
-    }
-
-    public void RaiseProcessFailed(CoreWebView2ProcessFailedKind kind,
-        CoreWebView2ProcessFailedReason reason = CoreWebView2ProcessFailedReason.Unexpected,
-        int exitCode = 0, string processDescription = "") =>
-        ProcessFailed?.Invoke(this, new CoreWebView2ProcessFailedEventArgs(kind, reason, exitCode, processDescription));
-
-    public void RaiseWebResourceResponseReceived(string uri, int statusCode) =>
-        WebResourceResponseReceived?.Invoke(this, new CoreWebView2WebResourceResponseReceivedEventArgs(uri, statusCode));
-
-    public void RaiseDevToolsProtocolEvent(string eventName, string parameterObjectAsJson)
-    {
-        CoreWebView2DevToolsProtocolEventReceiver? receiver;
-        lock (_gate) _devToolsReceivers.TryGetValue(eventName, out receiver);
-        receiver?.Raise(this, parameterObjectAsJson);
-    }
-
     // ---- Internals ------------------------------------------------------------------------------
 
-    internal void MarkClosed()
-    {
-        _closed = true;
-        lock (s_gate) s_instances.Remove(this);
-    }
+    internal void MarkClosed() => _closed = true;
 
     private void ThrowIfClosed()
     {
@@ -358,21 +244,14 @@ public class CoreWebView2
             if (_closed) return;
         }
 
-        var success = NavigationResponder?.Invoke(uri) ?? true;
-        if (success)
+        ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs(id));
+        if (_closed) return;
+        if (DocumentTitle != uri)
         {
-            ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs(id));
+            DocumentTitle = uri;
+            DocumentTitleChanged?.Invoke(this, EventArgs.Empty);
             if (_closed) return;
-            if (DocumentTitle != uri)
-            {
-                DocumentTitle = uri;
-                DocumentTitleChanged?.Invoke(this, EventArgs.Empty);
-                if (_closed) return;
-            }
         }
-        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(id, success));
+        NavigationCompleted?.Invoke(this, new CoreWebView2NavigationCompletedEventArgs(id, true));
     }
-
-    private static string ToJsonString(string value) =>
-        JsonSerializer.Serialize(value, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
 }

@@ -18,8 +18,5 @@ public class CoreWebView2Controller
     public bool IsVisible { get; set; } = true;
     public IntPtr ParentWindow { get; set; }
 
-    // Test hook.
-    public bool IsClosed => CoreWebView2.IsClosed;
-
     public void Close() => CoreWebView2.MarkClosed();
 }

@@ -57,9 +57,6 @@ public class CoreWebView2CookieManager
         get { lock (_cookies) return _cookies.Select(c => c.Copy()).ToList(); }
     }
 
-    public CoreWebView2Cookie CreateCookie(string name, string value, string domain, string path) =>
-        new(name, value, domain, path);
-
     public CoreWebView2Cookie CopyCookie(CoreWebView2Cookie cookieParam) => cookieParam.Copy();
 
     /// <summary>The cookies a request to <paramref name="uri"/> would carry; all of them when it is empty.</summary>
@@ -86,22 +83,6 @@ public class CoreWebView2CookieManager
             _cookies.RemoveAll(c => c.SameKey(cookie));
             _cookies.Add(cookie.Copy());
         }
-    }
-
-    public void DeleteCookie(CoreWebView2Cookie cookie)
-    {
-        lock (_cookies) _cookies.RemoveAll(c => c.SameKey(cookie));
-    }
-
-    public void DeleteCookies(string name, string uri)
-    {
-        var target = new Uri(uri, UriKind.Absolute);
-        lock (_cookies) _cookies.RemoveAll(c => c.Name == name && Matches(c, target));
-    }
-
-    public void DeleteAllCookies()
-    {
-        lock (_cookies) _cookies.Clear();
     }
 
     private static bool Matches(CoreWebView2Cookie cookie, Uri target)

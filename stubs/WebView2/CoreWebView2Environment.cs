@@ -20,21 +20,15 @@ public class CoreWebView2Environment
     // the way the real browser keeps them on disk.
     private static readonly ConcurrentDictionary<string, ProfileStore> s_stores = new(StringComparer.Ordinal);
 
-    private CoreWebView2Environment(string? browserExecutableFolder, string? userDataFolder, CoreWebView2EnvironmentOptions? options)
+    private CoreWebView2Environment(string? userDataFolder, CoreWebView2EnvironmentOptions? options)
     {
-        BrowserExecutableFolder = browserExecutableFolder;
-        UserDataFolder = userDataFolder ?? string.Empty;
         Options = options;
-        Profile = new CoreWebView2Profile(this, string.IsNullOrEmpty(UserDataFolder)
+        Profile = new CoreWebView2Profile(this, string.IsNullOrEmpty(userDataFolder)
             ? new ProfileStore()
-            : s_stores.GetOrAdd(Path.GetFullPath(UserDataFolder), _ => new ProfileStore()));
+            : s_stores.GetOrAdd(Path.GetFullPath(userDataFolder), _ => new ProfileStore()));
     }
 
-    public string UserDataFolder { get; }
-
-    // Test hooks: what the caller asked for.
-    public string? BrowserExecutableFolder { get; }
-    public CoreWebView2EnvironmentOptions? Options { get; }
+    internal CoreWebView2EnvironmentOptions? Options { get; }
     internal CoreWebView2Profile Profile { get; }
 
     public static async Task<CoreWebView2Environment> CreateAsync(
@@ -45,7 +39,7 @@ public class CoreWebView2Environment
         await Task.Yield();
         if (!string.IsNullOrEmpty(userDataFolder))
             Directory.CreateDirectory(userDataFolder);
-        return new CoreWebView2Environment(browserExecutableFolder, userDataFolder, options);
+        return new CoreWebView2Environment(userDataFolder, options);
     }
 
     public async Task<CoreWebView2Controller> CreateCoreWebView2ControllerAsync(IntPtr parentWindow)
@@ -111,7 +105,7 @@ public class CoreWebView2Profile
         lock (_gate)
         {
             _extensions.RemoveAll(e => string.Equals(e.Id, id, StringComparison.OrdinalIgnoreCase));
-            var extension = new CoreWebView2BrowserExtension(id, folder);
+            var extension = new CoreWebView2BrowserExtension(id);
             _extensions.Add(extension);
             return Task.FromResult(extension);
         }
@@ -135,17 +129,10 @@ public class CoreWebView2Profile
 
 public class CoreWebView2BrowserExtension
 {
-    internal CoreWebView2BrowserExtension(string id, string folder)
-    {
-        Id = id;
-        FolderPath = folder;
-    }
+    internal CoreWebView2BrowserExtension(string id) => Id = id;
 
     public string Id { get; }
     public bool IsEnabled { get; private set; } = true;
-
-    // Test hook: where the extension was installed from.
-    public string FolderPath { get; }
 
     public Task EnableAsync(bool isEnabled)
     {

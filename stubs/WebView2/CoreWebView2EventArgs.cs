@@ -1,6 +1,5 @@
 // Stand-in for the WebView2 runtime written from ZenraTix's callers: the event arguments, enums,
 // deferral and script result the project reads.
-using System.Text.Json;
 
 namespace Microsoft.Web.WebView2.Core;
 
@@ -51,56 +50,24 @@ public class CoreWebView2WebMessageReceivedEventArgs : EventArgs
     /// <summary>The URL of the page that posted the message.</summary>
     public string Source { get; }
     public string WebMessageAsJson { get; }
-
-    /// <summary>The message when the page posted a string; throws when it posted anything else.</summary>
-    public string TryGetWebMessageAsString()
-    {
-        using var document = JsonDocument.Parse(WebMessageAsJson);
-        if (document.RootElement.ValueKind != JsonValueKind.String)
-            throw new ArgumentException("The web message is not a string.");
-        return document.RootElement.GetString()!;
-    }
 }
 
 public class CoreWebView2Deferral
 {
-    private readonly Action _complete;
-    private int _done;
+    internal CoreWebView2Deferral() { }
 
-    internal CoreWebView2Deferral(Action complete) => _complete = complete;
-
-    public void Complete()
-    {
-        if (Interlocked.Exchange(ref _done, 1) == 0) _complete();
-    }
+    public void Complete() { }
 }
 
 public class CoreWebView2NewWindowRequestedEventArgs : EventArgs
 {
-    private int _pendingDeferrals;
-    private readonly TaskCompletionSource _settled = new(TaskCreationOptions.RunContinuationsAsynchronously);
-
     internal CoreWebView2NewWindowRequestedEventArgs(string uri) => Uri = uri;
 
     public string Uri { get; }
     public bool Handled { get; set; }
     public CoreWebView2? NewWindow { get; set; }
 
-    public CoreWebView2Deferral GetDeferral()
-    {
-        Interlocked.Increment(ref _pendingDeferrals);
-        return new CoreWebView2Deferral(() =>
-        {
-            if (Interlocked.Decrement(ref _pendingDeferrals) == 0) _settled.TrySetResult();
-        });
-    }
-
-    // Completes once every deferral taken by the handlers has been completed.
-    internal Task WhenSettledAsync()
-    {
-        if (Volatile.Read(ref _pendingDeferrals) == 0) _settled.TrySetResult();
-        return _settled.Task;
-    }
+    public CoreWebView2Deferral GetDeferral() => new();
 }
 
 public enum CoreWebView2ProcessFailedKind
@@ -111,8 +78,6 @@ public enum CoreWebView2ProcessFailedKind
 
 public enum CoreWebView2ProcessFailedReason
 {
-    Unexpected,
-    Crashed,
 }
 
 public class CoreWebView2ProcessFailedEventArgs : EventArgs
@@ -179,27 +144,6 @@ public class CoreWebView2ExecuteScriptResult
     public bool Succeeded => Exception is null;
     public string ResultAsJson { get; }
     public CoreWebView2ScriptException? Exception { get; }
-}
-
-public class CoreWebView2DevToolsProtocolEventReceivedEventArgs : EventArgs
-{
-    internal CoreWebView2DevToolsProtocolEventReceivedEventArgs(string parameterObjectAsJson) =>
-        ParameterObjectAsJson = parameterObjectAsJson;
-
-    public string ParameterObjectAsJson { get; }
-}
-
-public class CoreWebView2DevToolsProtocolEventReceiver
-{
-    internal CoreWebView2DevToolsProtocolEventReceiver(string eventName) => EventName = eventName;
-
-    // Test hook: the DevTools event this receiver listens for.
-    public string EventName { get; }
-
-    public event EventHandler<CoreWebView2DevToolsProtocolEventReceivedEventArgs>? DevToolsProtocolEventReceived;
-
-    internal void Raise(object sender, string parameterObjectAsJson) =>
-        DevToolsProtocolEventReceived?.Invoke(sender, new CoreWebView2DevToolsProtocolEventReceivedEventArgs(parameterObjectAsJson));
 }
 
 public class CoreWebView2Settings

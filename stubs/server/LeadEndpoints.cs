@@ -202,21 +202,6 @@ public static partial class ZenraTixServer
             });
         });
 
-        Lead<LeadDifferenceRequestData>(app, store, "difference", false, (r, me, team, d) =>
-        {
-            var mine = team.Records.Where(x => x.UserId == me.Id && x.Event.ProducerId == r.ProducerId).ToDictionary(x => x.Event.EventId);
-            var missing = new List<LeadManifestEntryData>();
-            var different = new List<LeadManifestEntryData>();
-            var confirmed = new List<object>();
-            foreach (var entry in r.Items)
-            {
-                if (!mine.TryGetValue(entry.EventId, out var record)) missing.Add(entry);
-                else if (record.Event.Version != entry.Version || record.Event.PayloadHash != entry.PayloadHash) different.Add(Entry(record));
-                else confirmed.Add(Receipt(record, "accepted"));
-            }
-            return Ok(new { missing, different, confirmed });
-        });
-
         Lead<LeadQueryData>(app, store, "details", false, (q, me, team, d) =>
         {
             var names = Members(d, team.MainUserId).ToDictionary(u => u.Id, u => u.Name);
@@ -348,9 +333,6 @@ public static partial class ZenraTixServer
         });
 
         // 本服务不保存旧版（v1）进粉数据，旧数据核对无事可做
-        Lead<JsonElement>(app, store, "legacy-review", false, (_, me, team, d) => me.IsChild
-            ? Refuse(403, "子账号无权核对旧数据!")
-            : Ok(new { alreadyCompleted = true, totalReceipts = 0, mappedReceipts = 0, unmappedReceipts = 0, duplicateReceipts = 0, applied = false }));
         Lead<JsonElement>(app, store, "legacy-review/all", false, (_, me, team, d) => me.IsChild
             ? Refuse(403, "子账号无权核对旧数据!")
             : Ok(new { epoch = team.Epoch, skipped = true, summary = "没有需要核对的旧数据。" }));
@@ -786,12 +768,6 @@ internal sealed class LeadManifestEntryData
     public string NewContactValidity { get; set; } = "";
     public string ActivityWinnerEventId { get; set; } = "";
     public string NewContactWinnerEventId { get; set; } = "";
-}
-
-internal sealed class LeadDifferenceRequestData
-{
-    public string ProducerId { get; set; } = "";
-    public List<LeadManifestEntryData> Items { get; set; } = [];
 }
 
 internal sealed class LeadQueryData

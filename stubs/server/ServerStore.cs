@@ -181,9 +181,6 @@ public sealed class ServerStore
         });
     }
 
-    /// <summary>Sets the character balance of the translation account that <paramref name="userId"/> uses.</summary>
-    public void SetChars(string userId, decimal chars) => Write(d => { MainOf(d, userId).Account!.Chars = chars; });
-
     private static UserRecord MainOf(ServerData d, string userId)
     {
         var user = d.Users.FirstOrDefault(u => u.Id == userId) ?? throw new ArgumentException("No such user: " + userId);

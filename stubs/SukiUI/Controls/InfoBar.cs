@@ -84,9 +84,7 @@ public class InfoBar : TemplatedControl
 
     private void UpdateSeverityClasses()
     {
-        PseudoClasses.Set(":information", Severity == NotificationType.Information);
         PseudoClasses.Set(":success", Severity == NotificationType.Success);
         PseudoClasses.Set(":warning", Severity == NotificationType.Warning);
-        PseudoClasses.Set(":error", Severity == NotificationType.Error);
     }
 }

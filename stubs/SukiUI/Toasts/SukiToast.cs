@@ -89,7 +89,6 @@ public class SukiToast : ContentControl, ISukiToast
 
     private void UpdateTypeClasses()
     {
-        PseudoClasses.Set(":information", Type == NotificationType.Information);
         PseudoClasses.Set(":success", Type == NotificationType.Success);
         PseudoClasses.Set(":warning", Type == NotificationType.Warning);
         PseudoClasses.Set(":error", Type == NotificationType.Error);
