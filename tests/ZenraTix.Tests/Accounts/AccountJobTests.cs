@@ -134,18 +134,18 @@ public class AccountJobTests
         add.UserIsLimit = true; add.UserLimitNum = 5; add.UserRemark = "客服一组";
         await add.SubmitEventCommand.ExecuteAsync(null);
         Assert.Null(dialogs.ActiveDialog);
-        await ShellUi.WaitUntil(() => vm.SubAccountList.Any(i => i.user_name == sub));
+        await TestUi.Until(() => vm.SubAccountList.Any(i => i.user_name == sub));
         var row = vm.SubAccountList.Single(i => i.user_name == sub);
         Assert.Equal(("张三", "男", "限制", "5"), (row.user_realname, row.user_sex, row.user_islimit, row.user_limitchars));
 
         view.FindControl<DataGrid>("SubAccountListGrid")!.SelectedItem = row;
         vm.UpdateEventCommand.Execute(null);
         var edit = SubEditor(dialogs);
-        await ShellUi.WaitUntil(() => edit.UserName == sub);
+        await TestUi.Until(() => edit.UserName == sub);
         Assert.Equal(("张三", true, 5m, ""), (edit.UserRealName, edit.IsUserSex1, edit.UserLimitNum, edit.UserPassword));
         edit.UserRealName = "李四"; edit.UserIsLimit = false;
         await edit.SubmitEventCommand.ExecuteAsync(null);
-        await ShellUi.WaitUntil(() => vm.SubAccountList.Any(i => i.user_name == sub && i.user_realname == "李四"));
+        await TestUi.Until(() => vm.SubAccountList.Any(i => i.user_name == sub && i.user_realname == "李四"));
 
         var saved = TestServer.Store.FindUser(sub)!;
         Assert.Equal((main.Id, "李四", false, "客服一组"), (saved.ParentId, saved.RealName, saved.IsLimit, saved.Remark));
@@ -171,7 +171,7 @@ public class AccountJobTests
         ShellUi.Click(dialogs.ActiveDialog, "确定");
         await confirmed;
         Assert.Null(TestServer.Store.FindUser(sub));
-        await ShellUi.WaitUntil(() => vm.SubAccountList.Count == 0);
+        await TestUi.Until(() => vm.SubAccountList.Count == 0);
     }
 
     [AvaloniaFact]

@@ -89,7 +89,7 @@ public class AccountRuleTests
 
         await RunTimer(vm, "onTimerElapsed2");
 
-        await ShellUi.WaitUntil(() => ShellUi.OpenedSince<LoginWindow>(mark).Count == 1);
+        await TestUi.Until(() => ShellUi.OpenedSince<LoginWindow>(mark).Count == 1);
         Assert.False(main.IsVisible);
     }
 
@@ -126,7 +126,7 @@ public class AccountRuleTests
         try
         {
             BalanceReminderClientService.Current.Start();
-            await ShellUi.WaitUntil(() => ShellUi.OpenedSince<BalanceReminderWindow>(mark).Count == 1);
+            await TestUi.Until(() => ShellUi.OpenedSince<BalanceReminderWindow>(mark).Count == 1);
             ShellUi.OpenedSince<BalanceReminderWindow>(mark)[0].Close();
 
             BalanceReminderClientService.Current.Stop();

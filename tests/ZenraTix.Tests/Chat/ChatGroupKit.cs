@@ -1,15 +1,12 @@
-using System.Reflection;
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
-using Avalonia.VisualTree;
 using Microsoft.Web.WebView2.Core;
 using SukiUI.Controls;
 using SukiUI.Dialogs;
 using ZenraTix.Models.Trans;
-using ZenraTix.TransControls.Browser;
 using ZenraTix.TransControls.Chat;
 using ZenraTix.ViewModels;
+using static ZenraTix.Tests.TestUi;
 
 namespace ZenraTix.Tests.Chat;
 
@@ -70,34 +67,12 @@ internal static class ChatGroupKit
     public static ChatView TabView(ChatGroupViewModel group, string title) =>
         group.GetAllChatTabs().Single(tab => tab.title == title).viewRef!;
 
-    /// <summary>
-    /// The headless platform makes no native windows, so NativeControlHost never asks the browser host for its
-    /// child window: give the tab's host a handle and start its own initialization, as CreateNativeControlCore does.
-    /// </summary>
+    /// <summary>The tab's browser, started (see <see cref="TestUi.StartBrowserAsync"/>) and done with its first navigation.</summary>
     public static async Task<CoreWebView2> BrowserAsync(ChatView view)
     {
-        await Until(() => view.GetVisualDescendants().OfType<ChatWebview2Host>().Any());
-        var host = view.GetVisualDescendants().OfType<ChatWebview2Host>().Single();
-        var core = typeof(ChatWebview2Host).GetField("_coreWebView2", BindingFlags.Instance | BindingFlags.NonPublic)!;
-        if (core.GetValue(host) == null)
-        {
-            typeof(ChatWebview2Host).GetField("_hwnd", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(host, (nint)1);
-            typeof(ChatWebview2Host).GetMethod("QueueInitialization", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(host, null);
-            await Until(() => core.GetValue(host) is CoreWebView2 browser && browser.Navigations.Count > 0);
-        }
-        var created = (CoreWebView2)core.GetValue(host)!;
-        await created.WhenNavigatedAsync();
-        return created;
-    }
-
-    public static async Task Until(Func<bool> condition, int seconds = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
+        var browser = await StartBrowserAsync(view);
+        await Until(() => browser.Navigations.Count > 0);
+        await browser.WhenNavigatedAsync();
+        return browser;
     }
 }

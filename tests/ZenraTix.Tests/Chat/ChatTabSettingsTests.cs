@@ -8,6 +8,7 @@ using ZenraTix.Models.SingBox;
 using ZenraTix.TransControls.Chat;
 using ZenraTix.TransControls.Message;
 using static ZenraTix.Tests.Chat.ChatGroupKit;
+using static ZenraTix.Tests.TestUi;
 
 namespace ZenraTix.Tests.Chat;
 

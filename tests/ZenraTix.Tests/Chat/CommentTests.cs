@@ -2,6 +2,7 @@ using Avalonia.Headless.XUnit;
 using Newtonsoft.Json.Linq;
 using ZenraTix.TransControls.Chat;
 using static ZenraTix.Tests.Chat.ChatGroupKit;
+using static ZenraTix.Tests.TestUi;
 
 namespace ZenraTix.Tests.Chat;
 

@@ -21,7 +21,7 @@ public class KeyCustomerTests
     {
         var known = AppKit.OpenWindows<CommentEditWindow>();
         await page.setTelegramCommentInfo(userCode, nickName);
-        var editor = await AppKit.Until(() => AppKit.OpenWindows<CommentEditWindow>().Except(known).FirstOrDefault());
+        var editor = await TestUi.Until(() => AppKit.OpenWindows<CommentEditWindow>().Except(known).FirstOrDefault());
         var vm = (CommentEditViewModel)editor.DataContext!;
         vm.CommentName = remark;
         vm.CommentPhone = "+86 138 0000 " + userCode[^4..];
@@ -30,7 +30,7 @@ public class KeyCustomerTests
         var saved = (SukiDialog)vm.DialogManager.ActiveDialog!;
         Assert.Equal("保存成功!", saved.Content);
         AppKit.Click((Button)saved.ActionButtons[0]);
-        await AppKit.Until(() => !editor.IsVisible);
+        await TestUi.Until(() => !editor.IsVisible);
     }
 
     /// <summary>A signed-in main account with a Telegram tab on which Alice (深度跟进) and Bob (潜在客户) are marked.</summary>
@@ -48,7 +48,7 @@ public class KeyCustomerTests
     private static async Task<(CustomerListView View, CustomerListViewModel Vm)> OpenCustomerListAsync(MainWindow window)
     {
         await AppKit.ViewModel(window).OpenCustomListCommand.ExecuteAsync(null);
-        var view = await AppKit.Until(() => window.FindControl<MainTabView>("MainTab")!.MainTab.Items.OfType<TabItem>()
+        var view = await TestUi.Until(() => window.FindControl<MainTabView>("MainTab")!.MainTab.Items.OfType<TabItem>()
             .FirstOrDefault(tab => tab.Name == "CUSTOMERLIST")?.Content as CustomerListView);
         return (view, (CustomerListViewModel)view.DataContext!);
     }
@@ -127,7 +127,7 @@ public class KeyCustomerTests
 
         Assert.True(await page.reportCustomerFollowUpEvent(Event("tg:user:5550001", "incoming", "m1", 2)));
 
-        var reminder = await AppKit.Until(() => AppKit.OpenWindows<CustomerFollowUpReminderWindow>().FirstOrDefault());
+        var reminder = await TestUi.Until(() => AppKit.OpenWindows<CustomerFollowUpReminderWindow>().FirstOrDefault());
         var rows = AppKit.Find<StackPanel>(reminder, "ReminderCustomers").Children.OfType<TextBlock>().Select(t => t.Text);
         Assert.Equal(["1.Telegram(WebK)_001：Alice VIP（深度跟进）"], rows);
         reminder.Close();

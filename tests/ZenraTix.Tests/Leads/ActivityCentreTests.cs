@@ -1,7 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Quaretia.Shared.Data;
-using ZenraTix.Models.Api.Member;
 using ZenraTix.TransControls.Activity;
 using ZenraTix.TransControls.MainView;
 using ZenraTix.ViewModels;
@@ -14,7 +13,7 @@ public class ActivityCentreTests
     private static async Task<ActivityCenterView> OpenActivityCentreAsync(MainWindow window)
     {
         await AppKit.ViewModel(window).ActivityCenterCommand.ExecuteAsync(null);
-        return await AppKit.Until(() => window.FindControl<MainTabView>("MainTab")!.MainTab.Items.OfType<TabItem>()
+        return await TestUi.Until(() => window.FindControl<MainTabView>("MainTab")!.MainTab.Items.OfType<TabItem>()
             .FirstOrDefault(tab => tab.Name == "ACTIVITYCENTER")?.Content as ActivityCenterView);
     }
 
@@ -38,7 +37,7 @@ public class ActivityCentreTests
 
         var (chat, page) = await AppKit.AddChatTabAsync(window, "whatsapp");
         await page.getTransMessage("What does it cost?", 0);
-        await AppKit.Until(() => chat.HasActivityReplySuggestions);
+        await TestUi.Until(() => chat.HasActivityReplySuggestions);
         Assert.Equal("It is 10 USD.", Assert.Single(chat.ActivityReplySuggestions).reply_text);
         AppKit.Close(window);
     }
@@ -69,11 +68,7 @@ public class ActivityCentreTests
     {
         var main = TestServer.NewMainAccount();
         await TestServer.LoginAsync(main.Name, main.Password);
-        var child = "c" + Guid.NewGuid().ToString("N")[..9];
-        Assert.True((await new MemberApi().saveSubUserInfo(new SaveSubMemberInfoClientRequest
-        {
-            user_parentid = main.User.Id, user_name = child, user_password = "abc123", user_status = 1,
-        })).result);
+        var child = await AppKit.NewChildAsync(main.User.Id);
         Assert.True(new ActivityCenterViewModel().SaveActivity("Team sale", DateTime.Now, DateTime.Now.AddDays(1)));
 
         await TestServer.LoginAsync(child, "abc123");

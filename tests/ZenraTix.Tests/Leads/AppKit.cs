@@ -3,6 +3,7 @@ using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using SukiUI.Controls;
+using ZenraTix.Models.Api.Member;
 using ZenraTix.Models.ChatSet;
 using ZenraTix.Models.ChatViewUtil;
 using ZenraTix.TransControls.Chat;
@@ -21,20 +22,6 @@ internal static class AppKit
     /// <summary>Windows opened since the test run started that are still open, of the given type.</summary>
     public static List<T> OpenWindows<T>() where T : Window => Opened.OfType<T>().Where(w => w.IsVisible).ToList();
 
-    /// <summary>Runs the UI loop until <paramref name="probe"/> gives a value (or true), at most <paramref name="ms"/>.</summary>
-    public static async Task<T> Until<T>(Func<T?> probe, int ms = 8000)
-    {
-        var end = DateTime.UtcNow.AddMilliseconds(ms);
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            var value = probe();
-            if (value is not null && !(value is bool b && !b)) return value;
-            if (DateTime.UtcNow > end) throw new TimeoutException("Condition not reached.");
-            await Task.Delay(20);
-        }
-    }
-
     public static async Task Pump(int ms)
     {
         var end = DateTime.UtcNow.AddMilliseconds(ms);
@@ -50,8 +37,19 @@ internal static class AppKit
     {
         var window = new MainWindow();
         window.Show();
-        await Until(() => Groups(window).Any());
+        await TestUi.Until(() => Groups(window).Any());
         return window;
+    }
+
+    /// <summary>A sub-account (password abc123) of main account <paramref name="mainId"/>, added through the client's MemberApi.</summary>
+    public static async Task<string> NewChildAsync(string mainId)
+    {
+        var name = "c" + Guid.NewGuid().ToString("N")[..9];
+        Assert.True((await new MemberApi().saveSubUserInfo(new SaveSubMemberInfoClientRequest
+        {
+            user_parentid = mainId, user_name = name, user_password = "abc123", user_status = 1,
+        })).result);
+        return name;
     }
 
     public static void Close(MainWindow window)
@@ -80,7 +78,7 @@ internal static class AppKit
         Assert.True(saved.result, saved.message);
         ViewModel(window).ReBuildGroupPanel(group.GroupId);
         window.FindControl<SukiSideMenu>("QuaretiaLeftMenu")!.SelectedItem = item;
-        var view = await Until(() => group.GetAllChatTabs().LastOrDefault(tab => tab.chatType == chatType).viewRef);
+        var view = await TestUi.Until(() => group.GetAllChatTabs().LastOrDefault(tab => tab.chatType == chatType).viewRef);
         var chat = (ChatViewModel)view!.DataContext!;
         group.ActivateChatTab(chat.ChatId);
         await Pump(300);
@@ -92,7 +90,7 @@ internal static class AppKit
 
     /// <summary>The named control once the (asynchronously built) view has it.</summary>
     public static Task<T> FindAsync<T>(Control root, string name) where T : Control =>
-        Until(() => root.GetLogicalDescendants().OfType<T>().FirstOrDefault(control => control.Name == name));
+        TestUi.Until(() => root.GetLogicalDescendants().OfType<T>().FirstOrDefault(control => control.Name == name));
 
     public static Button Button(Control root, string text) =>
         root.GetLogicalDescendants().OfType<Button>().First(button => button.Content as string == text);

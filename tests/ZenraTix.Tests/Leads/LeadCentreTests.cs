@@ -3,7 +3,6 @@ using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.LogicalTree;
 using Quaretia.Shared.Leads;
-using ZenraTix.Models.Api.Member;
 using ZenraTix.Models.Lead;
 using ZenraTix.TransControls.Leads;
 using ZenraTix.TransControls.MainView;
@@ -50,7 +49,7 @@ public class LeadCentreTests
     private static TabControl Tabs(MainWindow window) => window.FindControl<MainTabView>("MainTab")!.MainTab;
 
     private static Task<LeadWorkspaceView> Workspace(MainWindow window) =>
-        AppKit.Until(() => Tabs(window).Items.OfType<TabItem>().FirstOrDefault(tab => tab.Name == "LEADCOUNTER")?.Content as LeadWorkspaceView);
+        TestUi.Until(() => Tabs(window).Items.OfType<TabItem>().FirstOrDefault(tab => tab.Name == "LEADCOUNTER")?.Content as LeadWorkspaceView);
 
     [AvaloniaFact]
     public async Task MainAccountEnablesCountingOnTheSettingsPageWithAMaskingPreview()
@@ -67,7 +66,7 @@ public class LeadCentreTests
         enabled.IsChecked = true;
         AppKit.Click(AppKit.Button(workspace, "保存进粉设置"));
 
-        var saved = await AppKit.Until(() => AppKit.OpenWindows<TrMessageBoxWindow>().FirstOrDefault());
+        var saved = await TestUi.Until(() => AppKit.OpenWindows<TrMessageBoxWindow>().FirstOrDefault());
         saved.Close();
         var settings = TestServer.Store.Read(d => d.LeadTeams[account.User.Id].Settings);
         Assert.True(settings.Enabled);
@@ -91,10 +90,10 @@ public class LeadCentreTests
         await AppKit.ViewModel(window).LeadOverviewCommand.ExecuteAsync(null);
         var workspace = await Workspace(window);
         var newFans = await AppKit.FindAsync<Border>(workspace, "LeadAnalysisNewCard");
-        await AppKit.Until(() => newFans.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "2 人"));
+        await TestUi.Until(() => newFans.GetLogicalDescendants().OfType<TextBlock>().Any(t => t.Text == "2 人"));
         workspace.SelectPage(LeadPage.Details);
         var grid = await AppKit.FindAsync<DataGrid>(workspace, "LeadDetailGrid");
-        await AppKit.Until(() => grid.ItemsSource?.Cast<object>().Count() == 2);
+        await TestUi.Until(() => grid.ItemsSource?.Cast<object>().Count() == 2);
         AppKit.Close(window);
     }
 
@@ -110,11 +109,11 @@ public class LeadCentreTests
         await AppKit.ViewModel(window).LeadDetailsCommand.ExecuteAsync(null);
         var workspace = await Workspace(window);
         var grid = await AppKit.FindAsync<DataGrid>(workspace, "LeadDetailGrid");
-        await AppKit.Until(() => grid.ItemsSource?.Cast<object>().Count() == 2);
+        await TestUi.Until(() => grid.ItemsSource?.Cast<object>().Count() == 2);
 
         AppKit.Find<TextBox>(workspace, "LeadDetailKeyword").Text = "0011";
         AppKit.Click(AppKit.Find<Button>(workspace, "LeadDetailSearch"));
-        await AppKit.Until(() => grid.ItemsSource?.Cast<object>().Count() == 1);
+        await TestUi.Until(() => grid.ItemsSource?.Cast<object>().Count() == 1);
 
         var hidden = (await service.QueryDetailsAsync(new LeadQuery { Keyword = "0011" })).Items.Single();
         Assert.True(await service.DeleteLeadsAsync([hidden.OrderId]));
@@ -129,11 +128,7 @@ public class LeadCentreTests
     public async Task DetailsFilterByMemberChosenInThePicker()
     {
         var main = await CountingTeamAsync();
-        var child = "c" + Guid.NewGuid().ToString("N")[..9];
-        Assert.True((await new MemberApi().saveSubUserInfo(new SaveSubMemberInfoClientRequest
-        {
-            user_parentid = main.User.Id, user_name = child, user_password = "abc123", user_status = 1,
-        })).result);
+        var child = await AppKit.NewChildAsync(main.User.Id);
         await LeadCounterService.Current.ReportLeadCaptureAsync(1, "WA", Observation("wa:jid:6281234560021@c.us", "promo", "m1"));
         await LeadCounterService.Current.SynchronizeAndReviewAsync();
         await TestServer.LoginAsync(child, "abc123");
@@ -146,18 +141,18 @@ public class LeadCentreTests
         await AppKit.ViewModel(window).LeadDetailsCommand.ExecuteAsync(null);
         var workspace = await Workspace(window);
         var grid = await AppKit.FindAsync<DataGrid>(workspace, "LeadDetailGrid");
-        await AppKit.Until(() => grid.ItemsSource?.Cast<object>().Count() == 2);
+        await TestUi.Until(() => grid.ItemsSource?.Cast<object>().Count() == 2);
 
         AppKit.Click(AppKit.Find<Button>(workspace, "LeadDetailMemberPicker"));
-        var picker = await AppKit.Until(() => AppKit.OpenWindows<LeadFilterPickerDialog>().FirstOrDefault(w => w.Title == "选择团队成员"));
+        var picker = await TestUi.Until(() => AppKit.OpenWindows<LeadFilterPickerDialog>().FirstOrDefault(w => w.Title == "选择团队成员"));
         AppKit.Find<TextBox>(picker, "LeadFilterSearch").Text = child;
         var rows = picker.GetLogicalDescendants().OfType<CheckBox>().Where(c => c.Name == "LeadFilterChoice").ToList();
-        (await AppKit.Until(() => rows.Where(c => c.Parent is Border { IsVisible: true }).ToList() is [var only] ? only : null)).IsChecked = true;
+        (await TestUi.Until(() => rows.Where(c => c.Parent is Border { IsVisible: true }).ToList() is [var only] ? only : null)).IsChecked = true;
         AppKit.Click(AppKit.Find<Button>(picker, "LeadFilterConfirm"));
-        await AppKit.Until(() => AppKit.Find<TextBlock>(workspace, "LeadDetailMemberSummary").Text == "已选：" + child);
+        await TestUi.Until(() => AppKit.Find<TextBlock>(workspace, "LeadDetailMemberSummary").Text == "已选：" + child);
         AppKit.Click(AppKit.Find<Button>(workspace, "LeadDetailSearch"));
 
-        await AppKit.Until(() => grid.ItemsSource?.Cast<object>().Count() == 1);
+        await TestUi.Until(() => grid.ItemsSource?.Cast<object>().Count() == 1);
         Assert.Equal("+628******0022", (await LeadCounterService.Current.QueryDetailsAsync(new LeadQuery
         {
             UserIds = [TestServer.Store.FindUser(child)!.Id],
@@ -174,32 +169,32 @@ public class LeadCentreTests
         await AppKit.ViewModel(window).LeadActivitiesCommand.ExecuteAsync(null);
         var workspace = await Workspace(window);
 
-        AppKit.Click(await AppKit.Until(() => workspace.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == "新建")));
-        var editor = await AppKit.Until(() => AppKit.OpenWindows<LeadActivityEditorDialog>().FirstOrDefault());
+        AppKit.Click(await TestUi.Until(() => workspace.GetLogicalDescendants().OfType<Button>().FirstOrDefault(b => b.Content as string == "新建")));
+        var editor = await TestUi.Until(() => AppKit.OpenWindows<LeadActivityEditorDialog>().FirstOrDefault());
         AppKit.Find<TextBox>(editor, "LeadActivityName").Text = "Spring";
         AppKit.Find<TextBox>(editor, "LeadActivityKeywords").Text = "promo\nspring";
         AppKit.Click(AppKit.Find<Button>(editor, "LeadActivitySave"));
-        await AppKit.Until(() => !editor.IsVisible);
-        var list = await AppKit.Until(() => workspace.GetLogicalDescendants().OfType<DataGrid>().FirstOrDefault(g => g.ItemsSource?.Cast<object>().Count() == 1));
+        await TestUi.Until(() => !editor.IsVisible);
+        var list = await TestUi.Until(() => workspace.GetLogicalDescendants().OfType<DataGrid>().FirstOrDefault(g => g.ItemsSource?.Cast<object>().Count() == 1));
 
         list.SelectedIndex = 0;
         AppKit.Click(AppKit.Button(workspace, "修改"));
-        editor = await AppKit.Until(() => AppKit.OpenWindows<LeadActivityEditorDialog>().FirstOrDefault(w => w != editor));
+        editor = await TestUi.Until(() => AppKit.OpenWindows<LeadActivityEditorDialog>().FirstOrDefault(w => w != editor));
         AppKit.Find<TextBox>(editor, "LeadActivityName").Text = "Summer";
         AppKit.Find<CheckBox>(editor, "LeadActivityExcludeMain").IsChecked = false;
         AppKit.Click(AppKit.Find<Button>(editor, "LeadActivitySave"));
-        await AppKit.Until(() => !editor.IsVisible);
+        await TestUi.Until(() => !editor.IsVisible);
 
         var saved = TestServer.Store.Read(d => d.LeadTeams[account.User.Id].Activities.Single());
         Assert.Equal(("Summer", 2L, false), (saved.Name, saved.Version, saved.ExcludeMainAccount ?? true));
         Assert.Equal(["promo", "spring"], saved.Rules.Select(r => r.Keyword));
 
-        list = await AppKit.Until(() => workspace.GetLogicalDescendants().OfType<DataGrid>().FirstOrDefault(g => g.ItemsSource?.Cast<object>().Count() == 1));
+        list = await TestUi.Until(() => workspace.GetLogicalDescendants().OfType<DataGrid>().FirstOrDefault(g => g.ItemsSource?.Cast<object>().Count() == 1));
         list.SelectedIndex = 0;
         AppKit.Click(AppKit.Button(workspace, "删除"));
-        var confirm = await AppKit.Until(() => AppKit.OpenWindows<TrMessageBoxWindow>().FirstOrDefault());
+        var confirm = await TestUi.Until(() => AppKit.OpenWindows<TrMessageBoxWindow>().FirstOrDefault());
         AppKit.Click(AppKit.Button(confirm, "确定"));
-        await AppKit.Until(() => TestServer.Store.Read(d => d.LeadTeams[account.User.Id].Activities.Count == 0));
+        await TestUi.Until(() => TestServer.Store.Read(d => d.LeadTeams[account.User.Id].Activities.Count == 0));
         AppKit.Close(window);
     }
 
@@ -208,11 +203,7 @@ public class LeadCentreTests
     {
         var main = TestServer.NewMainAccount();
         await TestServer.LoginAsync(main.Name, main.Password);
-        var child = "c" + Guid.NewGuid().ToString("N")[..9];
-        Assert.True((await new MemberApi().saveSubUserInfo(new SaveSubMemberInfoClientRequest
-        {
-            user_parentid = main.User.Id, user_name = child, user_password = "abc123", user_status = 1,
-        })).result);
+        var child = await AppKit.NewChildAsync(main.User.Id);
         await TestServer.LoginAsync(child, "abc123");
         var window = await AppKit.OpenMainWindowAsync();
         var vm = AppKit.ViewModel(window);

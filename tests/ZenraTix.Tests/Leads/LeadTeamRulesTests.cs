@@ -1,5 +1,4 @@
 using Quaretia.Shared.Leads;
-using ZenraTix.Models.Api.Member;
 using ZenraTix.Models.Lead;
 using static ZenraTix.Tests.Leads.LeadCentreTests;
 
@@ -9,16 +8,6 @@ namespace ZenraTix.Tests.Leads;
 public class LeadTeamRulesTests
 {
     private static LeadCounterService Service => LeadCounterService.Current;
-
-    private static async Task<string> NewChildAsync(string mainId)
-    {
-        var name = "c" + Guid.NewGuid().ToString("N")[..9];
-        Assert.True((await new MemberApi().saveSubUserInfo(new SaveSubMemberInfoClientRequest
-        {
-            user_parentid = mainId, user_name = name, user_password = "abc123", user_status = 1,
-        })).result);
-        return name;
-    }
 
     private static async Task SignInAsync(string name)
     {
@@ -42,7 +31,7 @@ public class LeadTeamRulesTests
     public async Task TheSameCustomerOnTheSameAccountCountsOnceForTheTeam()
     {
         var main = await CountingTeamAsync();
-        var child = await NewChildAsync(main.User.Id);
+        var child = await AppKit.NewChildAsync(main.User.Id);
         await Service.ReportLeadCaptureAsync(1, "WA", Observation("wa:jid:6281234560201@c.us", "promo", "m1"));
         await Service.SynchronizeAndReviewAsync();
 
@@ -61,7 +50,7 @@ public class LeadTeamRulesTests
     public async Task OnlyTheMainAccountChangesTeamSettings()
     {
         var main = await CountingTeamAsync();
-        var child = await NewChildAsync(main.User.Id);
+        var child = await AppKit.NewChildAsync(main.User.Id);
         await SignInAsync(child);
 
         Assert.True(Service.CanUse);

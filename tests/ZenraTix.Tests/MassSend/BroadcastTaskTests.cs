@@ -126,7 +126,7 @@ public class BroadcastTaskTests
         BroadcastStartupWindow? startup = null;
         app = await MassSendApp.OpenAsync(name, pwd, async window =>
         {
-            startup = await MassSendApp.WaitFor(() => window.OwnedWindows.OfType<BroadcastStartupWindow>().FirstOrDefault());
+            startup = await TestUi.Until(() => window.OwnedWindows.OfType<BroadcastStartupWindow>().FirstOrDefault());
         });
         try
         {

@@ -1,14 +1,10 @@
-using System.Reflection;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using Avalonia.Controls;
 using Avalonia.Threading;
-using Avalonia.VisualTree;
-using Microsoft.Web.WebView2.Core;
 using Quaretia.Shared.Data;
 using ZenraTix.Models;
 using ZenraTix.Models.ChatSet;
-using ZenraTix.TransControls.Browser;
 using ZenraTix.TransControls.MassSender;
 using ZenraTix.ViewModels;
 
@@ -46,27 +42,13 @@ internal sealed class MassSendApp
     public static async Task<MassSendApp> OpenAsync(string name, string password, Func<MainWindow, Task>? whileOpening = null)
     {
         await TestServer.LoginAsync(name, password);
-        CoreWebView2? page = null;
-        Action<CoreWebView2> created = core => page = core;
-        CoreWebView2.Created += created;
         var window = new MainWindow();
         window.Show();
-        try
-        {
-            // 无界面平台不给 NativeControlHost 句柄：像 X11 那样给标签页的浏览器宿主一个
-            var host = await WaitFor(() => window.GetVisualDescendants().OfType<ChatWebview2Host>().FirstOrDefault());
-            typeof(ChatWebview2Host).GetField("_hwnd", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(host, (nint)1);
-            typeof(ChatWebview2Host).GetMethod("QueueInitialization", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(host, null);
-            await WaitFor(() => page);
-        }
-        finally
-        {
-            CoreWebView2.Created -= created;
-        }
+        var page = await TestUi.StartBrowserAsync(window);
         var app = new MassSendApp { Window = window, OwnerUid = BroadcastTaskListViewModel.GetOwnerUid() };
-        page!.PageResponder = app.PlayWhatsApp;
+        page.PageResponder = app.PlayWhatsApp;
         if (whileOpening != null) await whileOpening(window);
-        else await WaitFor(() => !app.Main.IsBroadcastQueuePaused); // 队列启动后再建任务，免得被当作启动时未完成的任务
+        else await TestUi.Until(() => !app.Main.IsBroadcastQueuePaused); // 队列启动后再建任务，免得被当作启动时未完成的任务
         return app;
     }
 
@@ -111,9 +93,9 @@ internal sealed class MassSendApp
     public async Task<(MassSenderWindow Editor, MassSenderViewModel Sender, Task Closed)> OpenEditorAsync(MassBroadcastTaskInfo? task = null)
     {
         var closed = Main.OpenBroadcastTaskEditorAsync(task);
-        var editor = await WaitFor(() => Window.OwnedWindows.OfType<MassSenderWindow>().FirstOrDefault(w => w.IsVisible));
+        var editor = await TestUi.Until(() => Window.OwnedWindows.OfType<MassSenderWindow>().FirstOrDefault(w => w.IsVisible));
         var sender = (MassSenderViewModel)editor.DataContext!;
-        await WaitFor(() => sender.TabItems.Any(tab => tab.IsSelected) && editor.Content is Control { IsEnabled: true } ? sender : null);
+        await TestUi.Until(() => sender.TabItems.Any(tab => tab.IsSelected) && editor.Content is Control { IsEnabled: true } ? sender : null);
         return (editor, sender, closed);
     }
 
@@ -121,7 +103,7 @@ internal sealed class MassSendApp
 
     public async Task<MassBroadcastTaskInfo> WaitForStatus(string name, MassBroadcastTaskStatus status)
     {
-        try { return await WaitFor(() => Store.ListTasks(OwnerUid).FirstOrDefault(task => task.TaskName == name && task.Status == status), 60); }
+        try { return await TestUi.Until(() => Store.ListTasks(OwnerUid).FirstOrDefault(task => task.TaskName == name && task.Status == status), 60); }
         catch (TimeoutException) { Assert.Fail($"{name}: {Task(name).Status} {Task(name).ErrorMessage}, sent {Sent.Count}"); throw; }
     }
 
@@ -129,18 +111,5 @@ internal sealed class MassSendApp
     {
         Window.ConfirmExit();
         Window.Close();
-    }
-
-    public static async Task<T> WaitFor<T>(Func<T?> probe, int seconds = 30)
-    {
-        var until = DateTime.Now.AddSeconds(seconds);
-        while (true)
-        {
-            Dispatcher.UIThread.RunJobs();
-            var value = probe();
-            if (value is not null && value is not false) return value;
-            if (DateTime.Now > until) throw new TimeoutException("condition not met in " + seconds + " s");
-            await System.Threading.Tasks.Task.Delay(50);
-        }
     }
 }

@@ -23,7 +23,7 @@ public class ScriptInjectionTests
             return injected && script.Contains("window[\"__IQUARETIA_WHATSAPP_LOADED__\"] === true", StringComparison.Ordinal) ? "true" : null;
         });
 
-        await ChatTab.Until(() => injected);
+        await TestUi.Until(() => injected);
         var scripts = tab.Browser.ExecutedScripts;
         var main = scripts.Single(s => s.Contains("iQuaretiaPageTranslator(", StringComparison.Ordinal));
         Assert.Contains(ZenraTix.Server.ZenraTixServer.HeldScripts()["WhatsApp"], main);
@@ -34,6 +34,6 @@ public class ScriptInjectionTests
             && s.Contains("__IQUARETIA_ARCHIVE_PLATFORM_STATE__", StringComparison.Ordinal));
         Assert.Contains(scripts, s => s.Contains("__IQUARETIA_WHATSAPP_SEND_GUARD__", StringComparison.Ordinal)
             || s.Contains("iQuaretiaSendGuard(", StringComparison.Ordinal));
-        await ChatTab.Until(() => tab.Browser.ExecutedScripts.Count(s => s.Contains("rebind();", StringComparison.Ordinal)) > 0);
+        await TestUi.Until(() => tab.Browser.ExecutedScripts.Count(s => s.Contains("rebind();", StringComparison.Ordinal)) > 0);
     }
 }

@@ -49,7 +49,7 @@ public class ScriptUpdateTests : IDisposable
         window.Show();
         ((LoadScriptViewModel)window.DataContext!).ExecuteOkCommand.Execute(null);
 
-        await ChatTab.Until(() => CachedVersion() == release.Version, 30);
+        await TestUi.Until(() => CachedVersion() == release.Version, 30);
         Assert.Equal(ScriptBucket.Held["WhatsApp"], ScriptHelper.getScript(21, ""));
         Assert.Equal(ScriptBucket.Held["WhatsAppGuard"], ScriptHelper.getWhatsAppGuardScript());
         Assert.Equal(ScriptBucket.Held["Badoo"], ScriptHelper.getScript(51, ""));
@@ -107,12 +107,12 @@ public class ScriptUpdateTests : IDisposable
             script.Contains("['__IQUARETIA_WHATSAPP_MASS_SENDER__'].apiVersion", StringComparison.Ordinal) ? "2" : null);
         var group = (ChatGroupViewModel)tab.Window.GetVisualDescendants().OfType<ChatGroupView>().Single().DataContext!;
         var sender = new MassSenderViewModel(group);
-        await ChatTab.Until(() => sender.TabItems.Count == 1);
+        await TestUi.Until(() => sender.TabItems.Count == 1);
         sender.TabItems[0].IsSelected = true;
 
         await sender.FetchContactsCommand.ExecuteAsync(null);
 
-        await ChatTab.Until(() => sender.LogText.Contains("WhatsApp 群发脚本接口版本不兼容，请更新脚本。", StringComparison.Ordinal));
+        await TestUi.Until(() => sender.LogText.Contains("WhatsApp 群发脚本接口版本不兼容，请更新脚本。", StringComparison.Ordinal));
         Assert.Empty(sender.ContactItems);
     }
 }

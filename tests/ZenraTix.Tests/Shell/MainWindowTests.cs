@@ -147,7 +147,7 @@ public class MainWindowTests
             Assert.Equal(["https://www.vendor.example/", "https://www.vendor.example/html/faq/", "https://vendor.example/html/contactus/"],
                 help.Select(b => (string)b.CommandParameter!));
             help[1].Command!.Execute(help[1].CommandParameter);
-            await ShellUi.WaitUntil(() => File.Exists(log) && File.ReadAllText(log).Contains("https://www.vendor.example/html/faq/"));
+            await TestUi.Until(() => File.Exists(log) && File.ReadAllText(log).Contains("https://www.vendor.example/html/faq/"));
         }
         finally
         {

@@ -57,7 +57,7 @@ public class SettingsAndUpdateTests
 
         new LoginWindow();
 
-        await ShellUi.WaitUntil(() => Rows(user.Id) == (1, 2));
+        await TestUi.Until(() => Rows(user.Id) == (1, 2));
     }
 
     [AvaloniaFact]

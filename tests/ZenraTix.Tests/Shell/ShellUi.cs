@@ -1,6 +1,5 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
-using Avalonia.Threading;
 using SukiUI.Dialogs;
 using ZenraTix.ViewModels;
 
@@ -32,18 +31,6 @@ internal static class ShellUi
     }
 
     public static string? Text(ISukiDialog? dialog) => Assert.IsType<SukiDialog>(dialog).Content as string;
-
-    /// <summary>Lets the UI thread run until <paramref name="done"/> holds (or fails after the timeout).</summary>
-    public static async Task WaitUntil(Func<bool> done, int seconds = 15)
-    {
-        var until = DateTime.UtcNow.AddSeconds(seconds);
-        while (!done())
-        {
-            Assert.True(DateTime.UtcNow < until, "timed out waiting for the UI");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(50);
-        }
-    }
 
     /// <summary>Logs in through the client's MemberApi and opens the main window, as the login window does.</summary>
     public static async Task<MainWindow> OpenMainWindow(string name, string password)

@@ -1,9 +1,6 @@
 using Avalonia.Controls;
-using Avalonia.Threading;
 using Avalonia.VisualTree;
-using System.Reflection;
 using Microsoft.Web.WebView2.Core;
-using ZenraTix.TransControls.Browser;
 using SukiUI.Toasts;
 using ZenraTix.Models.ChatSet;
 using ZenraTix.Models.ChatViewUtil;
@@ -33,32 +30,19 @@ internal sealed record ChatTab(Window Window, ChatView View, ChatViewModel ViewM
         }).result);
         var chatId = helper.getGroupChatsetList(long.Parse(group.chatsetgroup_id)).Single().chatset_id;
 
-        CoreWebView2? browser = null;
-        void Created(CoreWebView2 created) { browser = created; page?.Invoke(created); }
-        CoreWebView2.Created += Created;
-        try
-        {
-            var groupView = new ChatGroupView(new LeftMenuItem { GroupId = group.chatsetgroup_id, ItemName = group.chatsetgroup_title },
-                new SukiToastManager(), false);
-            var window = new Window { Width = 1200, Height = 800, Content = groupView };
-            window.Show();
-            window.Activate();
-            s_lastWindow = window;
-            // The headless platform has no native windows, so NativeControlHost never asks the browser host
-            // for its child window: give the host a window handle and start its own initialization, as
-            // CreateNativeControlCore does on a desktop.
-            await Until(() => window.GetVisualDescendants().OfType<ChatWebview2Host>().Any());
-            var host = window.GetVisualDescendants().OfType<ChatWebview2Host>().Single();
-            typeof(ChatWebview2Host).GetField("_hwnd", BindingFlags.Instance | BindingFlags.NonPublic)!.SetValue(host, (nint)1);
-            typeof(ChatWebview2Host).GetMethod("QueueInitialization", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(host, null);
-            await Until(() => browser != null && browser.Source.StartsWith("https://", StringComparison.Ordinal));
-            await browser!.WhenNavigatedAsync();
-            var view = window.GetVisualDescendants().OfType<ChatView>().Single();
-            var vm = (ChatViewModel)view.DataContext!;
-            await Until(() => vm.getPlatform() != "" && vm.getAccountId() != "" && vm.getSelfLang() != "");
-            return new ChatTab(window, view, vm, browser, chatId);
-        }
-        finally { CoreWebView2.Created -= Created; }
+        var groupView = new ChatGroupView(new LeftMenuItem { GroupId = group.chatsetgroup_id, ItemName = group.chatsetgroup_title },
+            new SukiToastManager(), false);
+        var window = new Window { Width = 1200, Height = 800, Content = groupView };
+        window.Show();
+        window.Activate();
+        s_lastWindow = window;
+        var browser = await TestUi.StartBrowserAsync(window, page);
+        await TestUi.Until(() => browser.Source.StartsWith("https://", StringComparison.Ordinal));
+        await browser.WhenNavigatedAsync();
+        var view = window.GetVisualDescendants().OfType<ChatView>().Single();
+        var vm = (ChatViewModel)view.DataContext!;
+        await TestUi.Until(() => vm.getPlatform() != "" && vm.getAccountId() != "" && vm.getSelfLang() != "");
+        return new ChatTab(window, view, vm, browser, chatId);
     }
 
     /// <summary>The texts the client handed to the page to send (PreparedReplyScriptContract.Start).</summary>
@@ -73,15 +57,4 @@ internal sealed record ChatTab(Window Window, ChatView View, ChatViewModel ViewM
     /// <summary>The page calls QuaretiaObject.method(args) as chrome.webview.hostObjects does.</summary>
     public async Task<T?> CallAsync<T>(string method, params object?[] args) =>
         (T?)await Browser.CallHostObjectAsync("QuaretiaObject", method, args);
-
-    public static async Task Until(Func<bool> condition, int seconds = 20)
-    {
-        var end = DateTime.UtcNow.AddSeconds(seconds);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < end, "timed out");
-            Dispatcher.UIThread.RunJobs();
-            await Task.Delay(20);
-        }
-    }
 }

@@ -33,7 +33,7 @@ public class ReplyBoxTests
         Dispatcher.UIThread.RunJobs();
         tab.View.OutSendTextBox.Text = "/hi";
 
-        await ChatTab.Until(() => tab.ViewModel.HasReplyCandidates);
+        await TestUi.Until(() => tab.ViewModel.HasReplyCandidates);
         Assert.Equal("您好，很高兴为您服务", tab.ViewModel.ReplySuggestionItems.Single().Text);
 
         await tab.ViewModel.FastSendOutEventCommand.ExecuteAsync(null);
