@@ -35,9 +35,15 @@ namespace ZenraTix.Models.Comment
         public string getCommentJson(string userId, string userCode, Int64 chatsetId)
         {
             var info = getCommentInfo(userId, userCode, chatsetId);
+            return buildCommentJson(info, info.id > 0);
+        }
+
+        //备注信息转为聊天页面显示用的json
+        private string buildCommentJson(CommentInfo info, bool success)
+        {
             var commentJson = new CommentJsonObj
             {
-                success = info.id > 0
+                success = success
             };
             if (commentJson.success)
             {

@@ -250,21 +250,7 @@ namespace ZenraTix.Models.Comment
             }
 
             var info = getWhatsAppCommentInfo(userId, chatsetId, whatsappContext);
-            var commentJson = new CommentJsonObj
-            {
-                success = info.id > 0 && !info.whatsappconflict
-            };
-            if (commentJson.success)
-            {
-                commentJson.info.commentName = info.name;
-                commentJson.info.commentStatus = getStatusText(info.status);
-                if (!string.IsNullOrEmpty(info.tags))
-                {
-                    commentJson.info.tags = info.tags.Split(',').ToList();
-                }
-            }
-
-            return Newtonsoft.Json.JsonConvert.SerializeObject(commentJson);
+            return buildCommentJson(info, info.id > 0 && !info.whatsappconflict);
         }
 
         public CommentInfo getWhatsAppLegacyCommentInfo(string userId, long chatsetId, string title, string nativeAccountKey = "")
