@@ -92,15 +92,16 @@ public class FastMessageTests
     [AvaloniaFact]
     public async Task PagesHoldThirtyMessages()
     {
-        var (_, list) = await OpenListAsync();
+        var (view, list) = await OpenListAsync();
         var helper = new FastMessageHelper();
         for (var i = 1; i <= 31; i++)
             Assert.True(helper.saveFastInfo(new FastMessageInfo
             {
                 message_uid = QuickReplyLibrary.UserId, message_title = $"话术{i:00}", message_code = $"HS{i:00}", message_text = "text",
             }));
-        list.reload();
+        list.RefreshEventCommand.Execute(null);
         Assert.Equal((30, "第 1 页 / 共 2 页 "), (list.FastSendList!.Count, list.CurrPageInfo));
+        Assert.Same(list.FastSendList, view.FindControl<DataGrid>("SendListGrid")!.ItemsSource);
 
         list.NextEventCommand.Execute(null);
         Assert.Equal(["话术31"], Names(list));

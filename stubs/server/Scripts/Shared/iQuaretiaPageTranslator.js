@@ -1,6 +1,7 @@
 // 聊天页面翻译的公共部分，服务端发布时放在调用它的平台脚本前面。平台脚本给出页面上的位置
 // (输入框、发送按钮、当前会话的消息……)，这里完成其余工作：
-//  - 收到的消息经客户端批量翻译(getBatchTransMessageList)后显示在原文下方；
+//  - 收到的消息翻译后显示在原文下方：会话打开或切换后已有的消息一次批量翻译(getBatchTransMessageList)，
+//    之后新到的消息逐条翻译(getTransMessage 类型 0 私聊、1 群聊)；
 //  - 输入框按 Enter 时先翻译成对方语言(getTransMessage 类型 2)再发送，'--' 表示已是对方语言按原文发送，
 //    'ERR002'、'~' 或空表示会话或设置已变化，不发送；
 //  - 客户端的快捷回复：fastSendMessage(文本, 是否翻译)、sendPreparedMessage(已翻译的文本)；
@@ -16,7 +17,7 @@ function iQuaretiaPageTranslator(config) {
     }
 
     var state = { disposed: false, transOpen: false, groupOpen: false, commentOpen: false, sendColor: '', receiveColor: '',
-        pageId: '', sending: false, comment: null, translated: 0, sent: 0, error: '' };
+        pageId: '', backlogPageId: null, sending: false, comment: null, translated: 0, sent: 0, error: '' };
 
     function bridge() {
         try { return window.chrome.webview.hostObjects.QuaretiaObject; } catch (_) { return null; }
@@ -50,6 +51,7 @@ function iQuaretiaPageTranslator(config) {
             state.sendColor = values[3] || '';
             state.receiveColor = values[4] || '';
             document.querySelectorAll('[istr="true"]').forEach(function (node) { node.remove(); });
+            state.backlogPageId = null;
             return iQuaretiaMessageContentTrans();
         }).catch(function (error) { state.error = String(error && error.message || error); return false; });
     }
@@ -65,7 +67,7 @@ function iQuaretiaPageTranslator(config) {
         state.translated++;
     }
 
-    // 翻译当前会话中尚未翻译的收到的消息(一次批量)
+    // 翻译当前会话中尚未翻译的收到的消息：会话切换后的第一遍一次批量，之后新到的逐条
     function iQuaretiaMessageContentTrans() {
         if (!page() || !state.transOpen) return Promise.resolve(false);
         var current = chat();
@@ -74,16 +76,23 @@ function iQuaretiaPageTranslator(config) {
             return !row.outgoing && row.text && row.node && !row.node.querySelector('[istr="true"]') &&
                 row.node.getAttribute('data-iquaretia-trans') !== 'pending';
         });
+        var backlog = state.backlogPageId !== state.pageId;
+        state.backlogPageId = state.pageId;
         if (rows.length === 0) return Promise.resolve(true);
+        var sendtype = current && current.isGroup ? 1 : 0;
         var items = rows.map(function (row, index) {
             row.node.setAttribute('data-iquaretia-trans', 'pending');
-            return { inx: index + 1, sendtype: current && current.isGroup ? '1' : '0', sourceText: row.text };
+            return { inx: index + 1, sendtype: String(sendtype), sourceText: row.text };
         });
-        return call('getBatchTransMessageList', JSON.stringify(items)).then(function (json) {
+        var done = backlog ? call('getBatchTransMessageList', JSON.stringify(items)).then(function (json) {
             var results = typeof json === 'string' ? JSON.parse(json || '[]') : json || [];
             results.forEach(function (item) { var row = rows[item.inx - 1]; if (row) showTranslation(row.node, item.targetText); });
-            return true;
-        }).catch(function () { return false; }).then(function (result) {
+        }) : Promise.allSettled(rows.map(function (row) {
+            return call('getTransMessage', row.text, sendtype).then(function (text) { showTranslation(row.node, text); });
+        })).then(function (results) {
+            if (results.some(function (item) { return item.status === 'rejected'; })) throw new Error('getTransMessage failed');
+        });
+        return done.then(function () { return true; }).catch(function () { return false; }).then(function (result) {
             rows.forEach(function (row) { row.node.removeAttribute('data-iquaretia-trans'); });
             return result;
         });

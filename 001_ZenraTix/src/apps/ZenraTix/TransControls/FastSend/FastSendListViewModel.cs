@@ -169,7 +169,7 @@ namespace ZenraTix.TransControls.FastSend
         [RelayCommand]
         private void RefreshEvent()
         {//刷新
-            loadData();
+            reload();
             _toaManager!.CreateToast()
             .OfType(NotificationType.Success)
             .Dismiss().After(TimeSpan.FromSeconds(3), true)
