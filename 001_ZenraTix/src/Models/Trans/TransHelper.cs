@@ -528,7 +528,7 @@ namespace ZenraTix.Models.Trans
                                 transRequestModel.platform = info.platform;
                                 transRequestModel.userId = info.userid;
                                 transRequestModel.accountId = info.accountid;
-                                transRequestModel.sourceTxt = sourceText;
+                                transRequestModel.sourceTxt = restoreText;
                                 transRequestModel.targetLang = info.targetLang;
                                 switch (info.platform)
                                 {
@@ -667,14 +667,14 @@ namespace ZenraTix.Models.Trans
                 {
                     if (isAll)
                     {
-                        context.tbl_chatcache.Where(t => t.chatcache_uid == currUserId).ExecuteDeleteAsync();
+                        context.tbl_chatcache.Where(t => t.chatcache_uid == currUserId).ExecuteDelete();
                     }
                     else
                     {
                         MemberSet msObj = new MemberSet();
                         MemberSetEntity memberSetEntity = msObj.getMembersetInfo(currUserId);
                         int trcacheDays = memberSetEntity.memberset_trcachedays;
-                        context.tbl_chatcache.Where(t => t.chatcache_uid == currUserId && t.chatcache_updatetime < DateTime.Now.AddDays(-1 * trcacheDays)).ExecuteDeleteAsync();
+                        context.tbl_chatcache.Where(t => t.chatcache_uid == currUserId && t.chatcache_updatetime < DateTime.Now.AddDays(-1 * trcacheDays)).ExecuteDelete();
                     }
                 }
             }
@@ -690,14 +690,14 @@ namespace ZenraTix.Models.Trans
                 {
                     if (isAll)
                     {
-                        context.tbl_chatlog.Where(t => t.chatlog_uid == currUserId).ExecuteDeleteAsync();
+                        context.tbl_chatlog.Where(t => t.chatlog_uid == currUserId).ExecuteDelete();
                     }
                     else
                     {
                         MemberSet msObj = new MemberSet();
                         MemberSetEntity memberSetEntity = msObj.getMembersetInfo(currUserId);
                         int cacheDays = memberSetEntity.memberset_cachedays;
-                        context.tbl_chatlog.Where(t => t.chatlog_uid == currUserId && t.chatlog_createtime < DateTime.Now.AddDays(-1 * cacheDays)).ExecuteDeleteAsync();
+                        context.tbl_chatlog.Where(t => t.chatlog_uid == currUserId && t.chatlog_createtime < DateTime.Now.AddDays(-1 * cacheDays)).ExecuteDelete();
                     }
                 }
             }
