@@ -18,6 +18,7 @@ public class CommentIdentityTests
         Assert.False(WhatsAppCommentIdentity.IsStableKey("Alice"));
         Assert.True(TelegramCommentIdentity.IsUserCode("tg:user:5550001"));
         Assert.False(TelegramCommentIdentity.IsUserCode("tg:user:0555"));
+        Assert.False(TelegramCommentIdentity.IsUserCode("tg:user:5abc"));
         Assert.False(TelegramCommentIdentity.IsUserCode("@alice"));
         Assert.True(LineCommentIdentity.IsUserCode("line:user:U1a_b-C"));
         Assert.False(LineCommentIdentity.IsUserCode("line:user:1abc"));

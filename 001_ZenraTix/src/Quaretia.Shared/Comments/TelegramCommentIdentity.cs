@@ -12,14 +12,14 @@ public static class TelegramCommentIdentity
         }
 
         var rawValue = userCode.AsSpan(UserPrefix.Length);
-        if (rawValue.IsEmpty || rawValue[0] is not >= '1' and <= '9')
+        if (rawValue.IsEmpty || rawValue[0] is not (>= '1' and <= '9'))
         {
             return false;
         }
 
         foreach (var character in rawValue)
         {
-            if (character is not >= '0' and <= '9')
+            if (character is not (>= '0' and <= '9'))
             {
                 return false;
             }
