@@ -90,6 +90,24 @@ public class FastMessageTests
     }
 
     [AvaloniaFact]
+    public async Task EditingAMessageKeepsItsKeywordsAndPriority()
+    {
+        var (_, list) = await OpenListAsync();
+        Assert.True(new FastMessageHelper().saveFastInfo(new FastMessageInfo
+        {
+            message_uid = QuickReplyLibrary.UserId, message_title = "报价单", message_code = "BJD", message_text = "Price", message_language = "en",
+            message_keywords = "price, 报价", message_priority = 2,
+        }));
+        list.RefreshEventCommand.Execute(null);
+        list.UpdateInfoEvent(Assert.Single(list.FastSendList!).message_id);
+        var form = OpenedForm();
+        form.MsgTxt = "Our price list";
+        form.SubmitEventCommand.Execute(null);
+        var saved = Assert.Single(QuickReplyLibrary.Open().List(QuickReplyLibrary.UserId));
+        Assert.Equal(("Our price list", "price, 报价", 2), (saved.Text, saved.Keywords, saved.Priority));
+    }
+
+    [AvaloniaFact]
     public async Task PagesHoldThirtyMessages()
     {
         var (view, list) = await OpenListAsync();
