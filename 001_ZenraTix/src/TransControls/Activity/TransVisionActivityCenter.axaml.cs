@@ -83,8 +83,15 @@ public partial class ActivityCenterView : UserControl
         {
             return;
         }
-        await using var stream = await file.OpenWriteAsync();
-        await using var writer = new System.IO.StreamWriter(stream);
-        await writer.WriteAsync(_viewModel.ExportCountersCsv());
+        try
+        {
+            await using var stream = await file.OpenWriteAsync();
+            await using var writer = new System.IO.StreamWriter(stream);
+            await writer.WriteAsync(_viewModel.ExportCountersCsv());
+        }
+        catch (Exception ex) when (ex is System.IO.IOException or UnauthorizedAccessException)
+        {
+            CounterSummary.Text = ex.Message;
+        }
     }
 }
