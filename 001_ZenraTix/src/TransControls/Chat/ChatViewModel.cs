@@ -15,14 +15,6 @@ namespace ZenraTix.TransControls.Chat
     {
         public async Task HandleReplyObservationAsync(Quaretia.Shared.Browser.CustomerMessageObservation observation)
         {
-            if (IsSessionAutoReply)
-            {
-                await Dispatcher.UIThread.InvokeAsync(TakeOverReply);
-            }
-            if (IsSmartReplyEnabled)
-            {
-                await Dispatcher.UIThread.InvokeAsync(() => IsSmartReplyEnabled = false);
-            }
             if (!SupportsRuntimeSmartReplyPlatform(observation.Platform))
             {
                 await Dispatcher.UIThread.InvokeAsync(() =>
