@@ -429,7 +429,7 @@ namespace ZenraTix.TransControls.MassSender
                             var b = normalizeKey(expected);
                             if (!a || !b) return false;
                             if (a === b) return true;
-                            return a.indexOf(b) >= 0 || b.indexOf(a) >= 0;
+                            return a.indexOf(b) >= 0;
                         };
 
                         var shortName = function(name) {
@@ -1561,7 +1561,7 @@ namespace ZenraTix.TransControls.MassSender
                                         exact = rows[i];
                                         break;
                                     }
-                                    if (targetDigits && targetDigits.length >= 5 && rowDigits
+                                    if (targetDigits && targetDigits.length >= 5 && rowDigits && rowDigits.length >= 5
                                         && (rowDigits.indexOf(targetDigits) >= 0 || targetDigits.indexOf(rowDigits) >= 0)) {
                                         exact = rows[i];
                                         break;
