@@ -313,6 +313,7 @@ public partial class MassSenderViewModel
                                 var overlayVisible = isTelegramAttachmentOverlayVisible();
                                 var overlaySendBtn = findTelegramAttachmentSendButton('image') || findTelegramAttachmentSendButton('file');
                                 var mainSendBtn = findTelegramSendButton();
+                                if (overlaySendBtn && overlaySendBtn === mainSendBtn) overlaySendBtn = null;
                                 var composerReady = !!findTelegramEditorInMiddle();
 
                                 if (!overlayVisible && !overlaySendBtn && composerReady) {
@@ -430,13 +431,14 @@ public partial class MassSenderViewModel
                                 var target = targets[ti];
                                 if (!target || !target.isConnected) continue;
                                 if (!isInMainArea(target)) continue;
+                                var sendBtnBefore = findTelegramAttachmentSendButton(kind);
                                 var stateBefore = {
                                     previewCount: 0,
                                     filledInputCount: 0,
-                                    hasSendButton: !!findTelegramAttachmentSendButton(kind)
+                                    hasSendButton: !!sendBtnBefore
                                 };
                                 try {
-                                    var previewBefore = queryAllDeep('#MiddleColumn .media-editor, #MiddleColumn .MediaEditor, #MiddleColumn [data-testid=""send""], #MiddleColumn [data-icon=""send""]');
+                                    var previewBefore = queryAllDeep('#MiddleColumn .media-editor, #MiddleColumn .MediaEditor, #MiddleColumn [data-testid=""send""], #MiddleColumn [data-icon=""send""], div[role=""dialog""], #portals-root, .modal, .popup, .Modal, .Popup');
                                     stateBefore.previewCount = previewBefore.filter(function(node) { return !!node && node.isConnected && isVisible(node); }).length;
                                 } catch (_) {}
                                 try {
@@ -486,7 +488,7 @@ public partial class MassSenderViewModel
                                     if (previewNowCount <= stateBefore.previewCount) {
                                         var tgSendBtn = findTelegramAttachmentSendButton(kind);
                                         if (tgSendBtn && !stateBefore.hasSendButton) return true;
-                                        if (tgSendBtn) previewNowCount = stateBefore.previewCount + 1;
+                                        if (tgSendBtn && tgSendBtn !== sendBtnBefore) previewNowCount = stateBefore.previewCount + 1;
                                     }
 
                                     var filledNow = 0;
