@@ -140,7 +140,11 @@ namespace ZenraTix.Models.Data
                     entity.memberset_proxyport = "";
                     entity.memberset_proxyusername = "";
                     entity.memberset_proxypassword = "";
-                    this.addMemberSet(entity);
+                    if (this.addMemberSet(entity) && entity.memberset_uid != uid)
+                    {
+                        entity.memberset_uid = uid;
+                        this.saveMemberSet(entity);
+                    }
                 }
 
                 var info = res.OrderByDescending(t => t.memberset_id).FirstOrDefault();
