@@ -54,11 +54,14 @@ public sealed class ActivityInfo
 
     public void RefreshStatus(DateTime? now = null)
     {
-        activity_status = ActivityStatusExtensions.Resolve(
+        var resolved = ActivityStatusExtensions.Resolve(
             activity_start_at,
             activity_end_at,
             activity_status == ActivityStatus.Cancelled,
             now);
+        if (activity_status == ActivityStatus.Paused && resolved == ActivityStatus.Running)
+            return;
+        activity_status = resolved;
     }
 }
 
