@@ -149,7 +149,13 @@ namespace ZenraTix.Models.ChatSet
                                 baseInfo.chatset_proxyusername = addInfo.ProxyUsername;
                                 baseInfo.chatset_proxypassword = addInfo.ProxyPassword;
                             }
-                            saveChatSetBaseInfo(baseInfo);
+                            var saveResp = saveChatSetBaseInfo(baseInfo);
+                            if (!saveResp.success)
+                            {
+                                isSuccess = false;
+                                message = saveResp.message;
+                                break;
+                            }
                         }
                     }
                 }
