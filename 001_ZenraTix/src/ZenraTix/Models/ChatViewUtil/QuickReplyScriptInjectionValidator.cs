@@ -65,7 +65,8 @@ internal static class QuickReplyScriptInjectionValidator
     const id = {{JsonConvert.SerializeObject(id)}}, platform = {{JsonConvert.SerializeObject(chatType)}};
     const runtime = window.__IQUARETIA_QUICK_RUNTIME__;
     const request = { id, status: 'running', result: null };
-    window.__IQUARETIA_QUICK_REQUEST__ = request;
+    if (runtime && runtime.busy === true) window.__IQUARETIA_QUICK_BUSY_REQUEST__ = request;
+    else window.__IQUARETIA_QUICK_REQUEST__ = request;
     const finish = (success, error) => {
         const source = runtime && runtime.lastResult || window.__IQUARETIA_QUICK_RESULT__ || {};
         request.result = { success: success === true && source.status === 'submitted', status: source.status || 'failed',
@@ -103,7 +104,7 @@ internal static class QuickReplyScriptInjectionValidator
 """;
 
     public static string ReadSend(string id)
-        => $"(() => {{ const request = window.__IQUARETIA_QUICK_REQUEST__; return request && request.id === {JsonConvert.SerializeObject(id)} ? request : null; }})()";
+        => $"(() => {{ const id = {JsonConvert.SerializeObject(id)}; return [window.__IQUARETIA_QUICK_REQUEST__, window.__IQUARETIA_QUICK_BUSY_REQUEST__].find(request => request && request.id === id) || null; }})()";
 
     private sealed record Platform(string ChatType, int ScriptType, string Artifact, params string[] Hosts);
 }
