@@ -539,6 +539,7 @@ namespace ZenraTix.Models.Comment
             }
             catch (Exception ex)
             {
+                QiLog.error(ex, "WriteExcelFile is error!");
                 return false;
             }
         }
