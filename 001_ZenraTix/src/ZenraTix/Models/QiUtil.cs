@@ -561,7 +561,7 @@ namespace ZenraTix.Models
             int imgStart = cp.IndexOf(targetHtml, "<img ", CompareOptions.IgnoreCase);
             while (imgStart != -1)
             {
-                int endIndex = targetHtml.IndexOf(">");
+                int endIndex = targetHtml.IndexOf(">", imgStart);
                 if (endIndex <= imgStart)
                 {
                     break;
@@ -580,7 +580,7 @@ namespace ZenraTix.Models
             int imgStart2 = cp.IndexOf(targetHtml, "<image ", CompareOptions.IgnoreCase);
             while (imgStart2 != -1)
             {
-                int endIndex = targetHtml.IndexOf(">");
+                int endIndex = targetHtml.IndexOf(">", imgStart2);
                 if (endIndex <= imgStart2)
                 {
                     break;
@@ -598,7 +598,7 @@ namespace ZenraTix.Models
             int divStart = cp.IndexOf(targetHtml, "<div ", CompareOptions.IgnoreCase);
             while (divStart != -1)
             {
-                int endIndex = targetHtml.IndexOf(">");
+                int endIndex = targetHtml.IndexOf(">", divStart);
                 if (endIndex <= divStart)
                 {
                     break;
@@ -617,7 +617,7 @@ namespace ZenraTix.Models
             int spanStart = cp.IndexOf(targetHtml, "<span ", CompareOptions.IgnoreCase);
             while (spanStart != -1)
             {
-                int endIndex = targetHtml.IndexOf(">");
+                int endIndex = targetHtml.IndexOf(">", spanStart);
                 if (endIndex <= spanStart)
                 {
                     break;
@@ -636,7 +636,7 @@ namespace ZenraTix.Models
             int pStart = cp.IndexOf(targetHtml, "<p ", CompareOptions.IgnoreCase);
             while (pStart != -1)
             {
-                int endIndex = targetHtml.IndexOf(">");
+                int endIndex = targetHtml.IndexOf(">", pStart);
                 if (endIndex <= pStart)
                 {
                     break;
@@ -654,7 +654,7 @@ namespace ZenraTix.Models
             int tagStart = cp.IndexOf(targetHtml, "</", CompareOptions.IgnoreCase);
             while (tagStart != -1)
             {
-                int endIndex = targetHtml.IndexOf(">");
+                int endIndex = targetHtml.IndexOf(">", tagStart);
                 if (endIndex <= tagStart)
                 {
                     break;
