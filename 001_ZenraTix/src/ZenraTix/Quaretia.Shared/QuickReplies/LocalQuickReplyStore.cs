@@ -119,7 +119,7 @@ INSERT OR IGNORE INTO tbl_local_reply_migration (migration_uid, migration_source
                     ? "SELECT reply_key FROM tbl_local_reply WHERE reply_uid=$uid AND reply_scope='company' AND reply_share_code=$share LIMIT 1;"
                     : "SELECT reply_key FROM tbl_local_reply WHERE reply_uid=$uid AND reply_key=$key AND reply_scope<>'company' LIMIT 1;";
                 find.Parameters.AddWithValue("$uid", uid);
-                find.Parameters.AddWithValue("$share", reply.ShareCode.Trim());
+                find.Parameters.AddWithValue("$share", reply.ShareCode?.Trim() ?? string.Empty);
                 find.Parameters.AddWithValue("$key", key);
                 existingKey = find.ExecuteScalar() as string;
             }
