@@ -158,6 +158,14 @@ namespace ZenraTix.TransControls.Browser
           if (v !== null) result[k] = JSON.parse(v);
         } catch (e) {}
       });
+    } else if (keys && typeof keys === ""object"") {
+      Object.keys(keys).forEach(function (k) {
+        var d = keys[k];
+        try {
+          var v = localStorage.getItem(""webview2_storage_"" + k);
+          result[k] = v !== null ? JSON.parse(v) : d;
+        } catch (e) { result[k] = d; }
+      });
     } else if (keys === null || keys === undefined) {
       for (var i = 0; i < localStorage.length; i++) {
         var key = localStorage.key(i);
