@@ -36,6 +36,14 @@ public class ActivityCentreTests
         AppKit.Click(AppKit.Button(centre, "添加回复"));
 
         var (chat, page) = await AppKit.AddChatTabAsync(window, "whatsapp");
+        // 群聊不推荐活动回复
+        await page.setPageId("120363000000000001@g.us");
+        await AppKit.Pump(300);
+        await page.getTransMessage("What does it cost?", 0);
+        await AppKit.Pump(300);
+        Assert.False(chat.HasActivityReplySuggestions);
+        await page.setPageId("8613800000000@c.us");
+        await AppKit.Pump(300);
         await page.getTransMessage("What does it cost?", 0);
         await TestUi.Until(() => chat.HasActivityReplySuggestions);
         Assert.Equal("It is 10 USD.", Assert.Single(chat.ActivityReplySuggestions).reply_text);

@@ -458,8 +458,8 @@ namespace ZenraTix.TransControls.Chat
         }
 
         private bool IsGroupConversation()
-            => ChatId.Contains("@g.us", StringComparison.OrdinalIgnoreCase) ||
-               ChatId.Contains("g.us", StringComparison.OrdinalIgnoreCase);
+            => (getPageId() ?? string.Empty).Contains("@g.us", StringComparison.OrdinalIgnoreCase) ||
+               (getPageId() ?? string.Empty).Contains("g.us", StringComparison.OrdinalIgnoreCase);
 
         private static string DetectIncomingLanguage(string text)
         {
