@@ -318,7 +318,7 @@ public sealed class LeadAnalysisView : UserControl
             _settingsVersion = _service.CurrentSettings.Version;
             _generation++;
             ClearPrivateView();
-            if (_busy) _reloadRequested = true;
+            _ = RefreshAsync();
         });
     }
 
