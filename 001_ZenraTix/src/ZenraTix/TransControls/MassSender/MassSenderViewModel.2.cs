@@ -244,7 +244,7 @@ namespace ZenraTix.TransControls.MassSender {
                                 for (var ri = 0; ri < rows.length; ri++) {
                                     var rowName = getMessengerRowName(rows[ri]);
                                     var rowKey = normalizeKey(rowName);
-                                    if (rowKey === targetKey || rowKey.indexOf(targetKey) >= 0 || targetKey.indexOf(rowKey) >= 0) {
+                                    if (rowKey && (rowKey === targetKey || rowKey.indexOf(targetKey) >= 0 || targetKey.indexOf(rowKey) >= 0)) {
                                         console.warn('[TR_MSG_DEBUG] direct match: ' + rowName);
                                         try { rows[ri].scrollIntoView({ behavior: 'instant', block: 'center' }); await sleep(200); } catch(e) {} 
                                         clickLikeUser(rows[ri]);
