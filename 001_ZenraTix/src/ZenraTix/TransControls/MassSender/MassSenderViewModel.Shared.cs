@@ -161,6 +161,7 @@ namespace ZenraTix.TransControls.MassSender
                                     sidebarRows.push(bestRow);
                                 }
 
+                                for (var pass = 0; pass < 2; pass++) {
                                 for (var ri = 0; ri < sidebarRows.length; ri++) {
                                     var row = sidebarRows[ri];
                                     var spans = row.querySelectorAll('span');
@@ -171,7 +172,7 @@ namespace ZenraTix.TransControls.MassSender
                                         var flexSpan = getFlexName(spanTxt);
                                         var isMatch = false;
                                         if (spanKey === targetKey || (flexSpan && flexTarget && flexSpan === flexTarget)) isMatch = true; 
-                                        else if (spanKey.length > 3 && targetKey.length > 3) {
+                                        else if (pass === 1 && spanKey.length > 3 && targetKey.length > 3) {
                                             if (targetKey.startsWith(spanKey) || spanKey.startsWith(targetKey)) isMatch = true;
                                             else if (flexSpan && flexTarget && (flexTarget.startsWith(flexSpan) || flexSpan.startsWith(flexTarget))) isMatch = true;
                                         }
@@ -188,6 +189,7 @@ namespace ZenraTix.TransControls.MassSender
                                             break;
                                         }
                                     }
+                                }
                                 }
 
                                 if (typeof closeInstagramDialogs === 'function') { try { await closeInstagramDialogs(); } catch (e) {} }
@@ -416,7 +418,7 @@ namespace ZenraTix.TransControls.MassSender
                                 await sleep(300);
                                 var dialogStill = document.querySelector('div[role=dialog]');
                                 if (!dialogStill || !isVisible(dialogStill)) return 'ok';
-                                if (getEditorTextValue(findEditor() || editor).length === 0) return 'ok';
+                                if (captionText && captionText.trim() && getEditorTextValue(findEditor() || editor).length === 0) return 'ok';
                             }
                             if (pasteDetected) return 'ok';
                             return 'attachment_send_not_confirmed:instagram';
