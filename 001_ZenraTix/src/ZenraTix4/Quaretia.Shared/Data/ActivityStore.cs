@@ -39,10 +39,11 @@ SELECT last_insert_rowid();"
 UPDATE tbl_activity SET activity_name=$name, activity_start_at=$start, activity_end_at=$end,
  activity_status=$status, activity_updated_at=$updatedAt
 WHERE activity_id=$id AND activity_owner_uid=$owner;
-SELECT $id;";
+SELECT $id WHERE changes() > 0;";
         if (activity.activity_id > 0) command.Parameters.AddWithValue("$id", activity.activity_id);
         AddActivityParameters(command, activity, true);
         var value = command.ExecuteScalar();
+        if (value == null || value == DBNull.Value) return 0;
         activity.activity_id = Convert.ToInt64(value, CultureInfo.InvariantCulture);
         return activity.activity_id;
     }
@@ -139,7 +140,7 @@ SELECT last_insert_rowid();"
 reply_keywords=$keywords, reply_synonyms=$synonyms, reply_text=$text, reply_priority=$priority,
 reply_is_active=$active, reply_version=$version, reply_updated_at=$updatedAt
 WHERE reply_id=$id AND activity_id=$activity AND activity_owner_uid=$owner;
-SELECT $id;";
+SELECT $id WHERE changes() > 0;";
         if (reply.reply_id > 0) command.Parameters.AddWithValue("$id", reply.reply_id);
         command.Parameters.AddWithValue("$activity", reply.activity_id);
         command.Parameters.AddWithValue("$owner", reply.activity_owner_uid);
@@ -154,7 +155,9 @@ SELECT $id;";
         command.Parameters.AddWithValue("$createdBy", reply.reply_created_by ?? string.Empty);
         command.Parameters.AddWithValue("$createdAt", reply.reply_created_at.ToString("O", CultureInfo.InvariantCulture));
         command.Parameters.AddWithValue("$updatedAt", reply.reply_updated_at.ToString("O", CultureInfo.InvariantCulture));
-        reply.reply_id = Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
+        var replyValue = command.ExecuteScalar();
+        if (replyValue == null || replyValue == DBNull.Value) return 0;
+        reply.reply_id = Convert.ToInt64(replyValue, CultureInfo.InvariantCulture);
         return reply.reply_id;
     }
 
