@@ -33,6 +33,26 @@ public class MassSenderRuleTests
     }
 
     [AvaloniaFact]
+    public async Task PausedTaskOpenedWithoutItsWindowStaysPaused()
+    {
+        var (name, pwd, user) = TestServer.NewMainAccount();
+        await TestServer.LoginAsync(name, pwd);
+        var store = new MassBroadcastTaskStore(QiUtil.getSqlitePath);
+        var id = store.SaveTask(new MassBroadcastTaskInfo
+        {
+            OwnerUid = user.Id, TaskName = "Paused", Platform = "whatsapp", WindowId = "1", WindowTitle = "WhatsApp_001",
+            PlannedStartAt = DateTime.Now, PlannedRecipientCount = 1,
+        }, [new MassBroadcastRecipientInfo { ContactId = "8613800000001", ContactName = "8613800000001", ContactType = "contact" }]);
+        store.SetGlobalPaused(user.Id, true);
+
+        var sender = new MassSenderViewModel(new List<ChatGroupViewModel>());
+        await sender.LoadBroadcastTaskAsync(id);
+        Dispatcher.UIThread.RunJobs();
+        Assert.Contains("[任务] 原发送窗口不可用", sender.LogText);
+        Assert.Equal(MassBroadcastTaskStatus.Paused, store.GetTask(id, user.Id)!.Status);
+    }
+
+    [AvaloniaFact]
     public async Task DroppedAttachmentOverSixMegabytesIsRefused()
     {
         var (name, pwd, _) = TestServer.NewMainAccount();

@@ -255,7 +255,8 @@ namespace ZenraTix.TransControls.MassSender
             var selectedTab = TabItems.FirstOrDefault(tab => tab.IsSelected);
             if (selectedTab is null || selectedTab.TabId != _broadcastTask.WindowId || selectedTab.ViewRef is null)
             {
-                _taskStore.UpdateStatus(taskId, _broadcastTask.OwnerUid, MassBroadcastTaskStatus.NotStarted);
+                if (_broadcastTask.Status != MassBroadcastTaskStatus.Paused)
+                    _taskStore.UpdateStatus(taskId, _broadcastTask.OwnerUid, MassBroadcastTaskStatus.NotStarted);
                 AppendLog("[任务] 原发送窗口不可用，已停止加载当前任务。");
                 return;
             }
