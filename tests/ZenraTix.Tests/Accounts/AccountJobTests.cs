@@ -130,7 +130,7 @@ public class AccountJobTests
 
         vm.AddEventCommand.Execute(null);
         var add = SubEditor(dialogs);
-        add.UserName = sub; add.UserPassword = "abc123"; add.UserRealName = "张三"; add.IsUserSex0 = false; add.IsUserSex1 = true;
+        add.UserName = sub; add.UserPassword = "abc123"; add.UserRealName = "张三"; add.IsUserSexUndisclosed = false; add.IsUserSexMale = true;
         add.UserIsLimit = true; add.UserLimitNum = 5; add.UserRemark = "客服一组";
         await add.SubmitEventCommand.ExecuteAsync(null);
         Assert.Null(dialogs.ActiveDialog);
@@ -142,7 +142,7 @@ public class AccountJobTests
         vm.UpdateEventCommand.Execute(null);
         var edit = SubEditor(dialogs);
         await TestUi.Until(() => edit.UserName == sub);
-        Assert.Equal(("张三", true, 5m, ""), (edit.UserRealName, edit.IsUserSex1, edit.UserLimitNum, edit.UserPassword));
+        Assert.Equal(("张三", true, 5m, ""), (edit.UserRealName, edit.IsUserSexMale, edit.UserLimitNum, edit.UserPassword));
         edit.UserRealName = "李四"; edit.UserIsLimit = false;
         await edit.SubmitEventCommand.ExecuteAsync(null);
         await TestUi.Until(() => vm.SubAccountList.Any(i => i.user_name == sub && i.user_realname == "李四"));

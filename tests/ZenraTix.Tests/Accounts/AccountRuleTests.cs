@@ -67,11 +67,11 @@ public class AccountRuleTests
         try
         {
             SetTokenExpiry(token, TimeSpan.FromMinutes(722));
-            await RunTimer(vm, "onTimerElapsed");
+            await RunTimer(vm, "onTokenRefreshTimerElapsed");
             Assert.Equal(token, new Curruser().getActiveCurrUser()!.curruser_token);
 
             SetTokenExpiry(token, TimeSpan.FromMinutes(720));
-            await RunTimer(vm, "onTimerElapsed");
+            await RunTimer(vm, "onTokenRefreshTimerElapsed");
             var refreshed = new Curruser().getActiveCurrUser()!.curruser_token;
             Assert.NotEqual(token, refreshed);
             Assert.Equal(TokenCheckState.Valid, (await new MemberApi().checkToken(refreshed)).State);
@@ -87,7 +87,7 @@ public class AccountRuleTests
         TestServer.Store.Write(d => { d.Tokens.RemoveAll(t => t.Token == token); });
         var mark = ShellUi.Mark();
 
-        await RunTimer(vm, "onTimerElapsed2");
+        await RunTimer(vm, "onSessionCheckTimerElapsed");
 
         await TestUi.Until(() => ShellUi.OpenedSince<LoginWindow>(mark).Count == 1);
         Assert.False(main.IsVisible);

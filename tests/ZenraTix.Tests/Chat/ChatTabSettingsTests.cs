@@ -43,7 +43,7 @@ public class ChatTabSettingsTests
         vm.IsTransOpen = false;
         vm.TransOpenChangeEventCommand.Execute(null);
         vm.IsGroupTransOpen = true;
-        vm.GoupOpenChangeEventCommand.Execute(true);
+        vm.GroupOpenChangeEventCommand.Execute(true);
         vm.IsCommentOpen = true;
         vm.CommentOpenChangeEventCommand.Execute(true);
         vm.TranslateArchived = true;

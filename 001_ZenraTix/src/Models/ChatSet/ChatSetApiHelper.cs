@@ -31,16 +31,16 @@ namespace ZenraTix.Models.ChatSet
             return _api ?? (_api = new ChatSetApi());
         }
 
-        public async Task<ChatSetSaveResponse> saveChatSetInfo(ChatSetObj svaeInfo)
+        public async Task<ChatSetSaveResponse> saveChatSetInfo(ChatSetObj saveInfo)
         {
             ChatSetSaveRequest reqArg = new ChatSetSaveRequest();
             string currUserId = getCurrUser().getActiveCurrUser().curruser_uid;
             reqArg.userid = currUserId;
-            if (string.IsNullOrEmpty(svaeInfo.chatset_uid))
+            if (string.IsNullOrEmpty(saveInfo.chatset_uid))
             {
-                svaeInfo.chatset_uid = currUserId;
+                saveInfo.chatset_uid = currUserId;
             }
-            reqArg.saveinfo = svaeInfo;
+            reqArg.saveinfo = saveInfo;
             return await getChatSetApi().saveChatSetInfo(reqArg);
         }
 
@@ -62,10 +62,10 @@ namespace ZenraTix.Models.ChatSet
         }
         public async Task<ChatSetInfoResponse> getChatSetInfo(string chatsetId)
         {
-            ChatSetInfoRequest svaeInfo = new ChatSetInfoRequest();
-            svaeInfo.userid = getCurrUser().getActiveCurrUser().curruser_uid;
-            svaeInfo.chatsetid = chatsetId;
-            return await getChatSetApi().getChatsetInfo(svaeInfo);
+            ChatSetInfoRequest saveInfo = new ChatSetInfoRequest();
+            saveInfo.userid = getCurrUser().getActiveCurrUser().curruser_uid;
+            saveInfo.chatsetid = chatsetId;
+            return await getChatSetApi().getChatsetInfo(saveInfo);
         }
 
         public async Task<BoolResponse> delChatSetInfo(string chatsetId)
@@ -85,34 +85,34 @@ namespace ZenraTix.Models.ChatSet
             initOption.Value = "";
             initOption.Text = "选择聊天工具";
             typeStores.Add(initOption);
-            ComboOption option = new ComboOption();
-            option.Value = "telegram_k";
-            option.Text = "Telegram(WebK)";
-            typeStores.Add(option);
-            ComboOption option1 = new ComboOption();
-            option1.Value = "whatsapp";
-            option1.Text = "WhatsApp";
-            typeStores.Add(option1);
-            ComboOption option2 = new ComboOption();
-            option2.Value = "line";
-            option2.Text = "LINE";
-            typeStores.Add(option2);
-            ComboOption option3 = new ComboOption();
-            option3.Value = "facebook";
-            option3.Text = "Facebook";
-            typeStores.Add(option3);
-            ComboOption option4 = new ComboOption();
-            option4.Value = "messenger";
-            option4.Text = "Messenger";
-            typeStores.Add(option4);
-            ComboOption option5 = new ComboOption();
-            option5.Value = "twitter";
-            option5.Text = "Twitter/X";
-            typeStores.Add(option5);
-            ComboOption option6 = new ComboOption();
-            option6.Value = "instagram";
-            option6.Text = "Instagram";
-            typeStores.Add(option6);
+            ComboOption telegramK = new ComboOption();
+            telegramK.Value = "telegram_k";
+            telegramK.Text = "Telegram(WebK)";
+            typeStores.Add(telegramK);
+            ComboOption whatsapp = new ComboOption();
+            whatsapp.Value = "whatsapp";
+            whatsapp.Text = "WhatsApp";
+            typeStores.Add(whatsapp);
+            ComboOption line = new ComboOption();
+            line.Value = "line";
+            line.Text = "LINE";
+            typeStores.Add(line);
+            ComboOption facebook = new ComboOption();
+            facebook.Value = "facebook";
+            facebook.Text = "Facebook";
+            typeStores.Add(facebook);
+            ComboOption messenger = new ComboOption();
+            messenger.Value = "messenger";
+            messenger.Text = "Messenger";
+            typeStores.Add(messenger);
+            ComboOption twitter = new ComboOption();
+            twitter.Value = "twitter";
+            twitter.Text = "Twitter/X";
+            typeStores.Add(twitter);
+            ComboOption instagram = new ComboOption();
+            instagram.Value = "instagram";
+            instagram.Text = "Instagram";
+            typeStores.Add(instagram);
             return typeStores;
         }
 

@@ -59,8 +59,8 @@ namespace ZenraTix.Models.Trans
                             {
                                 break;
                             }
-                            int endInx = closeInx - inx + 1;
-                            string delText = newSourceText.Substring(inx, endInx);
+                            int delLength = closeInx - inx + 1;
+                            string delText = newSourceText.Substring(inx, delLength);
                             newSourceText = newSourceText.Replace(delText, "");
                             inx = newSourceText.IndexOf("<a ");
                         }
@@ -204,7 +204,7 @@ namespace ZenraTix.Models.Trans
                 TransSourceHtmlSplitObj splitHtmlInfo;
                 using (performance?.Measure("html-split"))
                 {
-                    splitHtmlInfo = QiUtil.splitStrinbByHtml(sourceText);
+                    splitHtmlInfo = QiUtil.splitStringByHtml(sourceText);
                 }
                 string restoreText = splitHtmlInfo.sourceText;
                 string targetText = string.Empty;
@@ -222,9 +222,8 @@ namespace ZenraTix.Models.Trans
                     bool isSpecialMultimediaPair = (info.targetLang == "1024"
                         && (info.sourceLang == "1011" || info.sourceLang == "1012" || info.sourceLang == "1013"))
                         || (info.sourceLang == "1024" && (info.targetLang == "1011" || info.targetLang == "1012" || info.targetLang == "1013"));
-                    bool isSameMultimedia = isSpecialMultimediaPair;
 
-                    if (messageType == 2 && !isSameMultimedia)
+                    if (messageType == 2 && !isSpecialMultimediaPair)
                     {
                         using (performance?.Measure("language-detection"))
                         {
@@ -274,7 +273,7 @@ namespace ZenraTix.Models.Trans
                             resultCategory = "cache-hit";
                         }
                     }
-                    if(executeTag && !isSameMultimedia)
+                    if(executeTag && !isSpecialMultimediaPair)
                     {
                         int targetValidResult;
                         using (performance?.Measure("language-detection"))
@@ -426,17 +425,15 @@ namespace ZenraTix.Models.Trans
                 //原文列表
                 List<BatchTransMessageRequestItem> sourceItems = info.sourceItems;
                 //目标语言文本列表
-                List<BatchTransMessageResponseItem> batchTaragetMsgList = new List<BatchTransMessageResponseItem>();
+                List<BatchTransMessageResponseItem> batchTargetMsgList = new List<BatchTransMessageResponseItem>();
                 //需要翻译的原文列表
                 List<BatchTransMessageRequestItem> batchTransMsgList = new List<BatchTransMessageRequestItem>();
                 List<ChatLogItemObj> chatLogItems = new List<ChatLogItemObj>();
                 List<ChatCacheItemObj> chatCacheItems = new List<ChatCacheItemObj>();
-                int nnn = 0;
                 foreach (BatchTransMessageRequestItem item in sourceItems)
                 {
-                    nnn++;
                     string sourceText = item.sourceText;
-                    TransSourceHtmlSplitObj splitHtmlInfo = QiUtil.splitStrinbByHtml(sourceText);
+                    TransSourceHtmlSplitObj splitHtmlInfo = QiUtil.splitStringByHtml(sourceText);
                     string restoreText = splitHtmlInfo.sourceText;
                     string targetText = string.Empty;
                     if (!string.IsNullOrEmpty(restoreText))
@@ -458,11 +455,11 @@ namespace ZenraTix.Models.Trans
                             if (!string.IsNullOrEmpty(historicalTarget))
                             {
                                 executeTag = false;
-                                BatchTransMessageResponseItem newTaragetMsg = new BatchTransMessageResponseItem();
-                                newTaragetMsg.inx = item.inx;
-                                newTaragetMsg.sourceText = sourceText;
-                                newTaragetMsg.targetText = historicalTarget;
-                                batchTaragetMsgList.Add(newTaragetMsg);
+                                BatchTransMessageResponseItem newTargetMsg = new BatchTransMessageResponseItem();
+                                newTargetMsg.inx = item.inx;
+                                newTargetMsg.sourceText = sourceText;
+                                newTargetMsg.targetText = historicalTarget;
+                                batchTargetMsgList.Add(newTargetMsg);
                             }
                         }
                         if (executeTag)
@@ -471,11 +468,11 @@ namespace ZenraTix.Models.Trans
                             if (!string.IsNullOrEmpty(cachedTarget))
                             {
                                 executeTag = false;
-                                BatchTransMessageResponseItem newTaragetMsg = new BatchTransMessageResponseItem();
-                                newTaragetMsg.inx = item.inx;
-                                newTaragetMsg.sourceText = sourceText;
-                                newTaragetMsg.targetText = cachedTarget;
-                                batchTaragetMsgList.Add(newTaragetMsg);
+                                BatchTransMessageResponseItem newTargetMsg = new BatchTransMessageResponseItem();
+                                newTargetMsg.inx = item.inx;
+                                newTargetMsg.sourceText = sourceText;
+                                newTargetMsg.targetText = cachedTarget;
+                                batchTargetMsgList.Add(newTargetMsg);
                             }
                         }
                         if (executeTag)
@@ -492,11 +489,11 @@ namespace ZenraTix.Models.Trans
                                         //翻译后的语言符合目标语言，并且用户选择的原始语言与翻译后的语言不相同，则翻译失败
                                         targetText = "--";
                                         executeTag = false;
-                                        BatchTransMessageResponseItem newTaragetMsg = new BatchTransMessageResponseItem();
-                                        newTaragetMsg.inx = item.inx;
-                                        newTaragetMsg.sourceText = sourceText;
-                                        newTaragetMsg.targetText = targetText;
-                                        batchTaragetMsgList.Add(newTaragetMsg);
+                                        BatchTransMessageResponseItem newTargetMsg = new BatchTransMessageResponseItem();
+                                        newTargetMsg.inx = item.inx;
+                                        newTargetMsg.sourceText = sourceText;
+                                        newTargetMsg.targetText = targetText;
+                                        batchTargetMsgList.Add(newTargetMsg);
                                     }
                                 }
                             }
@@ -551,11 +548,11 @@ namespace ZenraTix.Models.Trans
                                     {
                                         targetText = QiUtil.buildTargetString(targetText, splitHtmlInfo.htmlList);
                                     }
-                                    BatchTransMessageResponseItem newTaragetMsg = new BatchTransMessageResponseItem();
-                                    newTaragetMsg.inx = item.inx;
-                                    newTaragetMsg.sourceText = sourceText;
-                                    newTaragetMsg.targetText = targetText;
-                                    batchTaragetMsgList.Add(newTaragetMsg);
+                                    BatchTransMessageResponseItem newTargetMsg = new BatchTransMessageResponseItem();
+                                    newTargetMsg.inx = item.inx;
+                                    newTargetMsg.sourceText = sourceText;
+                                    newTargetMsg.targetText = targetText;
+                                    batchTargetMsgList.Add(newTargetMsg);
 
 
                                     if (int.Parse(item.sendtype) >= 1)
@@ -616,7 +613,7 @@ namespace ZenraTix.Models.Trans
                     TransClientBatchResponse batchTransResult = await getApi().getBatchTransAction(transRequestModel).ConfigureAwait(false);
                     if (batchTransResult.success)
                     {
-                        batchTaragetMsgList.AddRange(batchTransResult.targetTextList);
+                        batchTargetMsgList.AddRange(batchTransResult.targetTextList);
                         foreach (BatchTransMessageResponseItem item in batchTransResult.targetTextList)
                         {
                             chatLogItems.Add(new ChatLogItemObj
@@ -648,7 +645,7 @@ namespace ZenraTix.Models.Trans
                 {
                     await saveChatCacheItems(chatCacheItems).ConfigureAwait(false);
                 }
-                return JsonConvert.SerializeObject(batchTaragetMsgList);
+                return JsonConvert.SerializeObject(batchTargetMsgList);
             }
             catch (Exception e)
             {

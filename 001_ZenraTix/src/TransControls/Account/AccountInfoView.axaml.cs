@@ -7,10 +7,10 @@ namespace ZenraTix.TransControls.Account;
 
 public partial class AccountInfoView : UserControl
 {
-    public AccountInfoView(SukiUI.Dialogs.ISukiDialogManager DiaManager, SukiUI.Toasts.ISukiToastManager ToaManager)
+    public AccountInfoView(SukiUI.Dialogs.ISukiDialogManager dialogManager, SukiUI.Toasts.ISukiToastManager toastManager)
     {
         InitializeComponent();
-        this.DataContext = new AccountInfoViewModel(this,DiaManager,ToaManager);
+        this.DataContext = new AccountInfoViewModel(this,dialogManager,toastManager);
     }
 
     private void DataGrid_LoadingRow(object? sender, DataGridRowEventArgs e)

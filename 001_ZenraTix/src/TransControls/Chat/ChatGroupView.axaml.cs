@@ -8,11 +8,11 @@ namespace ZenraTix.TransControls.Chat;
 
 public partial class ChatGroupView : UserControl
 {
-    public ChatGroupView(ViewModels.LeftMenuItem groupInfo, ISukiToastManager toaManager, bool isInit)
+    public ChatGroupView(ViewModels.LeftMenuItem groupInfo, ISukiToastManager toastManager, bool isInit)
     {
         InitializeComponent();
 
-        DataContext = new ChatGroupViewModel(this, toaManager, groupInfo, isInit);
+        DataContext = new ChatGroupViewModel(this, toastManager, groupInfo, isInit);
     }
     public ChatGroupView() { InitializeComponent(); }
     public void ReBuildChatTabs(bool isClear = false)

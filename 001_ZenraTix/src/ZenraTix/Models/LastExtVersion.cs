@@ -9,7 +9,7 @@ namespace ZenraTix.Models
     /// </summary>
     class LastExtVersion
     {
-        private string _lsatExtVerFilePath = string.Empty;
+        private string _lastExtVerFilePath = string.Empty;
 
         public LastExtVersion()
         {
@@ -61,11 +61,11 @@ namespace ZenraTix.Models
 
         private string getLastVerFilePath()
         {
-            if (string.IsNullOrEmpty(_lsatExtVerFilePath))
+            if (string.IsNullOrEmpty(_lastExtVerFilePath))
             {
-                _lsatExtVerFilePath = QiUtil.getUserJsonDir() + "\\" + QiGlobal.LASTEXTENSIONVER;
+                _lastExtVerFilePath = QiUtil.getUserJsonDir() + "\\" + QiGlobal.LASTEXTENSIONVER;
             }
-            return _lsatExtVerFilePath;
+            return _lastExtVerFilePath;
         }
     }
 

@@ -524,7 +524,7 @@ namespace ZenraTix.Models
         /// </summary>
         /// <param name="html"></param>
         /// <returns></returns>
-        public static TransSourceHtmlSplitObj splitStrinbByHtml(string html)
+        public static TransSourceHtmlSplitObj splitStringByHtml(string html)
         {
             TransSourceHtmlSplitObj sourceObj = new TransSourceHtmlSplitObj();
 
@@ -535,12 +535,12 @@ namespace ZenraTix.Models
             int startIndex = cp.IndexOf(targetHtml, "<a ", CompareOptions.IgnoreCase);
             while (startIndex != -1)
             {
-                var tag = 4;
+                var closingTagLength = 4;
                 //允许标签不配对
                 int endIndex = cp.IndexOf(targetHtml, "</a>", CompareOptions.IgnoreCase);
                 if(endIndex == -1)
                 {
-                    tag = 3;
+                    closingTagLength = 3;
                     endIndex = cp.IndexOf(targetHtml, " a>", CompareOptions.IgnoreCase);
                 }
 
@@ -549,7 +549,7 @@ namespace ZenraTix.Models
                     break;
                 }
                 //长度
-                var length = endIndex - startIndex + tag;
+                var length = endIndex - startIndex + closingTagLength;
 
                 string name = targetHtml.Substring(startIndex, length);
                 list.Add(name);
@@ -577,22 +577,22 @@ namespace ZenraTix.Models
                 imgStart = cp.IndexOf(targetHtml, "<img ", CompareOptions.IgnoreCase);
             }
 
-            int imgStart2 = cp.IndexOf(targetHtml, "<image ", CompareOptions.IgnoreCase);
-            while (imgStart2 != -1)
+            int imageTagStart = cp.IndexOf(targetHtml, "<image ", CompareOptions.IgnoreCase);
+            while (imageTagStart != -1)
             {
-                int endIndex = targetHtml.IndexOf(">", imgStart2);
-                if (endIndex <= imgStart2)
+                int endIndex = targetHtml.IndexOf(">", imageTagStart);
+                if (endIndex <= imageTagStart)
                 {
                     break;
                 }
-                var length = endIndex - imgStart2 + 1;
-                string name = targetHtml.Substring(imgStart2, length);
+                var length = endIndex - imageTagStart + 1;
+                string name = targetHtml.Substring(imageTagStart, length);
 
                 list.Add(name);
 
                 targetHtml = targetHtml.Replace(name, "{" + index + "}");
                 index++;
-                imgStart2 = cp.IndexOf(targetHtml, "<image ", CompareOptions.IgnoreCase);
+                imageTagStart = cp.IndexOf(targetHtml, "<image ", CompareOptions.IgnoreCase);
             }
 
             int divStart = cp.IndexOf(targetHtml, "<div ", CompareOptions.IgnoreCase);

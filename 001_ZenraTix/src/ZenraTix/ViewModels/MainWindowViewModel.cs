@@ -74,8 +74,8 @@ public partial class MainWindowViewModel : ViewModelBase
     private ChatSetHelper? _chatSetHelper;
     private ContextMenu? _openGroupContextMenu;
     private int _browserPopupDepth;
-    private Timer? _timer;
-    private Timer? _timer2;
+    private Timer? _tokenRefreshTimer;
+    private Timer? _sessionCheckTimer;
     private readonly SemaphoreSlim _tokenValidationGate = new(1, 1);
     private readonly CancellationTokenSource _tokenValidationCancellation = new();
     private int _returnToLoginState;
@@ -210,8 +210,8 @@ public partial class MainWindowViewModel : ViewModelBase
             helper.countChatset();
         });
 
-        startTimer();
-        startTimer2();
+        startTokenRefreshTimer();
+        startSessionCheckTimer();
         QiLog.warn("[MainWindow] ViewModel init done");
     }
 
@@ -713,29 +713,29 @@ public partial class MainWindowViewModel : ViewModelBase
     [RelayCommand]
     private void UpdateScript()
     {
-        LoadScriptWindow sr = new LoadScriptWindow();
-        sr.Show(_currWindow);
+        LoadScriptWindow loadScriptWindow = new LoadScriptWindow();
+        loadScriptWindow.Show(_currWindow);
     }
 
     [RelayCommand]
     private void CacheSetEvent()
     {
-        CacheSetWindow cr = new CacheSetWindow();
-        cr.Show(_currWindow);
+        CacheSetWindow cacheSetWindow = new CacheSetWindow();
+        cacheSetWindow.Show(_currWindow);
     }
 
     [RelayCommand]
     private void ChangePasswordEvent()
     {
-        ChangePasswordWindow cr = new ChangePasswordWindow();
-        cr.Show(_currWindow);
+        ChangePasswordWindow changePasswordWindow = new ChangePasswordWindow();
+        changePasswordWindow.Show(_currWindow);
     }
 
     [RelayCommand]
     private void UpdateOnlineEvent()
     {
-        UpdateOnlineWindow uw = new UpdateOnlineWindow();
-        uw.Show(_currWindow);
+        UpdateOnlineWindow updateOnlineWindow = new UpdateOnlineWindow();
+        updateOnlineWindow.Show(_currWindow);
     }
 
     #endregion
@@ -931,23 +931,23 @@ public partial class MainWindowViewModel : ViewModelBase
         .Queue();
     }
 
-    private void startTimer()
+    private void startTokenRefreshTimer()
     {
 
 
 
         //每5小时检查一次token
-        _timer = new Timer(TimeSpan.FromHours(5).TotalMilliseconds);
+        _tokenRefreshTimer = new Timer(TimeSpan.FromHours(5).TotalMilliseconds);
 
 
-        _timer.Elapsed += async (sender, e) => await onTimerElapsed();
+        _tokenRefreshTimer.Elapsed += async (sender, e) => await onTokenRefreshTimerElapsed();
 
-        _timer.AutoReset = true;
-        _timer.Start();
+        _tokenRefreshTimer.AutoReset = true;
+        _tokenRefreshTimer.Start();
     }
 
 
-    private async Task onTimerElapsed()
+    private async Task onTokenRefreshTimerElapsed()
     {
         try
         {
@@ -964,29 +964,29 @@ public partial class MainWindowViewModel : ViewModelBase
             }
             var token = curruserEntity.curruser_token;
             
-            await checkTokenTask(token);
+            await checkTokenRefreshTask(token);
         }
         catch (Exception ex)
         {
             QiLog.error(ex, "定时任务执行异常");
         }
     }
-    private Task checkTokenTask(string token)
+    private Task checkTokenRefreshTask(string token)
     {
         return CheckLoginSessionAsync(token, refreshWhenNeeded: true);
     }
 
-    private void startTimer2()
+    private void startSessionCheckTimer()
     {
-        _timer2 = new Timer(TimeSpan.FromMinutes(5).TotalMilliseconds);
-        _timer2.Elapsed += async (sender, e) => await onTimerElapsed2();
+        _sessionCheckTimer = new Timer(TimeSpan.FromMinutes(5).TotalMilliseconds);
+        _sessionCheckTimer.Elapsed += async (sender, e) => await onSessionCheckTimerElapsed();
 
-        _timer2.AutoReset = true;
-        _timer2.Start();
+        _sessionCheckTimer.AutoReset = true;
+        _sessionCheckTimer.Start();
     }
 
 
-    private async Task onTimerElapsed2()
+    private async Task onSessionCheckTimerElapsed()
     {
         try
         {
@@ -1002,7 +1002,7 @@ public partial class MainWindowViewModel : ViewModelBase
                 return;
             }
             var token = curruserEntity.curruser_token;
-            await checkTokenTask2(token);
+            await checkSessionTask(token);
             await RefreshVisibleChatLanguagesAsync();
         }
         catch (Exception ex)
@@ -1026,7 +1026,7 @@ public partial class MainWindowViewModel : ViewModelBase
             await chatView.RefreshLanguageDataAsync();
         }
     }
-    private Task checkTokenTask2(string token)
+    private Task checkSessionTask(string token)
     {
         return CheckLoginSessionAsync(token, refreshWhenNeeded: false);
     }
@@ -1036,17 +1036,17 @@ public partial class MainWindowViewModel : ViewModelBase
     public void stopTimer()
     {
         _tokenValidationCancellation.Cancel();
-        if (_timer != null)
+        if (_tokenRefreshTimer != null)
         {
-            _timer.Stop();
-            _timer.Dispose();
-            _timer = null;
+            _tokenRefreshTimer.Stop();
+            _tokenRefreshTimer.Dispose();
+            _tokenRefreshTimer = null;
         }
-        if (_timer2 != null)
+        if (_sessionCheckTimer != null)
         {
-            _timer2.Stop();
-            _timer2.Dispose();
-            _timer2 = null;
+            _sessionCheckTimer.Stop();
+            _sessionCheckTimer.Dispose();
+            _sessionCheckTimer = null;
 
 
         }

@@ -91,9 +91,9 @@ namespace ZenraTix
                     menuItem.IsVisible = true;
                     int chatNum = 0;
 
-                    if (menuItem.Tag != null && long.TryParse(menuItem.Tag.ToString(), out long gourpId))
+                    if (menuItem.Tag != null && long.TryParse(menuItem.Tag.ToString(), out long groupId))
                     {
-                        chatNum = aHelper.getGroupChatsetNums(gourpId);
+                        chatNum = aHelper.getGroupChatsetNums(groupId);
                     }
                     else
                     {

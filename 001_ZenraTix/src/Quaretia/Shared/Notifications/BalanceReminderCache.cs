@@ -19,8 +19,8 @@ public sealed class BalanceReminderCache
         public long Version { get; set; }
         public DateTime SyncedAtUtc { get; set; }
     }
-    private string cdp;
-    public BalanceReminderCache(string path) => cdp = path;
+    private string _path;
+    public BalanceReminderCache(string path) => _path = path;
     public static string Scope(string server, string mainUserId, string userId) =>
         JsonSerializer.Serialize(new[] { server.TrimEnd('/').ToLowerInvariant(), mainUserId, userId });
     public void UpdateRecipient(string scope, string childUserId, bool enabled, long version)
@@ -68,8 +68,8 @@ public sealed class BalanceReminderCache
     {
         try
         {
-            var file = File.Exists(cdp)
-                ? JsonSerializer.Deserialize<CacheFile>(File.ReadAllText(cdp), Options) ?? new CacheFile()
+            var file = File.Exists(_path)
+                ? JsonSerializer.Deserialize<CacheFile>(File.ReadAllText(_path), Options) ?? new CacheFile()
                 : new CacheFile();
             file.Accounts ??= [];
             foreach (var key in file.Accounts.Keys.ToArray())
@@ -86,9 +86,9 @@ public sealed class BalanceReminderCache
     }
     private void Write(CacheFile file)
     {
-        var dir = Path.GetDirectoryName(cdp);
+        var dir = Path.GetDirectoryName(_path);
         if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-        var temporary = cdp + ".tmp"; File.WriteAllText(temporary, JsonSerializer.Serialize(file, Options)); File.Move(temporary, cdp, true);
+        var temporary = _path + ".tmp"; File.WriteAllText(temporary, JsonSerializer.Serialize(file, Options)); File.Move(temporary, _path, true);
     }
     private static Account Get(CacheFile file, string scope)
     {

@@ -651,10 +651,10 @@ namespace ZenraTix.Models.ChatSet
         public List<ComboOption> getChatTypeOptions()
         {
             var list = new List<ComboOption>();
-            var nullone = new ComboOption();
-            nullone.Value = string.Empty;
-            nullone.Text = "选择聊天工具";
-            list.Add(nullone);
+            var initOption = new ComboOption();
+            initOption.Value = string.Empty;
+            initOption.Text = "选择聊天工具";
+            list.Add(initOption);
 
             var TelegramK = new ComboOption();
             TelegramK.Value = "telegram_k";
@@ -747,10 +747,10 @@ namespace ZenraTix.Models.ChatSet
             textnow.Text = "TextNow" + multiOpenSuffix;
             list.Add(textnow);
 
-            var tidder = new ComboOption();
-            tidder.Value = "tinder";
-            tidder.Text = "Tinder" + multiOpenSuffix;
-            list.Add(tidder);
+            var tinder = new ComboOption();
+            tinder.Value = "tinder";
+            tinder.Text = "Tinder" + multiOpenSuffix;
+            list.Add(tinder);
 
             var phound = new ComboOption();
             phound.Value = "phound";

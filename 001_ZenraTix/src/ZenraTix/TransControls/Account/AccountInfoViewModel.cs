@@ -28,15 +28,15 @@ internal partial class AccountInfoViewModel : ViewModelBase
     private Curruser _currUser;
     private readonly AccountInfoView _currView;
     private ISukiDialogManager _dialogManager;
-    private ISukiToastManager _toaManager;
+    private ISukiToastManager _toastManager;
     private readonly Func<AccountInfoSession> _sessionProvider;
     private readonly Func<string, Task<MemberClientInfoResponse>> _loadMemberInfo;
     private readonly Func<SubListMemberClientRequest, Task<SubMemberListClientResponse>> _loadSubAccounts;
     private int _loadGeneration;
     private int _reloadGeneration;
 
-    public AccountInfoViewModel(AccountInfoView currView, ISukiDialogManager dialogManager, ISukiToastManager toaManager)
-        : this(currView, dialogManager, toaManager, GetCurrentSession, userId => new MemberApi().getMemberInfo(userId),
+    public AccountInfoViewModel(AccountInfoView currView, ISukiDialogManager dialogManager, ISukiToastManager toastManager)
+        : this(currView, dialogManager, toastManager, GetCurrentSession, userId => new MemberApi().getMemberInfo(userId),
             request => new MemberApi().getSubMemberAccountList(request))
     {
 
@@ -45,14 +45,14 @@ internal partial class AccountInfoViewModel : ViewModelBase
     internal AccountInfoViewModel(
         AccountInfoView currView,
         ISukiDialogManager dialogManager,
-        ISukiToastManager toaManager,
+        ISukiToastManager toastManager,
         Func<AccountInfoSession> sessionProvider,
         Func<string, Task<MemberClientInfoResponse>> loadMemberInfo,
         Func<SubListMemberClientRequest, Task<SubMemberListClientResponse>> loadSubAccounts)
     {
         this._currView = currView;
         _dialogManager = dialogManager;
-        this._toaManager = toaManager;
+        this._toastManager = toastManager;
         _sessionProvider = sessionProvider;
         _loadMemberInfo = loadMemberInfo;
         _loadSubAccounts = loadSubAccounts;
@@ -232,7 +232,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
             }
             if (subResp == null || subResp.code != 0 || subResp.type != "success" || subResp.items == null)
             {
-                _toaManager.CreateToast()
+                _toastManager.CreateToast()
                     .OfType(NotificationType.Warning)
                     .WithTitle("提示")
                     .WithContent("子账号列表同步失败，请稍后刷新重试。")
@@ -260,7 +260,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
         }
         else
         {
-            _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
+            _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
                 .WithTitle("提示")
                 .WithContent(infoResp.message)
                 .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -326,7 +326,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
         catch (Exception e)
         {
             QiLog.error(e, "退出失败");
-            _toaManager.CreateToast()
+            _toastManager.CreateToast()
                         .OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
                         .WithTitle("提示")
                         .WithContent("退出失败.")
@@ -339,7 +339,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
     private async Task RefreshEvent()
     {
         await loadData();
-        _toaManager.CreateToast().OfType(NotificationType.Success)
+        _toastManager.CreateToast().OfType(NotificationType.Success)
             .WithTitle("提示")
             .WithContent("重新加载完成")
             .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -358,7 +358,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
         }
         else
         {
-            _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
+            _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
                 .WithTitle("提示")
                 .WithContent("已到第一页")
                 .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -378,7 +378,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
         }
         else
         {
-            _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
+            _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
                 .WithTitle("提示")
                 .WithContent("已到最后页")
                 .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -389,7 +389,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
     [RelayCommand]
     private void PageChange()
     {
-        _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
+        _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
             .WithTitle("提示")
             .WithContent("当前页：" + this.CurrPage)
             .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -401,12 +401,12 @@ internal partial class AccountInfoViewModel : ViewModelBase
         if (!String.IsNullOrEmpty(id))
         {
             _dialogManager.CreateDialog()
-                .WithViewModel(dialog => new AccountSubEditView(dialog, _toaManager, this._currView, id))
+                .WithViewModel(dialog => new AccountSubEditView(dialog, _toastManager, this._currView, id))
                 .TryShow();
         }
         else
         {
-            _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
+            _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
                 .WithTitle("提示")
                 .WithContent("未选中任何信息")
                 .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -418,7 +418,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
     private void AddEvent()
     {
         _dialogManager.CreateDialog()
-            .WithViewModel(dialog => new AccountSubEditView(dialog, _toaManager, this._currView, ""))
+            .WithViewModel(dialog => new AccountSubEditView(dialog, _toastManager, this._currView, ""))
             .TryShow();
     }
 
@@ -426,7 +426,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
     private async Task LoadEvent()
     {
         await reloadAsync();
-        _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Success)
+        _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Success)
             .WithTitle("提示")
             .WithContent("重新导入完成")
             .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -452,12 +452,12 @@ internal partial class AccountInfoViewModel : ViewModelBase
         if (!String.IsNullOrEmpty(selectId))
         {
             _dialogManager.CreateDialog()
-                .WithViewModel(dialog => new AccountSubEditView(dialog, _toaManager, this._currView, selectId))
+                .WithViewModel(dialog => new AccountSubEditView(dialog, _toastManager, this._currView, selectId))
                 .TryShow();
         }
         else
         {
-            _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
+            _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
                 .WithTitle("提示")
                 .WithContent("未选中任何信息")
                 .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -486,7 +486,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
             var apiResult = await getMemberApi().delSubUserInfo(req);
             if (apiResult.result)
             {
-                _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Success)
+                _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Success)
                     .WithTitle("提示")
                     .WithContent("删除成功")
                     .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -496,7 +496,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
             }
             else
             {
-                _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
+                _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
                     .WithTitle("提示")
                     .WithContent(apiResult.message)
                     .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))
@@ -506,7 +506,7 @@ internal partial class AccountInfoViewModel : ViewModelBase
         }
         else
         {
-            _toaManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
+            _toastManager.CreateToast().OfType(Avalonia.Controls.Notifications.NotificationType.Warning)
                 .WithTitle("提示")
                 .WithContent("未选中任何信息")
                 .Dismiss().ByClicking().Dismiss().After(TimeSpan.FromSeconds(3))

@@ -46,11 +46,11 @@ public partial class AccountSubEditViewModel : ViewModelBase
     private string _userRealName = string.Empty;
 
     [ObservableProperty]
-    private bool _isUserSex0 = true;
+    private bool _isUserSexUndisclosed = true;
     [ObservableProperty]
-    private bool _isUserSex1 = false;
+    private bool _isUserSexMale = false;
     [ObservableProperty]
-    private bool _isUserSex2 = false;
+    private bool _isUserSexFemale = false;
 
     /// <summary>
     /// 每日限制字数
@@ -127,9 +127,9 @@ public partial class AccountSubEditViewModel : ViewModelBase
 
         if (string.IsNullOrEmpty(id))
         {
-            IsUserSex0 = true;
-            IsUserSex1 = false;
-            IsUserSex2 = false;
+            IsUserSexUndisclosed = true;
+            IsUserSexMale = false;
+            IsUserSexFemale = false;
             return;
         }
 
@@ -149,15 +149,15 @@ public partial class AccountSubEditViewModel : ViewModelBase
                 UserName = response.result.user_name;
                 UserPassword = string.Empty;
                 UserRealName = response.result.user_realname;
-                IsUserSex0 = false;
-                IsUserSex1 = false;
-                IsUserSex2 = false;
+                IsUserSexUndisclosed = false;
+                IsUserSexMale = false;
+                IsUserSexFemale = false;
                 var sex = int.Parse(response.result.user_sex);
                 switch (sex)
                 {
-                    case 0: IsUserSex2 = true; break;
-                    case 1: IsUserSex1 = true; break;
-                    default: IsUserSex0 = true; break;
+                    case 0: IsUserSexFemale = true; break;
+                    case 1: IsUserSexMale = true; break;
+                    default: IsUserSexUndisclosed = true; break;
                 }
 
                 if (response.result.user_islimit == 1)
@@ -207,11 +207,11 @@ public partial class AccountSubEditViewModel : ViewModelBase
         var userpwd = UserPassword.Trim();
         var userRealName = UserRealName.Trim();
         int userSex = -1;
-        if (IsUserSex1)
+        if (IsUserSexMale)
         {
             userSex = 1;
         }
-        else if (IsUserSex2)
+        else if (IsUserSexFemale)
         {
             userSex = 0;
         }

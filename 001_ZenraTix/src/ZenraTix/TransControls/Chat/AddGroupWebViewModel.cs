@@ -52,7 +52,7 @@ namespace ZenraTix.TransControls.Chat
             _currGroupName = groupName;
             _mainVm = vm;
 
-            buildGroupOptonItems();
+            buildGroupOptionItems();
         }
 
         private ChatSetHelper getChatSetHelper()
@@ -60,7 +60,7 @@ namespace ZenraTix.TransControls.Chat
             return _chatSetHelper ??= new();
         }
 
-        private void buildGroupOptonItems()
+        private void buildGroupOptionItems()
         {
             GroupOptionItems = getChatSetHelper().getGroupComboOptions(true);
         }

@@ -31,12 +31,12 @@ namespace ZenraTix.TransControls.Chat
 
         public bool IsReplyInputComposing => _replyInputMethod?.ShouldDeferProgrammaticEdits == true || ChatViewModel.IsReplyEditorComposing(OutSendTextBox);
         public Action<string>? OnBadgeTextChanged { get; set; }
-        public ChatView(long groupId, string chatId, ISukiToastManager toaManager, ChatGroupViewModel groupVm)
+        public ChatView(long groupId, string chatId, ISukiToastManager toastManager, ChatGroupViewModel groupVm)
         {
             InitializeComponent();
             SynchronizeRightPaneState();
             AttachReplyInputHandlers();
-            DataContext = new ChatViewModel(this, groupId, chatId, toaManager, groupVm);
+            DataContext = new ChatViewModel(this, groupId, chatId, toastManager, groupVm);
             ChatSetTab.SelectionChanged += TabControl_SelectionChanged;
 
         }

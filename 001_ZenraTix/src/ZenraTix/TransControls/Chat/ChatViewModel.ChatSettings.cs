@@ -179,8 +179,8 @@ namespace ZenraTix.TransControls.Chat
         // 获取当前用户id
         public string getUserId()
         {
-            var currUdat = getCurruser();
-            return currUdat.getActiveCurrUser().curruser_uid;
+            var curruser = getCurruser();
+            return curruser.getActiveCurrUser().curruser_uid;
         }
 
         public async Task resetPubInfo()

@@ -469,12 +469,12 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     /// <summary>
     /// 构造函数 - 初始化 ChatViewModel
     /// </summary>
-    public ChatViewModel(ChatView currView, long groupId, string chatId, SukiUI.Toasts.ISukiToastManager toaManager, ChatGroupViewModel groupVm)
+    public ChatViewModel(ChatView currView, long groupId, string chatId, SukiUI.Toasts.ISukiToastManager toastManager, ChatGroupViewModel groupVm)
     {
         _currView = currView;
         _groupId = groupId;
         ChatId = chatId;
-        ToastManager = toaManager;
+        ToastManager = toastManager;
         _groupVm = groupVm;
         _languageUserId = getCurruser().getActiveCurrUser()?.curruser_uid ?? string.Empty;
         _languageSessionVersion = PlatformHelper.LanguageSessionVersion;

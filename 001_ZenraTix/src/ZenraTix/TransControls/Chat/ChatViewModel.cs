@@ -34,7 +34,7 @@ namespace ZenraTix.TransControls.Chat
     {
 
         #region attr
-        private void RestChatWebStatus()
+        private void ResetChatWebStatus()
         {
             EnsureChatViewLoaded();
             var win_host = this._currView.Find<Decorator>("ChatViewPanel");
@@ -63,7 +63,7 @@ namespace ZenraTix.TransControls.Chat
         [RelayCommand]
 
         //用户点击切换聊天页面翻译群组消息的事件
-        private void GoupOpenChangeEvent(bool isShow = false)
+        private void GroupOpenChangeEvent(bool isShow = false)
         {
             this.getChatsetHelper().setGroupOpen(long.Parse(ChatId), IsGroupTransOpen);
             String msg = "群组翻译关闭";
@@ -71,7 +71,7 @@ namespace ZenraTix.TransControls.Chat
             {
                 msg = "群组翻译打开";
             }
-            this.RestChatWebStatus();
+            this.ResetChatWebStatus();
             this.buildBottomInfo();
             if (isShow)
             {
@@ -109,7 +109,7 @@ namespace ZenraTix.TransControls.Chat
                 msg = "翻译打开,发送消息正常翻译";
 
             }
-            this.RestChatWebStatus();
+            this.ResetChatWebStatus();
             this.buildBottomInfo();
 
             SukiUI.Toasts.FluentSukiToastBuilder.WithContent(SukiUI.Toasts.FluentSukiToastBuilder.WithTitle(SukiUI.Toasts.FluentSukiToastBuilder.ByClicking(SukiUI.Toasts.FluentSukiToastBuilder.Dismiss(SukiUI.Toasts.FluentSukiToastBuilder.After(SukiUI.Toasts.FluentSukiToastBuilder.Dismiss(SukiUI.Toasts.FluentSukiToastBuilder.OfType(SukiUI.Toasts.FluentSukiToastBuilder.CreateToast(this.ToastManager), Avalonia.Controls.Notifications.NotificationType.Success)), TimeSpan.FromSeconds(3), true))), "提示"), msg).Queue();

@@ -18,8 +18,8 @@ namespace ZenraTix.TransControls.Chat
         {
             if (value is bool)
             {
-                bool seled = (bool)value;
-                return seled?5:1;
+                bool selected = (bool)value;
+                return selected?5:1;
             }
             return 5;
         }

@@ -28,7 +28,7 @@ namespace ZenraTix.TransControls.Chat
 
 
         [ObservableProperty]
-        private string _currGoupId = string.Empty;
+        private string _currGroupId = string.Empty;
 
         [ObservableProperty]
         private string _currGroupName = string.Empty;
@@ -45,7 +45,7 @@ namespace ZenraTix.TransControls.Chat
         [ObservableProperty]
         private string _groupDetail = string.Empty;
 
-        private LangListHelper _langListHemper;
+        private LangListHelper _langListHelper;
         private ChatSetHelper _chatSetHelper;
 
         private MainWindowViewModel _mainVm;
@@ -55,7 +55,7 @@ namespace ZenraTix.TransControls.Chat
         {
             this._currWin = currWin;
             this._mainVm = vm;
-            this.CurrGoupId = groupId;
+            this.CurrGroupId = groupId;
             this.CurrGroupName = groupName;
            
             
@@ -64,8 +64,8 @@ namespace ZenraTix.TransControls.Chat
 
         private LangListHelper getLangListHelper()
         {
-            this._langListHemper ??= new LangListHelper();
-            return this._langListHemper;
+            this._langListHelper ??= new LangListHelper();
+            return this._langListHelper;
         }
 
         private ChatSetHelper getChatSetHelper()
@@ -76,7 +76,7 @@ namespace ZenraTix.TransControls.Chat
 
         private void loadData()
         {
-            long groupId = long.Parse(this.CurrGoupId);
+            long groupId = long.Parse(this.CurrGroupId);
             if(groupId > 0)
             {
                 Models.Api.ChatSet.ChatSetGroupInfoResponse result = this.getChatSetHelper().getGroupInfo(groupId);
@@ -95,7 +95,7 @@ namespace ZenraTix.TransControls.Chat
         {
 
             Models.Api.ChatSet.ChatSetGroupSaveInfo groupinfo = new Models.Api.ChatSet.ChatSetGroupSaveInfo();            
-            groupinfo.chatsetgroup_id = long.Parse(this.CurrGoupId);
+            groupinfo.chatsetgroup_id = long.Parse(this.CurrGroupId);
             groupinfo.chatsetgroup_inx = int.Parse(this.GroupIndexNo);
             groupinfo.chatsetgroup_title = this.GroupTitle;
             groupinfo.chatsetgroup_detail = this.GroupDetail;

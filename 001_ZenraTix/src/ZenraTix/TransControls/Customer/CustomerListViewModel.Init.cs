@@ -27,7 +27,7 @@ namespace ZenraTix.TransControls.Customer
             : this(currView)
         {
             _dialogManager = dialogManager;
-            _toaManager = toastManager;
+            _toastManager = toastManager;
         }
     }
 }

@@ -69,7 +69,7 @@ namespace ZenraTix.TransControls.Customer
         private CustomerListView _currView;
 
         private ISukiDialogManager _dialogManager;
-        private ISukiToastManager _toaManager;
+        private ISukiToastManager _toastManager;
 
         [RelayCommand]
         private void SearchEvent()
@@ -136,14 +136,14 @@ namespace ZenraTix.TransControls.Customer
             catch (Exception ex)
             {
                 QiLog.error(ex, "退出失败");
-                _toaManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("退出失败.").Queue();
+                _toastManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("退出失败.").Queue();
             }
         }
         [RelayCommand]
         private void RefreshEvent()
         {
             loadData();
-            _toaManager.CreateToast().OfType(NotificationType.Success).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("重新加载完成").Queue();
+            _toastManager.CreateToast().OfType(NotificationType.Success).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("重新加载完成").Queue();
         }
 
         [RelayCommand]
@@ -153,12 +153,12 @@ namespace ZenraTix.TransControls.Customer
             if (id > 0)
             {
                 _dialogManager.CreateDialog()
-               .WithViewModel(dialog => new CustomerEditView(dialog, _toaManager,_currView, id))
+               .WithViewModel(dialog => new CustomerEditView(dialog, _toastManager,_currView, id))
                .TryShow();
             }
             else
             {
-                _toaManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("未选中任何信息").Queue();
+                _toastManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("未选中任何信息").Queue();
             }
             
         }
@@ -166,7 +166,7 @@ namespace ZenraTix.TransControls.Customer
         private void LoadEvent()
         {
             reload();
-            _toaManager.CreateToast().OfType(NotificationType.Success).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("重新导入完成").Queue();
+            _toastManager.CreateToast().OfType(NotificationType.Success).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("重新导入完成").Queue();
         }
         [RelayCommand]
         private async Task DelEvent()
@@ -185,16 +185,16 @@ namespace ZenraTix.TransControls.Customer
                 if ( getCommentHelper().delComments(ids))
                 {
                     reload();
-                    _toaManager.CreateToast().OfType(NotificationType.Success).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("删除成功").Queue();
+                    _toastManager.CreateToast().OfType(NotificationType.Success).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("删除成功").Queue();
                 }
                 else
                 {
-                    _toaManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("删除失改，请重试").Queue();
+                    _toastManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("删除失改，请重试").Queue();
                 }
             }
             else
             {
-                _toaManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("未选中任何信息").Queue();
+                _toastManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("未选中任何信息").Queue();
             }
         }
 
@@ -209,7 +209,7 @@ namespace ZenraTix.TransControls.Customer
             }
             else
             {
-                _toaManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent($"已到第一页").Queue();
+                _toastManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent($"已到第一页").Queue();
             }
         }
 
@@ -224,14 +224,14 @@ namespace ZenraTix.TransControls.Customer
             }
             else
             {
-                _toaManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("已到最后页").Queue();
+                _toastManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("已到最后页").Queue();
             }
         }
 
         [RelayCommand]
         private void PageChange()
         {
-            _toaManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("当前页：" + _currPage.ToString()).Queue();
+            _toastManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("当前页：" + _currPage.ToString()).Queue();
         }
 
         public void UpdateInfoEvent(long id)
@@ -239,12 +239,12 @@ namespace ZenraTix.TransControls.Customer
             if (id > 0)
             {
                 _dialogManager.CreateDialog()
-               .WithViewModel(dialog => new CustomerEditView(dialog, _toaManager, _currView, id))
+               .WithViewModel(dialog => new CustomerEditView(dialog, _toastManager, _currView, id))
                .TryShow();
             }
             else
             {
-                _toaManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("未选中任何信息").Queue();
+                _toastManager.CreateToast().OfType(NotificationType.Warning).Dismiss().After(TimeSpan.FromSeconds(3)).Dismiss().ByClicking().WithTitle("提示").WithContent("未选中任何信息").Queue();
             }
 
         }

@@ -102,10 +102,10 @@ internal partial class FastSendEditViewModel : ViewModelBase
         => _helper ?? (_helper = new FastMessageHelper());
 
     //回显信息
-    private void setInfo(long messaeId)
+    private void setInfo(long messageId)
     {
         //获取到相应ID的返回对象
-        FastMessageInfo info = getHelper().getInfo(messaeId);
+        FastMessageInfo info = getHelper().getInfo(messageId);
 
         if (info != null)
         {

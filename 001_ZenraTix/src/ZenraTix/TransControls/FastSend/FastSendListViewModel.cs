@@ -46,16 +46,16 @@ namespace ZenraTix.TransControls.FastSend
         private int _countItems = 0;
         private FastSendListView? _currView;
         private SukiUI.Dialogs.ISukiDialogManager? _dialogManager;
-        private SukiUI.Toasts.ISukiToastManager? _toaManager;
+        private SukiUI.Toasts.ISukiToastManager? _toastManager;
 
         /// <summary>
         /// 构造函数，初始化数据加载
         /// </summary>
-        public FastSendListViewModel(FastSendListView currView, SukiUI.Dialogs.ISukiDialogManager dialogManager, SukiUI.Toasts.ISukiToastManager toaManager)
+        public FastSendListViewModel(FastSendListView currView, SukiUI.Dialogs.ISukiDialogManager dialogManager, SukiUI.Toasts.ISukiToastManager toastManager)
         {
             _currView = currView;
             _dialogManager = dialogManager;
-            _toaManager = toaManager;
+            _toastManager = toastManager;
             
             loadData();
         }
@@ -137,7 +137,7 @@ namespace ZenraTix.TransControls.FastSend
 
             _dialogManager!.CreateDialog()
                 .WithTitle("新建快捷话术")
-                .WithViewModel(dialog => new FastSendEditView(dialog, _toaManager!,  _currView!,0), true)
+                .WithViewModel(dialog => new FastSendEditView(dialog, _toastManager!,  _currView!,0), true)
                 .TryShow();
         }
 
@@ -147,16 +147,16 @@ namespace ZenraTix.TransControls.FastSend
             try
             {
                 //移除绑定的标签页
-                var tabCtrol = (TabControl)_currView.Parent.Parent;
-                if (tabCtrol != null)
+                var tabControl = (TabControl)_currView.Parent.Parent;
+                if (tabControl != null)
                 {
-                    tabCtrol.Items.Remove(_currView.Parent);
+                    tabControl.Items.Remove(_currView.Parent);
                 }
             }
             catch (Exception ex)
             {
                 QiLog.error(ex, "退出失败");
-                _toaManager!.CreateToast()
+                _toastManager!.CreateToast()
                 .OfType(NotificationType.Warning)
                 .Dismiss().After(TimeSpan.FromSeconds(3), true)
                 .Dismiss().ByClicking()
@@ -170,7 +170,7 @@ namespace ZenraTix.TransControls.FastSend
         private void RefreshEvent()
         {//刷新
             reload();
-            _toaManager!.CreateToast()
+            _toastManager!.CreateToast()
             .OfType(NotificationType.Success)
             .Dismiss().After(TimeSpan.FromSeconds(3), true)
             .Dismiss().ByClicking()
@@ -188,12 +188,12 @@ namespace ZenraTix.TransControls.FastSend
             {
                 _dialogManager!.CreateDialog()
                 .WithTitle("编辑快捷话术")
-                .WithViewModel(dialog => new FastSendEditView(dialog, _toaManager!,  _currView!, selectId), true)
+                .WithViewModel(dialog => new FastSendEditView(dialog, _toastManager!,  _currView!, selectId), true)
                 .TryShow();
             }
             else
             {
-                _toaManager!.CreateToast()
+                _toastManager!.CreateToast()
                 .OfType(NotificationType.Warning)
                 .Dismiss().After(TimeSpan.FromSeconds(3), true)
                 .Dismiss().ByClicking()
@@ -207,7 +207,7 @@ namespace ZenraTix.TransControls.FastSend
         private void LoadEvent()
         {
             reload();
-            _toaManager!.CreateToast()
+            _toastManager!.CreateToast()
             .OfType(NotificationType.Success)
             .Dismiss().After(TimeSpan.FromSeconds(3), true)
             .Dismiss().ByClicking()
@@ -225,7 +225,7 @@ namespace ZenraTix.TransControls.FastSend
                 if (rt)
                 {
                     reload();
-                    _toaManager!.CreateToast()
+                    _toastManager!.CreateToast()
                     .OfType(NotificationType.Success)
                     .Dismiss().After(TimeSpan.FromSeconds(3), true)
                     .Dismiss().ByClicking()
@@ -234,7 +234,7 @@ namespace ZenraTix.TransControls.FastSend
                     .Queue();
                 }
                 else {
-                    _toaManager!.CreateToast()
+                    _toastManager!.CreateToast()
                     .OfType(NotificationType.Warning)
                     .Dismiss().After(TimeSpan.FromSeconds(3), true)
                     .Dismiss().ByClicking()
@@ -245,7 +245,7 @@ namespace ZenraTix.TransControls.FastSend
             }
             else
             {
-                _toaManager!.CreateToast()
+                _toastManager!.CreateToast()
                 .OfType(NotificationType.Warning)
                 .Dismiss().After(TimeSpan.FromSeconds(3), true)
                 .Dismiss().ByClicking()
@@ -270,7 +270,7 @@ namespace ZenraTix.TransControls.FastSend
                 if (rt)
                 {
                     reload();
-                    _toaManager!.CreateToast()
+                    _toastManager!.CreateToast()
                     .OfType(NotificationType.Success)
                     .Dismiss().After(TimeSpan.FromSeconds(3), true)
                     .Dismiss().ByClicking()
@@ -279,7 +279,7 @@ namespace ZenraTix.TransControls.FastSend
                     .Queue();
                 }
                 else {
-                    _toaManager!.CreateToast()
+                    _toastManager!.CreateToast()
                     .OfType(NotificationType.Warning)
                     .Dismiss().After(TimeSpan.FromSeconds(3), true)
                     .Dismiss().ByClicking()
@@ -290,7 +290,7 @@ namespace ZenraTix.TransControls.FastSend
             }
             else
             {
-                _toaManager!.CreateToast()
+                _toastManager!.CreateToast()
                 .OfType(NotificationType.Warning)
                 .Dismiss().After(TimeSpan.FromSeconds(3), true)
                 .Dismiss().ByClicking()
@@ -306,7 +306,7 @@ namespace ZenraTix.TransControls.FastSend
             var prev = _currPage - 1;
             if(prev < 1)
             {
-                _toaManager!.CreateToast()
+                _toastManager!.CreateToast()
                 .OfType(NotificationType.Warning)
                 .Dismiss().After(TimeSpan.FromSeconds(3), true)
                 .Dismiss().ByClicking()
@@ -327,7 +327,7 @@ namespace ZenraTix.TransControls.FastSend
             var next = _currPage + 1;
             if (next > _totalPage)
             {
-                _toaManager!.CreateToast()
+                _toastManager!.CreateToast()
                 .OfType(NotificationType.Warning)
                 .Dismiss().After(TimeSpan.FromSeconds(3), true)
                 .Dismiss().ByClicking()
@@ -345,7 +345,7 @@ namespace ZenraTix.TransControls.FastSend
         [RelayCommand]
         private void PageChange()
         {
-            _toaManager!.CreateToast()
+            _toastManager!.CreateToast()
             .OfType(NotificationType.Warning)
             .Dismiss().After(TimeSpan.FromSeconds(3), true)
             .Dismiss().ByClicking()
@@ -366,12 +366,12 @@ namespace ZenraTix.TransControls.FastSend
             {
                 _dialogManager!.CreateDialog()
                 .WithTitle("编辑快捷话术")
-                .WithViewModel(dialog => new FastSendEditView(dialog, _toaManager!,  _currView!, id), true)
+                .WithViewModel(dialog => new FastSendEditView(dialog, _toastManager!,  _currView!, id), true)
                 .TryShow();
             }
             else
             {
-                _toaManager!.CreateToast()
+                _toastManager!.CreateToast()
                 .OfType(NotificationType.Warning)
                 .Dismiss().After(TimeSpan.FromSeconds(3), true)
                 .Dismiss().ByClicking()

@@ -19,7 +19,7 @@ internal partial class LoadScriptViewModel : ViewModelBase
     [ObservableProperty]
     private int _indeterminateVal;
     [ObservableProperty]
-    private bool _isProgressVisabled;
+    private bool _isProgressVisible;
     private bool _isExec = false;
 
     public LoadScriptViewModel(LoadScriptWindow currWin)
@@ -32,7 +32,7 @@ internal partial class LoadScriptViewModel : ViewModelBase
     {
         if (_isExec) return;
         IsIndeterminate = false;
-        IsProgressVisabled = true;
+        IsProgressVisible = true;
         _isExec = true;
         Task.Run(() => {
             ScriptHelper.loadScriptAsync(true);

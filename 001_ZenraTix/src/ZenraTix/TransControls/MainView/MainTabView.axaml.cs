@@ -33,13 +33,13 @@ public partial class MainTabView : UserControl
 
     public void buildDefault()
     {
-        TabItem defalutItem = new TabItem()
+        TabItem defaultItem = new TabItem()
         {
             Header = "欢迎访问",
             Name = "WELCOME",
             Content = new WelcomeView()
         };
-        MainTab.Items.Add(defalutItem);
+        MainTab.Items.Add(defaultItem);
     }
 
     public void showTab(string tabName, ISukiDialogManager dialogManger , ISukiToastManager toastManager)
