@@ -584,7 +584,7 @@ public partial class MassSenderViewModel : ViewModelBase
             if (imgs.length >= 2) isGroup = true;
         }
 
-        // 核心修复：加入 href: 前缀，配合 SPA 路由秒切
+        // 加入 href: 前缀，配合 SPA 路由秒切
         var targetId = href ? ('href:' + href) : ('name:' + name.toLowerCase());
 
         var item = { name: name, id: targetId, type: isGroup ? 'group' : 'contact' };

@@ -75,7 +75,7 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     [ObservableProperty]
     private bool _setShowDialog = true;
 
-    // ========== ChatSims 属性（来自 hubchat.ChatRightSims.cs）==========
+    // ========== ChatSims 属性 ==========
 
     [ObservableProperty]
     private string _outSendToolTip = "点此展开快捷回复功能";
@@ -107,7 +107,7 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     [ObservableProperty]
     private string _transLangInfo = string.Empty;
 
-    // ========== ViewModel 属性（来自 hubchat.ChatBottomOpera.cs）==========
+    // ========== ViewModel 属性 ==========
 
     [ObservableProperty]
     private string _bottomTransInfo = "翻译：关";
@@ -118,11 +118,11 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     [ObservableProperty]
     private string _bottomProxyInfo = "独立代理：关";
 
-    // ========== ChatTools 属性（来自 hubchat.ChatTools.cs）==========
+    // ========== ChatTools 属性 ==========
 
     private string _tipsText = string.Empty;
 
-    // ========== Account 属性（来自 hubchat.Account.cs）==========
+    // ========== Account 属性 ==========
 
     private string _accountId = string.Empty;
 
@@ -145,7 +145,7 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
         }
     }
 
-    // ========== BottomOpera 属性（来自 hubchat.BottomOpera.cs）==========
+    // ========== BottomOpera 属性 ==========
 
     [ObservableProperty]
     private bool _isFastReplySending;
@@ -251,7 +251,7 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     [ObservableProperty]
     private string _targetLangColor = "#0000FF";
 
-    // ========== ChatSetTerps 属性（来自 hubchat.ChatSetTerps.cs）==========
+    // ========== ChatSetTerps 属性 ==========
 
     /// <summary>
     /// 独立代理类型列表
@@ -293,7 +293,7 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     [ObservableProperty]
     private string _proxyPassword = string.Empty;
 
-    // ========== Send 属性（来自 hubchat.Send.cs）==========
+    // ========== Send 属性 ==========
 
     /// <summary>
     /// 快捷回复消息列表
@@ -355,18 +355,18 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     private bool _notifyArchived = false;
     private Quaretia.Shared.Comments.ArchiveChatPolicyState _archivePolicyState = null!;
 
-    /// <summary>群ID（来自 hubchat.ChatSims.cs）</summary>
+    /// <summary>群ID</summary>
     /// <remarks>用于判断是否为个人聊天，群组翻译功能不可用</remarks>
     private long _groupId;
 
 
-    /// <summary>操作用户信息（来自 hubchat.ChatSims.cs）</summary>
+    /// <summary>操作用户信息</summary>
     private Curruser _currUser = null!;
 
-    /// <summary>聊天设置辅助类（来自 hubchat.ChatSims.cs）</summary>
+    /// <summary>聊天设置辅助类</summary>
     private ChatSetHelper _chatHelper = null!;
 
-    /// <summary>聊天页面辅助类（来自 hubchat.ChatSims.cs）</summary>
+    /// <summary>聊天页面辅助类</summary>
     private ChatPageHelper _chatPageHelper = null!;
 
     /// <summary>平台辅助类</summary>
@@ -376,11 +376,11 @@ public partial class ChatViewModel : ZenraTix.ViewModels.ViewModelBase
     private LangListHelper _langHelper = null!;
 
     /// <summary>
-    /// 快捷消息辅助类（来自 hubchat.ChatSims.cs）
+    /// 快捷消息辅助类
     /// </summary>
     private FastMessageHelper _fastHelper = null!;
 
-    /// <summary>Trans 辅助类（来自 hubchat.Trans.cs）</summary>
+    /// <summary>Trans 辅助类</summary>
     private TransHelper _transHelper = null!;
 
     /// <summary>

@@ -124,7 +124,7 @@ namespace ZenraTix.TransControls.MassSender
                                 var targetKey = normalizeKey(name);
                                 if (!targetKey) { openFailReason = 'ig_name_empty'; return false; }
                                 
-                                // === 核心修复：更安全的连接词滤除函数（保留中文，去除非必要符号与连接词）===
+                                // === 更安全的连接词滤除函数（保留中文，去除非必要符号与连接词）===
                                 var getFlexName = function(str) { return (str || '').toLowerCase().replace(/\band\b/g, '').replace(/和/g, '').replace(/与/g, '').replace(/&/g, '').replace(/[\s,、，+·•]/g, ''); };
                                 var flexTarget = getFlexName(name);
 
@@ -141,7 +141,7 @@ namespace ZenraTix.TransControls.MassSender
                                 for (var ii = 0; ii < allImgs.length; ii++) {
                                     var img = allImgs[ii];
                                     var imgR = img.getBoundingClientRect();
-                                    // === 核心修复：放宽头像尺寸限制，兼容群组的重叠小头像 ===
+                                    // === 放宽头像尺寸限制，兼容群组的重叠小头像 ===
                                     if (imgR.width < 14 || imgR.width > 75) continue; 
                                     if (imgR.height < 14 || imgR.height > 75) continue;
                                     if (imgR.left > sidebarMaxX || imgR.top < 80) continue;
@@ -177,7 +177,7 @@ namespace ZenraTix.TransControls.MassSender
                                             else if (flexSpan && flexTarget && (flexTarget.startsWith(flexSpan) || flexSpan.startsWith(flexTarget))) isMatch = true;
                                         }
                                         if (isMatch) {
-                                            // === 核心修复：离屏元素滚动可视 ===
+                                            // === 离屏元素滚动可视 ===
                                             try { row.scrollIntoView({ behavior: 'instant', block: 'center', inline: 'nearest' }); await sleep(300); } catch(e) {}
                                             
                                             clickLikeUser(row);
@@ -255,7 +255,7 @@ namespace ZenraTix.TransControls.MassSender
                                             else if (flexSk && flexTarget && (flexTarget.startsWith(flexSk) || flexSk.startsWith(flexTarget))) isComposeMatch = true;
                                         }
                                         if (isComposeMatch) {
-                                            // === 核心修复：离屏元素滚动可视 ===
+                                            // === 离屏元素滚动可视 ===
                                             try { item.scrollIntoView({ behavior: 'instant', block: 'center' }); await sleep(300); } catch(e) {}
                                             
                                             clickLikeUser(item);
@@ -300,7 +300,7 @@ namespace ZenraTix.TransControls.MassSender
                         // Instagram 打开聊天: 通过 SPA 路由秒切
                         var openInstagramChatByRef = async function(refValue, fallbackName) {
                             console.warn('[TR_IG_DEBUG] openChatByRef: ' + refValue);
-                            // 核心修复：如果传进来的是官方 Thread_ID URL，直接利用单页路由跳转
+                            // 如果传进来的是官方 Thread_ID URL，直接利用单页路由跳转
                             if (refValue && refValue.indexOf('/direct/t/') >= 0) {
                                 var urlBefore = window.location.href;
                                 if (urlBefore.indexOf(refValue) >= 0) return true;
@@ -333,7 +333,7 @@ namespace ZenraTix.TransControls.MassSender
                             if (!editor) return 'no_editor:instagram:' + shortName(getActiveChatName());
 
                             editor.focus();
-                            // === 核心修复：打字前的等待时间加长 ===
+                            // === 打字前的等待时间加长 ===
                             await sleep(1500); 
                             await setInputText(editor, text);
                             await sleep(300);

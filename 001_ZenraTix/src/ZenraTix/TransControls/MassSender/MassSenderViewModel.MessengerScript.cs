@@ -364,7 +364,7 @@ namespace ZenraTix.TransControls.MassSender {
                         };
                         
                        // ====================================================================
-                        // 核心修复：废弃会导致 React 路由错乱的 href 篡改法
+                        // 废弃会导致 React 路由错乱的 href 篡改法
                         // 改为：精确匹配 DOM 节点点击 + 智能回退搜索
                         // ====================================================================
                         var openMessengerChatByRef = async function(refValue, fallbackName) {
