@@ -23,7 +23,7 @@ public static class LeadFanTypes
     /// истина в окне истории, тот же вердикт и узел своего pending; для
     /// устаревших пакетов — живые ограничения до полного обновления команды.</summary>
     public static bool SameLocalClassification(LeadUploadItem previous, LeadUploadItem current) =>
-        current.ChatPolicyVersion == 1
+        current.ChatPolicyVersion == LeadChatPolicy.Version
             ? LeadChatPolicy.SameEvidenceRevision(previous, current) &&
               current.LocalFanType is "" or "new" or "existing" or "pending"
             : ValidLocal(current.LocalFanType) &&
@@ -32,7 +32,7 @@ public static class LeadFanTypes
     /// <summary>Итоговый тип подписчика по подтверждению. При политике чата v1
     /// неопределенное значение остается pending.</summary>
     public static string Resolve(LeadReceipt receipt, LeadUploadItem? item = null) =>
-        item?.ChatPolicyVersion == 1
+        item?.ChatPolicyVersion == LeadChatPolicy.Version
             ? (receipt.FanType is "new" or "default_new" or "existing") ? receipt.FanType : "pending"
             : (item?.LocalFanType is "new" or "existing")
                 ? item.LocalFanType

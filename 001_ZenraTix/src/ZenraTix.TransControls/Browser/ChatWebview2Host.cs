@@ -214,7 +214,7 @@ public partial class ChatWebview2Host : NativeControlHost, IDisposable
         if (_coreWebView2 != null)
         {
             _currUrl = _coreWebView2.Source;
-            var currSource = _coreWebView2.Source.ToString().ToLower();
+            var currSource = _coreWebView2.Source.ToLower();
 
             this._viewBrowser.setAddressTextboxUrl(currSource);
         }

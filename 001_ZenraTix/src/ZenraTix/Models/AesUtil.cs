@@ -157,9 +157,7 @@ internal class AesUtil
     public static string EncryptShort(string plainText, string key)
     {
         var encryptedBytes = AesEncryptToBytes(plainText, key);
-        string tokenBase62 = ToBase62(encryptedBytes);
-
-        return tokenBase62;
+        return ToBase62(encryptedBytes);
     }
 
     /// <summary>
@@ -169,9 +167,7 @@ internal class AesUtil
     {
         byte[] encryptedBytes = FromBase62(cipherText);
 
-        string plainText = AesDecryptFromBytes(encryptedBytes, key);
-
-        return plainText;
+        return AesDecryptFromBytes(encryptedBytes, key);
     }
 
     private static byte[] AesEncryptToBytes(string plainText, string key)

@@ -10,8 +10,7 @@ namespace ZenraTix.Models
         {
             if (value is bool)
             {
-                bool bvalue = (bool)value;
-                return bvalue;
+                return value;
             }
             return false;
         }

@@ -26,8 +26,7 @@ namespace ZenraTix.Models
         /// <returns></returns>
         public static string getFileRootPath()
         {
-            string root_path = Environment.CurrentDirectory.ToString() + "\\TrFiles";
-            return root_path;
+            return Environment.CurrentDirectory + "\\TrFiles";
         }
 
         public static string getScriptFilePath(int chatType, string chatVer = "")
@@ -212,7 +211,7 @@ namespace ZenraTix.Models
             }
             catch (Exception ex)
             {
-                return ex.Message.ToString();
+                return ex.Message;
             }
         }
 
@@ -515,8 +514,7 @@ namespace ZenraTix.Models
         public static string removePunc(string str)
         {
             var patternstr = @"[\[\]\^\-_*×――(^)（^）$%~!@#$…&%￥—+=<>《》!！??？:：•`·、。，；,.;\""‘’“”-]";
-            var noPunc = Regex.Replace(str, patternstr, "");
-            return noPunc;
+            return Regex.Replace(str, patternstr, "");
         }
 
         /// <summary>

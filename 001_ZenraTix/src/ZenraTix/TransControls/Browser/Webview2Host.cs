@@ -372,7 +372,7 @@ namespace ZenraTix.TransControls.Browser
 
             if (_hwnd != nint.Zero && OperatingSystem.IsWindows())
             {
-                WebviewWin32.ShowWindow(_hwnd, isVisible ? 5 : 0);
+                WebviewWin32.ShowWindow(_hwnd, isVisible ? WebviewWin32.SW_SHOW : WebviewWin32.SW_HIDE);
             }
         }
 
@@ -386,7 +386,7 @@ namespace ZenraTix.TransControls.Browser
                 0,
                 "STATIC",  // Simple static control
                 "",
-                0x40000000 | 0x10000000,  // WS_CHILD | WS_VISIBLE
+                WebviewWin32.WS_CHILD | WebviewWin32.WS_VISIBLE,
                 0, 0,
                 (int)Math.Max(1, Bounds.Width),
                 (int)Math.Max(1, Bounds.Height),
@@ -573,7 +573,7 @@ namespace ZenraTix.TransControls.Browser
                 0,
                 "STATIC",
                 "",
-                0x40000000 | 0x10000000,
+                WebviewWin32.WS_CHILD | WebviewWin32.WS_VISIBLE,
                 0, 0,
                 (int)Math.Max(1, Bounds.Width),
                 (int)Math.Max(1, Bounds.Height),

@@ -738,8 +738,7 @@ namespace ZenraTix.TransControls.Chat
                 : getCurruser().getActiveCurrUser().curruser_uid;
 
             var commentHelper = new CommentHelper();
-            var result = commentHelper.getCommentJson(userId, userCode, long.Parse(ChatId));
-            return result;
+            return commentHelper.getCommentJson(userId, userCode, long.Parse(ChatId));
         }
 
         public string getTipsText()

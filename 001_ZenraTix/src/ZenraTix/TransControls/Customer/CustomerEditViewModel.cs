@@ -202,8 +202,7 @@ namespace ZenraTix.TransControls.Customer
                 saveCommentInfo.displayname = NickName;
                 if (string.IsNullOrEmpty(saveCommentInfo.uid))
                 {
-                    string curruser = getCurrUser().getActiveCurrUser().curruser_uid;
-                    saveCommentInfo.uid = curruser;
+                    saveCommentInfo.uid = getCurrUser().getActiveCurrUser().curruser_uid;
                 }
                 if (saveCommentInfo.chatset <= 0)
                 {

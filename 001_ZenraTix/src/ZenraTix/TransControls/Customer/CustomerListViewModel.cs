@@ -253,8 +253,7 @@ namespace ZenraTix.TransControls.Customer
         private async Task ExportEvent()
         {
             var exportInfo= new CommentExportInfo();
-            var uId= getCurrUser().getActiveCurrUser().curruser_uid;
-            exportInfo.uId = uId;
+            exportInfo.uId = getCurrUser().getActiveCurrUser().curruser_uid;
             exportInfo.isAll=true;
             exportInfo.searchKey = string.Empty;
             exportInfo.statusItems = [];
